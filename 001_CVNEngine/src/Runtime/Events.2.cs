@@ -2,8 +2,6 @@ using CVNEngine.Script;
 
 namespace CVNEngine.Runtime;
 
-public abstract record Effect;
-
 public sealed record PlayEffect(AudioChannel Channel, IReadOnlyList<string> Files, double? FadeIn, double? FadeOut, bool Loop, double Volume, bool Queue) : Effect
 {
     /// <summary>

@@ -2079,7 +2079,7 @@ public sealed class VnRuntime
         var pos = el.Pos;
         var locals = ctx.Locals;
         // elements from the same line (in a loop) get numbered paths
-        var twins = parent.Children.Count(c => c.Pos.Line == pos.Line && c.Pos.File == pos.File);
+        var twins = parent.Children.Count(c => c.Pos == pos);
         var node = new UiNode
         {
             Kind = el.Kind,

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using CVNEngine.Script;
-using CVNEngine.Util;
 namespace CVNEngine.Script;
 
 /// <summary>

@@ -1,10 +1,6 @@
 namespace CVNEngine.Script;
 
-using ScreenDef = CVNEngine.Screens.ScreenDef;
 using System.Collections.Generic;
-using CVNEngine.Persist;
-using CVNEngine.Scene;
-using CVNEngine.Util;
 
 public sealed record TransformDef(
     string Name, IReadOnlyList<TransformParam> Params, AtlBlock Block, SourcePos Pos);
