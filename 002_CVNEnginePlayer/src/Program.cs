@@ -8,7 +8,7 @@ namespace CVNEngine.Player;
 ///
 /// Extra commands (used by the editor's Export / Package actions):
 ///   game.exe &lt;projectFolder&gt; --translate &lt;language&gt;
-///   game.exe &lt;projectFolder&gt; --package &lt;file.zip&gt; &lt;windows|linux|mac&gt; &lt;exeName&gt;
+///   game.exe &lt;projectFolder&gt; --package &lt;file.zip&gt; &lt;win|linux|mac&gt; &lt;exeName&gt;
 /// </summary>
 public static class Program
 {
@@ -24,7 +24,8 @@ public static class Program
                 foreach (var e in project.Errors) Console.Error.WriteLine(e.Message);
                 return 1;
             }
-            var newPerFile = TranslationTemplate.Generate(project, args[2]);
+            // trimmed and lower-cased as the launcher does, so both write to the same tl folder
+            var newPerFile = TranslationTemplate.Generate(project, args[2].Trim().ToLowerInvariant());
             foreach (var (file, count) in newPerFile)
                 Console.WriteLine($"{file}: {count} new to translate");
             return 0;
@@ -37,9 +38,8 @@ public static class Program
                 foreach (var e in project.Errors) Console.Error.WriteLine(e.Message);
                 return 1;
             }
-            // The argument order differs from the command line: the exe name (args[4]) goes first,
-            // then the zip path (args[2]) and the target system (args[3]).
-            Console.WriteLine(Packager.Package(project, args[4], args[2], args[3], Console.WriteLine));
+            // The player packed is this running one: its own folder.
+            Console.WriteLine(Packager.Package(project, AppContext.BaseDirectory, args[3], args[2], args[4]));
             return 0;
         }
 

@@ -1,7 +1,7 @@
 namespace CVNEngine.Project;
 
 /// <summary>
-/// Every asset under a game's <c>assets/</c>, indexed for lookup.
+/// Every file in a game's folder (<c>images/</c>, <c>audio/</c>, <c>gui/</c>...), indexed for lookup.
 ///
 /// Images are found by tag, audio by path, and hotspots by name. Names
 /// match case-insensitively and ignore extensions, so

@@ -20,7 +20,7 @@ public sealed class GameConfig
 
     /// <summary>The font the game's text is drawn with.</summary>
     public string Font { get; set; }
-    /// <summary>The title screen's background image (relative to <c>assets/</c>).</summary>
+    /// <summary>The title screen's background image (relative to the game folder).</summary>
     public string TitleBackground { get; set; }
     public string TitleMusic { get; set; }
 

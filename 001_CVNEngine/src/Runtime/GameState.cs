@@ -123,8 +123,12 @@ public sealed class GameState
         foreach (SpriteState sprite in state.Scene.Sprites)
         {
             foreach (TransformRef transform in sprite.Transforms)
+            {
                 for (int i = 0; i < transform.Args.Count; i++)
                     transform.Args[i] = Values.Normalize(transform.Args[i]);
+                foreach (string key in transform.Named.Keys.ToList())
+                    transform.Named[key] = Values.Normalize(transform.Named[key]);
+            }
             // A legacy At replaces any Transforms with one argument-less transform and is then
             // cleared, so it is only converted once.
             if (sprite.At is not null)

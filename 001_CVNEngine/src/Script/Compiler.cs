@@ -57,7 +57,8 @@ public static class Compiler
                         case TranslateStmt t:
                             if (!p.Translations.TryGetValue(t.Language, out var idx))
                                 p.Translations[t.Language] = idx = new Dictionary<string, IReadOnlyList<SayStmt>>();
-                            if (!idx.TryAdd(t.Id, t.Lines))
+                            // Keyed as Translation.Lines looks it up: "start_BF0B52EF" finds the line start:bf0b52ef.
+                            if (!idx.TryAdd(Translation.Id(t.Id), t.Lines))
                                 throw new ScriptException(t.Pos.File, t.Pos.Line, $"translate {t.Language} {t.Id} is there twice");
                             break;
 
