@@ -353,6 +353,16 @@ public sealed class AudioMixer : IDisposable
     }
 }
 
+/// <summary>A decoded sound file: interleaved float samples, read in order, with a seekable position in seconds.</summary>
+internal interface IPcmSource : IDisposable
+{
+    int SampleRate { get; }
+    int Channels { get; }
+    /// <summary>Fills <paramref name="buf"/> from the current position; returns how many samples it wrote, 0 at the end.</summary>
+    int Read(float[] buf);
+    double Position { get; set; }
+}
+
 /// <summary>Ogg Vorbis via NVorbis.</summary>
 internal sealed class VorbisSource : IPcmSource
 {

@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Text;
 using System.Text.Json;
@@ -17,7 +18,7 @@ using Microsoft.Xna.Framework.Input;
 namespace CVNEngine.Player;
 
 /// <summary>A small GUI for making and trying projects: pick one, run it, build its downloads, open its folders.</summary>
-public sealed class LauncherGame : Game
+public sealed class LauncherGame : Microsoft.Xna.Framework.Game
 {
     /// <summary>
     /// Set on the UI thread before the picker task starts and cleared by that task, so at most one

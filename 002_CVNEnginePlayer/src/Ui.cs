@@ -137,7 +137,7 @@ public sealed class Ui
         if (_held is { } hk && !_keys.IsKeyDown(hk)) _held = null;
         BarStep = 0;
         if (key is { } kk && KeyMouse is { } bk
-            && _lastBars.FirstOrDefault(b => b.r.Contains(bk)).r is { Width: >0 } bar
+            && _lastBars.FirstOrDefault(b => b.r.Contains(bk)) is { r.Width: >0 } bar
             && (bar.axis == 'x' ? kk is Keys.Left or Keys.Right : kk is Keys.Up or Keys.Down))
         { BarStep = kk is Keys.Up or Keys.Right ? 1 : -1; key = null; }   // the bar moves; focus stays
         if (key is { } key2 && LastFocusables.Count > 0)
@@ -365,3 +365,6 @@ public sealed class Ui
         return Modal is Rectangle mr ? mr.Contains(r) && mr.Contains(Mouse) : true;
     }
 }
+
+/// <summary>How <see cref="Ui.Button(Rectangle, string, ButtonStyle, bool, float)"/> paints a button.</summary>
+public enum ButtonStyle { Primary, Secondary, Danger, DangerGhost, Ghost }

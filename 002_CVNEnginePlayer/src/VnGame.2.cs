@@ -14,7 +14,7 @@ namespace CVNEngine.Player;
 /// <summary>
 /// The playback client: it pumps a <see cref="VnRuntime"/>, answers each event and renders it.
 /// </summary>
-public sealed partial class VnGame : Game
+public sealed partial class VnGame : Microsoft.Xna.Framework.Game
 {
     // --- modes --------------------------------------------------------------
 
@@ -125,8 +125,9 @@ public sealed partial class VnGame : Game
 
         switch (_ev)
         {
-            case MenuEvent:
-                Guard(() => _rt.ChoiceOrContinue());
+            case MenuEvent menu:
+                // The first choice shown is taken.
+                Guard(() => menu.Choices.Count > 0 ? _rt.Choose(menu.Choices[0].Index) : _rt.Continue());
                 break;
             case MapEvent:
                 Guard(() => _rt.PickArea((_ev as MapEvent).Areas.First(a => a.Available).Id));
@@ -168,6 +169,60 @@ public sealed partial class VnGame : Game
         using var f = File.Create(Path.Combine(_autotestDir, $"shot{_autotestShots++:D2}.png"));
         // This is the composed picture at viewport size, before it is placed in the window.
         _frame.SaveAsPng(f, _frame.Width, _frame.Height);
+    }
+
+    /// <summary>
+    /// VN_SCREEN=seq: plays the steps of the file VN_SEQ names, one a line, through the Ui's fakes
+    /// (points are in game pixels): <c>click X Y</c>, <c>move X Y</c>, <c>down</c>, <c>up</c>,
+    /// <c>key Name</c> (an XNA key), <c>wait SECONDS</c>, <c>shot [NAME]</c>. Shots are saved as PNG
+    /// beside the steps file; blank lines and lines starting with # are skipped. The game quits after
+    /// the last step.
+    /// </summary>
+    private void ScreenShotHook(GameTime gameTime)
+    {
+        if (Environment.GetEnvironmentVariable("VN_SCREEN") != "seq") return;
+        string file = Environment.GetEnvironmentVariable("VN_SEQ")
+            ?? throw new InvalidOperationException("VN_SCREEN=seq needs VN_SEQ, the file of steps to play");
+        _seq ??= File.ReadAllLines(file);
+        // A wait counts the game's own clock, clamped as Update clamps it, so slow drawing never cuts
+        // a transition short.
+        if (_seqWait > 0)
+        {
+            _seqWait -= Math.Min((float)gameTime.ElapsedGameTime.TotalSeconds, 0.05f);
+            return;
+        }
+        // Faked input is read by the next Update and acted on by the Draw after it, so each step
+        // waits two frames before the next one runs.
+        if (++_hookStep < 2) return;
+        while (_seqAt < _seq.Length)
+        {
+            string[] words = _seq[_seqAt++].Split(' ', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+            if (words.Length == 0 || words[0].StartsWith('#')) continue;
+            _hookStep = 0;
+            Vector2 Point() => new(float.Parse(words[1], System.Globalization.CultureInfo.InvariantCulture),
+                                   float.Parse(words[2], System.Globalization.CultureInfo.InvariantCulture));
+            switch (words[0])
+            {
+                case "click": _ui.FakeClick = Point(); break;
+                case "move": _ui.FakeMouse = Point(); break;
+                case "down": _ui.FakeDown = true; break;
+                case "up": _ui.FakeDown = false; break;
+                case "key": _ui.FakeKey = Enum.Parse<Keys>(words[1], true); break;
+                case "wait": _seqWait = float.Parse(words[1], System.Globalization.CultureInfo.InvariantCulture); break;
+                case "shot":
+                {
+                    string name = words.Length > 1 ? words[1] : $"seq{_seqShots:D2}";
+                    _seqShots++;
+                    using var f = File.Create(Path.Combine(Path.GetDirectoryName(Path.GetFullPath(file))!, name + ".png"));
+                    _frame.SaveAsPng(f, _frame.Width, _frame.Height);
+                    break;
+                }
+                default:
+                    throw new FormatException($"{file}:{_seqAt}: unknown step '{words[0]}'");
+            }
+            return;
+        }
+        Exit();
     }
 
     /// <summary>
@@ -227,7 +282,7 @@ public sealed partial class VnGame : Game
         // before any of them is asked for.
         PrepareScreens();
         // The built-in confirm takes a centred 720x300 area as the only clickable region.
-        _ui.Modal = BuiltinConfirm ? new Rectangle((W - 720) / 2, (H - 300) / 2, 720, 300) : null;
+        _ui.Modal = BuiltinConfirm ? ConfirmRect : null;
 
         DrawSceneWithTransition();
 
@@ -288,7 +343,7 @@ public sealed partial class VnGame : Game
         switch (_ev)
         {
             case SayEvent s when s.Nvl:
-                if (!HasScreen("nvl")) DrawNvl(s);
+                if (!HasScreen("nvl")) DrawNvl(s, null);
                 break;
             case MenuEvent m when NvlMenus:
                 if (!HasScreen("nvl")) DrawNvl(null, m);
@@ -366,7 +421,7 @@ public sealed partial class VnGame : Game
             if (box2 != null)
             {
                 var m = _ui.Measure(s.Name, Theme.NameSize, true);
-                DrawNineSlice(box2, new Rectangle(textInsetX - 24, (int)y - 8, (int)m.X + 48, (int)(Theme.NameSize * 1.45f) + 4), 12, 12, 12, 12);
+                DrawNineSlice(box2, new Rectangle(textInsetX - 24, (int)y - 8, (int)m.X + 48, (int)(Theme.NameSize * 1.45f) + 4), 12, 12, 12, 12, Color.White);
             }
             _ui.Text(s.Name, new Vector2(textInsetX, y), Theme.NameSize, ParseColor(s.Color) ?? Theme.Ice, true);
             y += Theme.NameSize * 1.45f;
@@ -418,7 +473,7 @@ public sealed partial class VnGame : Game
             if (png != null)
             {
                 // Nine-slice, so the corners do not stretch.
-                DrawNineSlice(png, r, 16, 16, 16, 16);
+                DrawNineSlice(png, r, 16, 16, 16, 16, Color.White);
             }
             else _ui.Round(r, hot ? Theme.SurfaceHover : Theme.Panel, hot ? .95f : .85f);
             _ui.TextCentered(TextTags.Strip(c.Text), r, Theme.ButtonSize, hot ? Theme.Accent : Theme.Text);
@@ -536,6 +591,236 @@ public sealed partial class VnGame : Game
             // Shown by the script: closing resumes it. Otherwise it just closes the panel.
             if (closeAdvances) Guard(_rt.Continue);
             else CloseOverlay();
+        }
+    }
+
+    // The bag opened from a menu, with no inventory or bag screen of the game's own: what is held,
+    // as the inventory statement lists it. Opened from the title with no game, it is empty.
+    private void DrawBag()
+    {
+        List<InventoryEntry> entries = _rt == null ? [] : _rt.State.Inventory
+            .Where(kv => _rt.Database.Items.ContainsKey(kv.Key))
+            .Select(kv => new InventoryEntry(_rt.Database.Items[kv.Key], kv.Value))
+            .ToList();
+        double money = _rt != null && Values.TryNumber(_rt.State.Vars.GetValueOrDefault("money"), out var m) ? m : 0;
+        DrawInventory(entries, money, false);
+    }
+
+    // --- built-in screens: drawn where the script declares no screen of that name --------------
+
+    // game.yaml's title_background: a file in the game folder, or the name of an image.
+    private Texture2D? TitleBackground()
+        => _project.Config.TitleBackground is { } bg
+            ? (_assets.File_(bg) ?? _assets.File_("images/" + bg) ?? _assets.Image(bg))?.Texture
+            : null;
+
+    private void DrawTitle()
+    {
+        if (TitleBackground() is { } bg)
+            _batch.Draw(bg, new Rectangle(0, 0, W, H), Color.White);
+        else
+            _ui.Rect(new Rectangle(0, 0, W, H), Theme.Background);
+        // The game's name and the menu sit in a strip down the left.
+        _ui.Rect(new Rectangle(0, 0, NavW, H), Theme.Panel, Theme.PanelAlpha);
+        float y = 60;
+        foreach (string line in _ui.Wrap(_project.Config.Title, 44, NavW - 100))
+        {
+            _ui.Text(line, new Vector2(40, y), 44, Theme.Text, true);
+            y += 44 * 1.25f;
+        }
+        _ui.Text(_project.Config.Version, new Vector2(40, y + 6), Theme.SmallSize, Theme.Dim);
+        float size = Theme.ButtonSize + 4, step = size * 1.9f;
+        y = H / 2f;
+        if (_ui.Link("Start", 40, y, size)) StartGame();
+        if (_ui.Link("Load", 40, y += step, size)) Open(Mode.Load);
+        if (_ui.Link("Preferences", 40, y += step, size)) Open(Mode.Settings);
+        if (_ui.Link("Quit", 40, y + step, size)) AskQuit();
+    }
+
+    /// <summary>
+    /// The page the built-in menus share: the game (or the title) dimmed behind, and links to the
+    /// other menus along the top, the open one marked. Returns the area left under the links.
+    /// </summary>
+    private Rectangle MenuPage()
+    {
+        if (_back == Mode.Title && TitleBackground() is { } bg)
+            _batch.Draw(bg, new Rectangle(0, 0, W, H), Color.White);
+        _ui.Rect(new Rectangle(0, 0, W, H), Theme.Background, 0.92f);
+        bool game = _back == Mode.Playing;
+        float x = 40, size = Theme.ButtonSize;
+        bool Tab(string label, bool selected = false)
+        {
+            bool hit = _ui.Link(label, x, 24, size, selected: selected);
+            x += _ui.Measure(label, size).X + 40;
+            return hit;
+        }
+        // Going through the game or title underneath writes the settings when they are left, and
+        // keeps Return pointing at what the first menu was opened over.
+        void Go(Mode m) { CloseOverlay(); Open(m); }
+
+        if (Tab("Return")) CloseOverlay();
+        if (!game && Tab("Start")) StartGame();
+        if (game && Tab("History", _mode == Mode.Log)) Go(Mode.Log);
+        if (game && Tab("Save", _mode == Mode.Save)) Go(Mode.Save);
+        if (Tab("Load", _mode == Mode.Load)) Go(Mode.Load);
+        if (Tab("Preferences", _mode == Mode.Settings)) Go(Mode.Settings);
+        if (game && Tab("Main Menu")) AskMainMenu();
+        if (Tab("Quit")) AskQuit();
+        int top = 24 + (int)(size * 1.3f) + 16;
+        _ui.Rect(new Rectangle(40, top, W - 80, 1), Theme.Dim, .2f);
+        return new Rectangle(40, top + 24, W - 80, H - top - 48);
+    }
+
+    // The history: the lines said so far, laid out as the NVL lays them, newest at the bottom.
+    private void DrawLog()
+    {
+        Rectangle area = MenuPage();
+        List<LogEntry> log = _rt?.State.Log ?? [];
+        if (log.Count == 0)
+        {
+            _ui.Text("Nothing has been said yet.", new Vector2(area.X, area.Y), Theme.TextSize, Theme.Dim);
+            return;
+        }
+        // _logScroll counts the newest entries scrolled off the bottom: the wheel and the page keys
+        // move it an entry at a time.
+        if (_ui.Wheel > 0 || _ui.Pressed(Keys.PageUp)) _logScroll++;
+        if (_ui.Wheel < 0 || _ui.Pressed(Keys.PageDown)) _logScroll--;
+        _logScroll = Math.Clamp(_logScroll, 0, log.Count - 1);
+        // The entries that fit are counted upwards from the newest one shown, then drawn downwards.
+        int last = log.Count - 1 - _logScroll, first = last;
+        float height = NvlEntryHeight(log[last]);
+        while (first > 0 && height + 22 + NvlEntryHeight(log[first - 1]) <= area.Height)
+            height += 22 + NvlEntryHeight(log[--first]);
+        float y = area.Y;
+        for (int i = first; i <= last; i++)
+        {
+            LogEntry entry = log[i];
+            if (entry.Speaker != null)
+            {
+                Vector2 name = _ui.Measure(entry.Speaker, Theme.NameSize, bold: true);
+                _ui.Text(entry.Speaker, new Vector2(NvlNameRight - name.X, y), Theme.NameSize,
+                    ParseColor(entry.Color) ?? Theme.Ice, bold: true);
+            }
+            RichText rich = NvlRich(entry);
+            rich.Draw(_batch, _assets.Pixel, new Vector2(NvlTextX(entry.Speaker), y), rich.Length, _ui.Mouse, Theme.Accent);
+            y += NvlEntryHeight(entry) + 22;
+        }
+    }
+
+    // The preferences the Preference action knows, as links and bars, and the script's languages.
+    private void DrawSettings()
+    {
+        Rectangle area = MenuPage();
+        float size = Theme.ButtonSize, x = area.X + 20, y = area.Y;
+        void Heading(string text)
+        {
+            _ui.Text(text, new Vector2(x, y), Theme.SmallSize, Theme.Dim);
+            y += Theme.SmallSize * 1.6f;
+        }
+        bool Option(string text, bool selected)
+        {
+            bool hit = _ui.Link(text, x + 4, y, size, selected: selected);
+            y += size * 1.5f;
+            return hit;
+        }
+
+        Heading("Display");
+        if (Option("Window", !_graphics.IsFullScreen)) Preference("display", "window");
+        if (Option("Fullscreen", _graphics.IsFullScreen)) Preference("display", "fullscreen");
+        y += 16;
+        Heading("Skip");
+        if (Option("Unseen Text", _settings.SkipUnseen)) Preference("skip", _settings.SkipUnseen ? "seen" : "all");
+        y += 16;
+        Heading("Mute");
+        if (Option("Mute All", _settings.Mute)) Preference("all mute", "toggle");
+
+        string[] languages = _project.Program?.Languages.ToArray() ?? [];
+        if (languages.Length > 0)
+        {
+            (x, y) = (area.X + area.Width / 4 + 20, area.Y);
+            Heading("Language");
+            // Null is the language the script is written in.
+            foreach (string? lang in new string?[] { null }.Concat(languages))
+                if (Option(lang == null ? "Default" : char.ToUpperInvariant(lang[0]) + lang[1..], Translation.Language == lang))
+                    SetLanguage(lang!);
+        }
+
+        (x, y) = (area.X + area.Width / 2 + 20, area.Y);
+        int barW = Math.Min(600, area.Width / 2 - 60);
+        foreach (var (label, name) in new[] { ("Text Speed", "text speed"), ("Auto-Forward Time", "auto-forward time"),
+                     ("Music Volume", "music volume"), ("Sound Volume", "sound volume"), ("Voice Volume", "voice volume") })
+        {
+            Heading(label);
+            float was = PreferenceBar(name) ?? 0;
+            float now = _ui.Bar(new Rectangle((int)x + 4, (int)y + 4, barW, 10), was);
+            // Written to disk when the page closes, as a bar on a script's screen is.
+            if (now != was) SetPreferenceValue(name, now);
+            y += 52;
+        }
+    }
+
+    // The errors that stopped the game, with what to do about them.
+    private void DrawErrors()
+    {
+        _ui.Rect(new Rectangle(0, 0, W, H), Theme.Background);
+        _ui.Text(_errors.FirstOrDefault() ?? "", new Vector2(50, 50), Theme.TextSize - 6, Theme.Danger, true);
+        // The messages are in the mono font, so file names and line numbers read as they are written.
+        const float size = 20, line = size * 1.4f;
+        List<string> lines = _errors.Skip(1).SelectMany(e => _ui.Wrap(e, size, W - 100, true)).ToList();
+        int fit = (int)((H - 200) / line);
+        for (int i = 0; i < Math.Min(fit, lines.Count); i++)
+            _ui.Mono(lines[i], new Vector2(50, 110 + i * line), size, Theme.Text);
+        if (lines.Count > fit)
+            _ui.Text($"... and {lines.Count - fit} more line(s)", new Vector2(50, 110 + fit * line), Theme.SmallSize, Theme.Dim);
+        _ui.Text("Fix the script, then press F5 to load it again.", new Vector2(50, H - 60), Theme.SmallSize, Theme.Dim);
+    }
+
+    // Shift+D: where the script is, what it waits on and the player's mode, in a corner.
+    private void DrawDebug()
+    {
+        var lines = new List<string> { $"mode {_mode}" + (_mode is Mode.Title or Mode.Playing ? "" : $" over {_back}") };
+        if (_rt != null)
+        {
+            int ip = _rt.State.Ip;
+            string at = ip >= 0 && ip < _rt.Program.Code.Count ? $" ({_rt.Program.Code[ip].Pos})" : "";
+            lines.Add($"at {_rt.State.IpLabel}+{_rt.State.IpOffset}{at}");
+            lines.Add($"event {_ev?.GetType().Name ?? "none"}" + (_auto ? ", auto" : "") + (_skip ? ", skip" : ""));
+            lines.Add($"calls {_rt.State.CallStack.Count}, screens: {string.Join(" ", _rt.State.Screens.Select(s => s.Name))}");
+        }
+        const float size = 18, line = size * 1.4f;
+        int w = (int)lines.Max(l => _assets.Mono(size).MeasureString(l).X) + 24;
+        Rectangle box = new(W - w - 10, 10, w, (int)(lines.Count * line) + 16);
+        _ui.Rect(box, Color.Black, 0.75f);
+        for (int i = 0; i < lines.Count; i++)
+            _ui.Mono(lines[i], new Vector2(box.X + 12, box.Y + 8 + i * line), size, Color.White);
+    }
+
+    // The script turns the quick menu off and on with its quick_menu variable.
+    private bool QuickMenuOn => _rt != null && Values.Truthy(_rt.State.Vars.GetValueOrDefault("quick_menu"));
+
+    // The bar along the bottom of the text box, with the actions a quick_menu screen would give.
+    private void DrawQuickMenu()
+    {
+        static ScreenAction Act(string kind, params object[] args) => new(kind, args, new Dictionary<string, object>());
+        (string Label, ScreenAction Action, bool On)[] items =
+        [
+            ("Back", Act("Rollback"), false),
+            ("History", Act("ShowMenu", "history"), false),
+            ("Skip", Act("Skip"), _skip),
+            ("Auto", Act("Preference", "auto-forward", "toggle"), _auto),
+            ("Save", Act("ShowMenu", "save"), false),
+            ("Q.Save", Act("QuickSave"), false),
+            ("Q.Load", Act("QuickLoad"), false),
+            ("Prefs", Act("ShowMenu", "preferences"), false),
+        ];
+        float size = Theme.SmallSize, gap = 36;
+        float x = (W - items.Sum(i => _ui.Measure(i.Label, size).X + gap) + gap) / 2;
+        float y = QuickMenu.Y + (QuickMenu.Height - size * 1.3f) / 2;
+        foreach (var (label, action, on) in items)
+        {
+            if (_ui.Link(label, x, y, size, Theme.Dim, selected: on))
+                HandleUiAction(action);
+            x += _ui.Measure(label, size).X + gap;
         }
     }
 }

@@ -12,7 +12,7 @@ using CVNEngine.Script;
 
 namespace CVNEngine.Player;
 
-public sealed partial class VnGame : Game
+public sealed partial class VnGame : Microsoft.Xna.Framework.Game
 {
     /// Builds the final frame from the in-flight transition.
     void DrawSceneWithTransition()
@@ -268,7 +268,7 @@ public sealed partial class VnGame : Game
             case ImageSolid sol:
             {
                 // key includes the size, or an image used at two sizes would pin the first
-                var tex = Cached($"solid:{sol.Color}:{sol.Width}:{sol.Height}", (int)(sol.Width ?? W), (int)(sol.Height ?? H), () => { var c0 = Ui.Fg(sol.Color); var col = c0 == null ? Ui.Parse(sol.Color) : c0.Value; var n = _assets.Image("solid"); if (n != null) _batch.Draw(n.Texture, new Rectangle(0, 0, W, H), col); });
+                var tex = Cached($"solid:{sol.Color}:{sol.Width}:{sol.Height}", (int)(sol.Width ?? W), (int)(sol.Height ?? H), () => _batch.Draw(_assets.Pixel, new Rectangle(0, 0, (int)(sol.Width ?? W), (int)(sol.Height ?? H)), RichText.ParseColor(sol.Color) ?? Color.Black));
                 return new Flat(tex, null);
             }
             case ImageNull: return null;
@@ -280,13 +280,13 @@ public sealed partial class VnGame : Game
                 string marked = txt.Font != null ? $"{{font={txt.Font}}}{txt.Text}{{/font}}" : txt.Text;
                 // The fallback doubles "{" so tags that failed to lay out show as literal text.
                 var rich = LayoutOrFallback(
-                    () => RichText.Layout(marked, (float)(W - 80), (float)txt.Size, RichText.ParseColor(txt.Color) ?? Color.White, _assets, p => Flatten(rt.ResolveImageFile(p), t, depth + 1)?.Tex),
+                    () => RichText.Layout(marked, (float)(W - 80), (float)txt.Size, RichText.ParseColor(txt.Color) ?? Color.White, _assets, p => Flatten(rt.ResolveName(p), t, depth + 1)?.Tex),
                     () => RichText.Layout(txt.Text.Replace("{", "{{"), (float)(W - 80), (float)txt.Size, RichText.ParseColor(txt.Color) ?? Color.White, _assets, _ => null));
                 float rw = RichWidth(rich);
                 AlignText(rich, rw, 0.5f);
                 // There are 4 pixels of padding for width. Height is at least 1.4 times the font
-                // size.
-                var tex = Cached(key, Math.Max(1, (int)rw + 4), Math.Max(1, (int)Math.Max((double)rich.Height, txt.Size * 1.4)), () => { DrawRich(rich, 0, 0); foreach (var im in rich.Images) if (im.Texture != null) _batch.Draw(im.Texture, im.Dest, Color.White); });
+                // size. Drawn once into the cache, so no mouse position: no link shows hovered.
+                var tex = Cached(key, Math.Max(1, (int)rw + 4), Math.Max(1, (int)Math.Max((double)rich.Height, txt.Size * 1.4)), () => rich.Draw(_batch, _assets.Pixel, Vector2.Zero, float.MaxValue, new Vector2(float.NaN), Theme.Accent));
                 return new Flat(tex, null);
             }
             case ImageComposite comp:

@@ -18,14 +18,13 @@ using CVNEngine.Script;
 using CVNEngine.Project;
 using CVNEngine.Runtime;
 using CVNEngine.Saves;
-using CVNEngine.Assets;
 
 namespace CVNEngine.Player
 {
     /// <summary>
     /// The player: opens the project with the runtime, plays it back, handles saves.
     /// </summary>
-    public sealed partial class VnGame : Game
+    public sealed partial class VnGame : Microsoft.Xna.Framework.Game
     {
         /// <summary>The runtime whose script screens are laid out for the current mode, or null when none apply.</summary>
         private VnRuntime? ScreenRuntime()
@@ -120,7 +119,7 @@ namespace CVNEngine.Player
                     var items = me?.Choices.Select(c => (object?)new Dictionary<string, object?>
                     {
                         ["caption"] = c.Text,
-                        ["action"] = new ScreenAction("_choose", new List<object> { (double)c.Index }, new()),
+                        ["action"] = new ScreenAction("_choose", new List<object> { (double)c.Index }, new Dictionary<string, object>()),
                         ["chosen"] = false,
                     }).ToList();
                     // Items is null unless the current event is a menu.
@@ -138,7 +137,7 @@ namespace CVNEngine.Player
                     stack.Add((Transient("choice", new List<object> { m.Choices.Select(c => (object?)new Dictionary<string, object?>
                     {
                         ["caption"] = c.Text,
-                        ["action"] = new ScreenAction("_choose", new List<object> { (double)c.Index }, new()),
+                        ["action"] = new ScreenAction("_choose", new List<object> { (double)c.Index }, new Dictionary<string, object>()),
                         ["chosen"] = false,
                     }).ToList() }, 0), null));
                 if (_ev is InputEvent inp && HasScreen("input"))

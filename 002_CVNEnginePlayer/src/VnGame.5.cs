@@ -8,7 +8,7 @@ using Microsoft.Xna.Framework.Graphics;
 namespace CVNEngine.Player;
 
 /// <summary>The GUI shell: engine menus are replaceable screen files, so this draws them generically.</summary>
-public sealed partial class VnGame : Game
+public sealed partial class VnGame : Microsoft.Xna.Framework.Game
 {
     /// <summary>Lays out one node and its children within the available size.</summary>
     private Laid Lay(UiNode n, float aw, float ah, Laid? button)
@@ -41,7 +41,7 @@ public sealed partial class VnGame : Game
         }
         var (hov, sel, ins) = StateOf(n, button);
         // Style properties as they apply in the node's current state.
-        object? Styled(string key) => Py(n, key, hov, sel, ins);
+        object? Styled(string key) => n.ForState(key, hov, sel, ins);
         var innerAW = Size(n, 'x', aw, aw) - Pad(n, "left") - Pad(n, "right");
         var innerAH = Size(n, 'y', ah, ah) - Pad(n, "top") - Pad(n, "bottom");
         switch (n.Kind)
@@ -386,7 +386,7 @@ public sealed partial class VnGame : Game
                 // In save mode a slot needs a current event and a screen not opened from the main
                 // menu; otherwise the slot must hold a loadable save.
                 return _mode == Mode.Save
-                    ? _rt?.Current != null && _back != Mode.Menu
+                    ? _rt?.Current != null && _back != Mode.Title
                     : FileSlots.Loadable(FileSlots.SlotFromAction(sa));
             }
             case "FileDelete":

@@ -5,7 +5,7 @@ using Microsoft.Xna.Framework.Graphics;
 
 namespace CVNEngine.Player;
 
-public sealed partial class VnGame : Game
+public sealed partial class VnGame : Microsoft.Xna.Framework.Game
 {
     // Shifts every line of a laid-out text inside the given width by the
     // alignment factor (0 = left, 0.5 = centre, 1 = right).
@@ -301,7 +301,7 @@ public sealed partial class VnGame : Game
             {
                 if (focus.N.Get("hovered") is { } h) RunScreenAction(focusScreen!, h);
                 // hover= section of screen hover_sound: only sounds while hovering.
-                if (focus.N.ForState("hover_sound", true, focus.Selected) is string hs) PlaySfx(hs);
+                if (focus.N.ForState("hover_sound", true, focus.Selected, focus.Insensitive) is string hs) PlaySfx(hs);
                 // Fresh hover epoch: restart hover_* transforms/animations and
                 // restart insensitive_* ones which are still running when a
                 // sensitive state takes over the tag.
@@ -443,8 +443,8 @@ public sealed partial class VnGame : Game
             try
             {
             RuntimeEvent? replace = null;
-            var droppee = new List<object?> { ObjMe(g) };
-            var dropped = target == null ? null : ObjMe(target);
+            var droppee = new List<object?> { DragProps(g) };
+            var dropped = target == null ? null : DragProps(target);
             // Without a target, dragged runs only for a function or a string; the dropped callback
             // runs only when dragged returned no event.
             if (g.N.Get("dragged") is { } on && (dropped != null || on is FunctionRef or string))

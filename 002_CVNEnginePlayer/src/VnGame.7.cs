@@ -19,10 +19,10 @@ public sealed partial class VnGame
             var target = bar.N.Get("value");
             if (target is ScreenAction action && action.Kind == "Preference")
             {
-                var p = action.Text();
+                var p = action.Text(0);
                 // A keyboard step on a preference bar moves 5% of its 0..1 range, and an unknown
                 // preference starts from 0.
-                SetPreferenceValue(p, Math.Clamp((PreferenceBar(action.Text()) ?? 0f) + _ui.BarStep * 0.05f, 0f, 1f));
+                SetPreferenceValue(p, Math.Clamp((PreferenceBar(action.Text(0)) ?? 0f) + _ui.BarStep * 0.05f, 0f, 1f));
             }
             else if (s.Rt.ReadBarValue(target) is var cv && cv is { } cur)
             {
@@ -45,7 +45,7 @@ public sealed partial class VnGame
         var target2 = bar.N.Get("value");
         if (target2 is ScreenAction a && a.Kind == "Preference")
         {
-            var name = a.Text();
+            var name = a.Text(0);
             // Preference bars return here, so their "changed" action never runs.
             SetPreferenceValue(name, f);
             return;
@@ -164,6 +164,8 @@ public sealed partial class VnGame
             _toastT = 0;
             return;
         }
+        // A Confirm this action raises answers against this screen.
+        _confirmCaller = s;
         try
         {
             var evt = s.Rt.RunAction(action);
@@ -299,7 +301,7 @@ public sealed partial class VnGame
             case "Language": SetLanguage(a.Arg(0) as string); break;
             case "OpenURL":
             {
-                var url = a.Text();
+                var url = a.Text(0);
                 // Only http and https links are handed to the shell, and launch failures are
                 // ignored.
                 if (!url.StartsWith("https://") && !url.StartsWith("http://")) break;
@@ -307,7 +309,7 @@ public sealed partial class VnGame
                 break;
             }
             case "Preference":
-                Preference(a.Text(), a.Arg(1));
+                Preference(a.Text(0), a.Arg(1));
                 break;
         }
     }
@@ -382,7 +384,7 @@ public sealed partial class VnGame
             // confirming; otherwise it draws with the rest.
             if ((s.State.Name == "confirm" && Confirming) != confirmOnly) continue;
             var fade = s.Fade;
-            foreach (var c in s.Root.Kids) DrawLaid(c, fade);
+            foreach (var c in s.Root.Kids) DrawLaid(c, fade, null);
         }
     }
 }

@@ -6,7 +6,7 @@ using Microsoft.Xna.Framework.Graphics;
 
 namespace CVNEngine.Player;
 
-public sealed partial class VnGame : Game
+public sealed partial class VnGame : Microsoft.Xna.Framework.Game
 {
     private RichText? _rich => _rich_?.Layout;
     private int TextWidth => (int)(W * 0.66f);
@@ -227,7 +227,7 @@ public sealed partial class VnGame : Game
                 // Ground idle shows until a hotspot says otherwise; hotspots
                 // are drawn with a crop of their state image, scaled to the
                 // placed map.
-                if (Img(n.Get("ground")) ?? Img(n.Get("idle")) is { } ground)
+                if ((Img(n.Get("ground")) ?? Img(n.Get("idle"))) is { } ground)
                     _batch.Draw(ground.Tex, r, Color.White * alpha);
                 // Hotspots are drawn only here, as crops; the child loop after the switch skips
                 // them for an imagemap.
@@ -321,7 +321,7 @@ public sealed partial class VnGame : Game
         else if (rt?.ReadBarValue(v) is (double val, double max))
             frac = max == 0 ? 0 : (float)(val / max);
         else
-            frac = Num(n.Get("value")) / Math.Max(1e-6f, Num(n.Get("range"), 1f));
+            frac = Num(n.Get("value"), 0) / Math.Max(1e-6f, Num(n.Get("range"), 1f));
         frac = Math.Clamp(frac, 0, 1);
         bool hov = l.Hover;
         var r = l.Rect;

@@ -7,7 +7,7 @@ using Microsoft.Xna.Framework.Graphics;
 
 namespace CVNEngine.Player;
 
-public sealed partial class VnGame : Game
+public sealed partial class VnGame : Microsoft.Xna.Framework.Game
 {
     private sealed partial record DrawCmd { }
 
@@ -53,8 +53,8 @@ public sealed partial class VnGame : Game
         public float Fade = 1;
     }
 
-    // A screen image flattened to a texture.
-    private sealed record ScreenImg(Texture2D Tex, LoadedTexture Loaded, TransformProps? Inner);
+    // A screen image flattened to a texture. Loaded (for pixel masks) only when it came from a file.
+    private sealed record ScreenImg(Texture2D Tex, LoadedTexture? Loaded = null, TransformProps? Inner = null);
 
     /// <summary>A drag in flight on a screen.</summary>
     private sealed class DragState

@@ -20,8 +20,11 @@ namespace CVNEngine.Player;
 // Everything here is mechanics: the script decides what is shown and what happens.
 // The images, positions, colours and sounds all come from the script file.
 
-public sealed partial class VnGame : Game
+public sealed partial class VnGame : Microsoft.Xna.Framework.Game
 {
+    /// <summary>What the window shows: the title, the game, or one of the menu screens over them.</summary>
+    private enum Mode { Title, Playing, Save, Load, Log, Settings, Bag, Error }
+
     private readonly string _folder;
     private readonly GraphicsDeviceManager _graphics;
     private readonly List<string> _errors = [];
@@ -62,7 +65,8 @@ public sealed partial class VnGame : Game
     private int _seqAt;
     private int _seqShots;
     private float _seqWait;
-    private static readonly int SlowDrawMs;
+    // VN_SLOW_DRAW_MS=n sleeps n ms in every Draw, to see how the game copes with a slow machine.
+    private static readonly int SlowDrawMs = int.TryParse(Environment.GetEnvironmentVariable("VN_SLOW_DRAW_MS"), out int ms) ? ms : 0;
     private const string OverwriteMsg = "Are you sure you want to overwrite your save?";
     private const string LoadMsg = "Loading will lose unsaved progress.\nAre you sure you want to do this?";
     private const string QuitMsg = "Are you sure you want to quit?";
@@ -71,7 +75,8 @@ public sealed partial class VnGame : Game
     private string? _confirmMsg;
     private Action? _confirmYes;
     private Action? _confirmNo;
-    private static readonly XnaRect ConfirmRect;
+    /// <summary>The built-in confirmation's box, 720x300 in the middle of the game.</summary>
+    private XnaRect ConfirmRect => new((W - 720) / 2, (H - 300) / 2, 720, 300);
     private bool _inSplash;
     private bool _splashDone;
     private double _clock;
@@ -83,7 +88,12 @@ public sealed partial class VnGame : Game
     private float[]? _maskLevels;
     private RenderTarget2D? _mix;
     private const int MaskDiv = 4;
-    private static readonly BlendState MaskMultiply;
+    // Keeps the scene only where the mask already in the target is: colour and alpha both times the mask.
+    private static readonly BlendState MaskMultiply = new()
+    {
+        ColorSourceBlend = Blend.DestinationColor, ColorDestinationBlend = Blend.Zero,
+        AlphaSourceBlend = Blend.DestinationAlpha, AlphaDestinationBlend = Blend.Zero,
+    };
     private bool _captureFrom;
     private string? _focusPath;
     private string? _lastHoverSfx;
@@ -99,7 +109,7 @@ public sealed partial class VnGame : Game
     private readonly Dictionary<string, Texture2D> _thumbs = [];
     private readonly Dictionary<Texture2D, Texture2D> _silhouettes = [];
     private readonly Dictionary<(string, int), RichText> _nvlCache = [];
-    private readonly Dictionary<string, (int Index, double Start)> _spriteClocks = [];
+    private readonly Dictionary<string, (int Stamp, double Start)> _spriteClocks = [];
     private readonly List<Ghost> _ghosts = [];
     private readonly Dictionary<string, RenderTarget2D> _imageCache = [];
     private Dictionary<string, DrawCmd> _drawn = [];
@@ -109,7 +119,8 @@ public sealed partial class VnGame : Game
     private Matrix _batchMatrix = Matrix.Identity;
     private readonly List<LaidScreen> _laidScreens = [];
     private readonly Dictionary<string, ScreenState> _transientScreens = [];
-    private readonly Dictionary<ScreenState, (bool Opaque, float Age, float When, LaidScreen Drawn)> _screenFades = [];
+    // Dur: the screen is fading in; otherwise ExitLaid, its last layout, fades out. Want is the length in seconds.
+    private readonly Dictionary<ScreenState, (bool Dur, float Elapsed, float Want, LaidScreen? ExitLaid)> _screenFades = [];
     private readonly HashSet<string> _hoverPaths = [];
     private readonly HashSet<string> _prevHover = [];
     private readonly Dictionary<string, float> _hoverSince = [];
@@ -121,13 +132,13 @@ public sealed partial class VnGame : Game
     private readonly HashSet<string> _screenKeys = [];
     private string _typed = "";
     private string _builtinInput = "";
-    private readonly Dictionary<string, (bool Target, float Since, bool Instant)> _showIf = [];
+    private readonly Dictionary<string, (bool now, float since, bool fading)> _showIf = [];
     private readonly Dictionary<string, Vector2> _dragOffset = [];
     private readonly Dictionary<string, int> _dragRaise = [];
     private DragState? _drag;
     private int _raiseCounter;
     private static readonly RasterizerState Scissor = new() { ScissorTestEnable = true };
-    private RichFor? _rich;
+    private RichFor? _rich_;
     private int _stopsPassed;
     private float _stopTimer;
     private bool _noWaitFired;
@@ -173,7 +184,7 @@ public sealed partial class VnGame : Game
 
     private void LoadProject()
     {
-        _project = GameProject.Load(_folder, null, true);
+        _project = GameProject.Load(_folder);
         // A missing or non-positive size falls back to 1920x1080.
         W = _project.Config.Width > 0 ? _project.Config.Width : 1920;
         H = _project.Config.Height > 0 ? _project.Config.Height : 1080;
@@ -358,7 +369,7 @@ public sealed partial class VnGame : Game
         // A sound missing from the project is skipped silently.
         if (_project.Assets.AudioPath(file) == null)
             return;
-        _audio.Play(new PlayEffect(new AudioChannel("ui", "sfx", false, true), [file]));
+        _audio.Play(new PlayEffect(new AudioChannel("ui", "sfx", false, true), [file], null, null, false, 1, false));
     }
 
     private void SyncAudio()
@@ -372,7 +383,7 @@ public sealed partial class VnGame : Game
         _audio.StopAll();
         string? music = _project.Config.TitleMusic ?? GameDefine("config.main_menu_music") as string;
         if (music != null && _project.Assets.AudioPath(music) != null)
-            _audio.Play(new PlayEffect(new AudioChannel("music", "music", true, false), [music], 1, null, true));
+            _audio.Play(new PlayEffect(new AudioChannel("music", "music", true, false), [music], 1, null, true, 1, false));
     }
 
     private void Advance()
@@ -464,6 +475,15 @@ public sealed partial class VnGame : Game
         // The cached texture for the slot is dropped so the new file is read next time it is
         // shown.
         _thumbs.Remove(slot);
+    }
+
+    /// <summary>A save slot's screenshot, read from its file the first time it is shown; null when the slot has none.</summary>
+    private Texture2D? Thumb(string slot)
+    {
+        if (_thumbs.TryGetValue(slot, out var cached)) return cached;
+        string file = _saves.ThumbnailPath(slot);
+        if (!File.Exists(file)) return null;
+        return _thumbs[slot] = Texture2D.FromFile(GraphicsDevice, file);
     }
 
     // -------- screens from the source (displayable, modal, Show / Hide) --------

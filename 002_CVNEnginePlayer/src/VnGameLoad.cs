@@ -34,6 +34,49 @@ public sealed partial class VnGame
         FileSlots.Invalidate();
     });
 
+    // Only a slot that already holds a save asks before it is written over.
+    void AskSave(string slot)
+    {
+        if (_saves.Exists(slot))
+            Confirm(OverwriteMsg, () => SaveSlot(slot));
+        else
+            SaveSlot(slot);
+    }
+
+    void AskMainMenu() => Confirm(MainMenuMsg, GoMainMenu);
+
+    void AskQuit() => Confirm(QuitMsg, Exit);
+
+    // A game is in progress when it is being played, or when a menu was opened over it.
+    bool InGame => _rt?.Current != null && !_inSplash
+        && (_mode == Mode.Playing || (_mode != Mode.Title && _back == Mode.Playing));
+
+    // The screen whose action asked the question: a script Confirm's answers run against it.
+    LaidScreen _confirmCaller = null!;
+
+    bool Confirming => _confirmMsg != null;
+
+    // The player draws the question itself only when the script has no confirm screen.
+    bool BuiltinConfirm => Confirming && !HasScreen("confirm");
+
+    void Confirm(string msg, Action yes, Action? no = null)
+    {
+        _confirmMsg = msg;
+        _confirmYes = yes;
+        _confirmNo = no;
+        // The script's confirm screen starts fresh for each question.
+        _transientScreens.Remove("confirm");
+    }
+
+    void AnswerConfirm(bool yes)
+    {
+        Action? answer = yes ? _confirmYes : _confirmNo;
+        // Closed before the answer runs, so an answer that asks again opens its own question.
+        _confirmMsg = null;
+        _confirmYes = _confirmNo = null;
+        answer?.Invoke();
+    }
+
     // Quits back to the main menu, taking an automatic save first.
     void GoMainMenu()
     {
@@ -43,10 +86,73 @@ public sealed partial class VnGame
         TitleMusic();
     }
 
+    // The save and load grid: six slots of the current page, and the pages under them.
+    void DrawSlots(bool save)
+    {
+        Rectangle area = MenuPage();
+        const int cols = 3, rows = 2, gap = 24, text = 64;
+        float size = Theme.ButtonSize;
+        int colW = (area.Width - gap * (cols - 1)) / cols;
+        // The picture keeps the 16:9 of the thumbnails and shrinks until two rows and the page
+        // links fit.
+        int thumbH = Math.Min((colW - 16) * 9 / 16, (area.Height - (int)(size * 2) - gap * (rows - 1)) / rows - text - 16);
+        int thumbW = thumbH * 16 / 9;
+        for (int i = 0; i < cols * rows; i++)
+        {
+            string slot = FileSlots.Slot(i + 1);
+            SaveInfo? info = FileSlots.Info(slot);
+            Rectangle cell = new(area.X + i % cols * (colW + gap) + (colW - thumbW - 16) / 2,
+                area.Y + i / cols * (thumbH + text + 16 + gap), thumbW + 16, thumbH + text + 16);
+            // An empty slot can be saved into but not loaded from.
+            bool hot = (save || info != null) && _ui.Hover(cell);
+            _ui.Round(cell, hot ? Theme.SurfaceHover : Theme.Surface, 0.9f);
+            Rectangle pic = new(cell.X + 8, cell.Y + 8, thumbW, thumbH);
+            if (info != null && Thumb(slot) is { } thumb)
+                _batch.Draw(thumb, pic, Color.White);
+            else
+                _ui.Rect(pic, Theme.Panel);
+            if (info == null)
+            {
+                _ui.TextCentered("Empty Slot", pic, Theme.SmallSize, Theme.Dim);
+            }
+            else
+            {
+                _ui.Text(FileSlots.Strftime(info.SavedAt, "%a %b %d, %H:%M"), new Vector2(cell.X + 10, pic.Bottom + 10),
+                    Theme.SmallSize - 4, Theme.Dim);
+                // The caption is the save's last line, cut to the first line that fits.
+                if (info.Preview is { } preview && _ui.Wrap(preview, Theme.SmallSize - 2, cell.Width - 20) is { } wrapped)
+                    _ui.Text(wrapped[0] + (wrapped.Count > 1 ? " ..." : ""), new Vector2(cell.X + 10, pic.Bottom + 36),
+                        Theme.SmallSize - 2, Theme.Text);
+                // Drawn before the cell takes its click, so a click on Delete deletes rather than loads.
+                if (_ui.Button(new Rectangle(cell.Right - 88, pic.Bottom + 6, 80, 28), "Delete", ButtonStyle.DangerGhost,
+                        size: Theme.SmallSize - 4))
+                    AskDelete(slot);
+            }
+            if (hot && _ui.Clicked && !_ui.ClickUsed)
+            {
+                _ui.ClickUsed = true;
+                if (save) AskSave(slot);
+                else AskLoad(slot);
+            }
+        }
+
+        // The automatic and quick saves have pages of their own; the arrows step from the page shown.
+        var pages = new List<(string Label, string? Page)> { ("<", FileSlots.Step(-1, null, false)), ("A", "auto"), ("Q", "quick") };
+        for (int p = 1; p <= 9; p++) pages.Add((p.ToString(), p.ToString()));
+        pages.Add((">", FileSlots.Step(1, null, false)));
+        float x = area.X + (area.Width - pages.Sum(p => _ui.Measure(p.Label, size).X + 30) + 30) / 2;
+        foreach (var (label, page) in pages)
+        {
+            if (_ui.Link(label, x, area.Bottom - size * 1.3f, size, enabled: page != null, selected: page == FileSlots.Page))
+                FileSlots.Page = page!;
+            x += _ui.Measure(label, size).X + 30;
+        }
+    }
+
     void DrawConfirm()
     {
         if (!BuiltinConfirm) return;
-        Rectangle box = new((W - 720) / 2, (H - 300) / 2, 720, 300);
+        Rectangle box = ConfirmRect;
 
         // The page preempts the UI, so the screen beneath does not respond.
         _ui.Modal = box;

@@ -130,8 +130,13 @@ public static class TranslationTemplate
         if (strings.Count > 0)
         {
             var block = new StringBuilder($"translate {language} strings:\n\n");
+            string? last = null;
             foreach (var (text, where) in strings)
-                block.Append($"    # {where}\n    old {Quote(text)}\n    new {Quote(text)}\n\n");
+            {
+                // where it comes from, once for a run of entries from the same place
+                if (where != last) block.Append($"    # {last = where}\n");
+                block.Append($"    old {Quote(text)}\n    new {Quote(text)}\n\n");
+            }
             Add($"tl/{language}/strings.vns", block.ToString(), strings.Count);
         }
 

@@ -21,9 +21,9 @@ namespace CVNEngine.Runtime
     public sealed record ImageSolid(string Color, double? Width = null, double? Height = null) : ImageValue;
 
     /// <summary>
-    /// Layered composition of image parts: (dx, dy, child).
+    /// Layered composition of image parts: (x, y, image).
     /// </summary>
-    public sealed record ImageComposite(double Width, double Height, System.Collections.Generic.IReadOnlyList<(double dx, double dy, ImageValue child)> Parts) : ImageValue;
+    public sealed record ImageComposite(double Width, double Height, System.Collections.Generic.IReadOnlyList<(double X, double Y, ImageValue Image)> Parts) : ImageValue;
 
     /// <summary>
     /// Image combined with a transform.

@@ -916,7 +916,7 @@ public sealed class VnRuntime
         });
     }
 
-    public (TransformProps, bool) ComputeTransform(SpriteState s, double t, string? evt = null) =>
+    public (TransformProps Props, bool Done) ComputeTransform(SpriteState s, double t, string? evt = null) =>
         _transforms.Compute(s.Transforms, t, State, evt ?? s.Event, s.Stamp, null);
 
     public TransformProps ComputeAtlImage(ImageAtl img, double t) =>
@@ -1688,7 +1688,7 @@ public sealed class VnRuntime
     };
 
     /// <summary>A bar's value and range, or null when it isn't a bar value.</summary>
-    public (double, double)? ReadBarValue(object? value) => value switch
+    public (double Value, double Max)? ReadBarValue(object? value) => value switch
     {
         double d => (d, 1),
         ScreenAction { Kind: "StaticValue" } a =>
