@@ -44,7 +44,8 @@ public sealed class GameProjectTests : IDisposable
             {
                 SayEvent say => Said(say),
                 InputEvent => rt.SubmitInput(" Ann "),
-                MenuEvent menu => rt.Choose(menu.Choices[0].Index),
+                // "I'm not sure.": the way that calls the crossroads screen
+                MenuEvent menu => rt.Choose(menu.Choices[^1].Index),
                 // the screen's first button: Return(True), to the market
                 ScreenEvent => rt.RunAction(rt.BuildScreen(rt.State.Screens.Last()).Children[0].Children
                     .First(n => n.Kind == "button").Get("action"))!,

@@ -18,6 +18,14 @@ public static class TranslationTemplate
     /// </summary>
     private static readonly string[] PlayerWords =
     [
+        // the title screen, the game menu's tabs and the quick menu (VnGame.2.cs)
+        "Start", "Load", "Preferences", "Quit", "Return", "History", "Save", "Main Menu",
+        "Back", "Skip", "Auto", "Q.Save", "Q.Load", "Prefs",
+        // the history and preferences pages (VnGame.2.cs)
+        "Nothing has been said yet.", "Display", "Window", "Fullscreen", "Unseen Text", "Mute", "Mute All",
+        "Language", "Default", "Text Speed", "Auto-Forward Time", "Music Volume", "Sound Volume", "Voice Volume",
+        // the save and load pages (VnGameLoad.cs)
+        "Empty Slot", "Delete", "A", "Q",
         // the confirm box (VnGameLoad.cs) and the messages it asks (VnGame.cs, VnGame.7.cs)
         "Yes", "No", "Are you sure?",
         "Are you sure you want to overwrite your save?",
@@ -152,11 +160,8 @@ public static class TranslationTemplate
     }
 
     /// <summary>The file a script's dialogue goes to: its path under <c>scripts/</c>, moved to <c>tl/&lt;language&gt;/</c>.</summary>
-    private static string TlFile(string language, string script)
-    {
-        script = script.Replace('\\', '/');
-        return $"tl/{language}/" + (script.StartsWith("scripts/") ? script["scripts/".Length..] : Path.GetFileName(script));
-    }
+    private static string TlFile(string language, string script) =>
+        $"tl/{language}/" + (script.StartsWith("scripts/") ? script["scripts/".Length..] : Path.GetFileName(script));
 
     /// <summary>Text in quotes, escaped the way the tokenizer reads it back.</summary>
     private static string Quote(string s) =>
