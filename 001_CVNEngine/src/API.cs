@@ -27,7 +27,9 @@ public static class Brand
     /// from the first run, unless the old folder is where things already are.</summary>
     public static string DocumentsFolder(string what)
     {
-        string docs = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
+        // DoNotVerify: on Linux a missing ~/Documents would give "", and the folder would land in
+        // whatever folder the program was started from.
+        string docs = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.DoNotVerify);
         string wanted = Path.Combine(docs, FileName + " " + what);
         string legacy = Path.Combine(docs, OldFileName + " " + what);
         return Directory.Exists(wanted) || !Directory.Exists(legacy) ? wanted : legacy;

@@ -738,7 +738,8 @@ public sealed class LauncherGame : Microsoft.Xna.Framework.Game
         }
         if (Link(_picking ? "Choosing..." : "Add Existing", 44 + _ui.Measure("+ Create New Project", 22).X + 30, 842, 19, Theme.Dim, !_picking))
             PickFolder();
-        if (Link("Preferences", 456 - _ui.Measure("Preferences", 19).X, 842, 19, _page == Page.Preferences ? Theme.Accent : Theme.Dim))
+        // Up beside Refresh: the bottom row has no room for it after the two links there.
+        if (Link("Preferences", 360 - _ui.Measure("Preferences", 19).X, 52, 19, _page == Page.Preferences ? Theme.Accent : Theme.Dim))
             _page = _page == Page.Preferences ? Page.Project : Page.Preferences;
     }
 
@@ -815,7 +816,7 @@ public sealed class LauncherGame : Microsoft.Xna.Framework.Game
         if (Link("Check Script (errors)", x + 4, y, 22)) Check(p);
         if (Link(_busy ? "Building..." : "Build Downloads", col2 + 4, y, 22, enabled: !_busy)) Build(p);
         y += 32;
-        if (Link("Documentation", x + 4, y, 22)) Open(Path.Combine(_engineDir, "docs"));
+        if (Link("Documentation", x + 4, y, 22)) Open(EngineFolder("docs"));
         if (Link("Plugins", x + 4 + _ui.Measure("Documentation", 22).X + 40, y, 22)) { LoadPlugins(); _page = Page.Plugins; }
         // Linked projects can only be unlisted, so the launcher never trashes a folder it doesn't
         // own. Samples get neither action.

@@ -20,11 +20,12 @@ public static class Trash
 		public string? lpszProgressTitle;
 	}
 
+	/// <summary>Moves a folder, or a single file, to the user's trash.</summary>
 	public static void MoveToTrash(string dir)
 	{
 		// Trimming the trailing separator keeps GetFileName below from returning an empty name.
 		dir = Path.GetFullPath(dir).TrimEnd(Path.DirectorySeparatorChar);
-		if (!Directory.Exists(dir))
+		if (!Directory.Exists(dir) && !File.Exists(dir))
 			throw new DirectoryNotFoundException(dir);
 
 		if (OperatingSystem.IsWindows())

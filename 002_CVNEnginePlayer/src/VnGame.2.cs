@@ -50,7 +50,8 @@ public sealed partial class VnGame : Microsoft.Xna.Framework.Game
         // advance wait for the next frame.
         if (_hideBox)
         {
-            if (_ui.Clicked || _ui.Pressed(Keys.Space)) _hideBox = false;
+            // The click is marked used, or the frame's draw would advance on it too.
+            if (_ui.Clicked || _ui.Pressed(Keys.Space)) { _hideBox = false; _ui.ClickUsed = true; }
             return;
         }
 

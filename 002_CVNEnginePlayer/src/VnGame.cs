@@ -291,6 +291,8 @@ public sealed partial class VnGame : Microsoft.Xna.Framework.Game
     private void SetEvent(RuntimeEvent ev)
     {
         _ev = ev;
+        // The Enter that moved the story on is not also typed into an input that comes next.
+        _enterTyped = false;
         _reveal = 0;
         _autoTimer = 0;
         StartReveal((ev as SayEvent ?? (ev as MenuEvent)?.Prompt));
@@ -614,7 +616,8 @@ public sealed partial class VnGame : Microsoft.Xna.Framework.Game
         if (_ui.Pressed(Keys.F5))
             HotReload();
 
-        if (_ui.Down(Keys.LeftShift) && _ui.Pressed(Keys.D))
+        // Not while typing: a capital D belongs to the field.
+        if (!_typingNow && _ui.Down(Keys.LeftShift) && _ui.Pressed(Keys.D))
             _debug = !_debug;
 
         // a confirmation takes every key so the rest of the game stays put behind it

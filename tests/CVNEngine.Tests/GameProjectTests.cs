@@ -69,7 +69,7 @@ public sealed class GameProjectTests : IDisposable
 
         Assert.Equal(["SayEvent", "SayEvent", "InputEvent", "SayEvent", "MenuEvent", "SayEvent", "SayEvent",
             "InventoryEvent", "ScreenEvent", "SayEvent", "ShopEvent", "SayEvent", "SayEvent", "MapEvent",
-            "HotspotEvent", "SayEvent", "MapEvent", "SayEvent", "SayEvent", "SayEvent", "SayEvent"], stops);
+            "PauseEvent", "HotspotEvent", "SayEvent", "MapEvent", "SayEvent", "SayEvent", "SayEvent", "SayEvent"], stops);
         Assert.Contains("Eileen: Bread is 9 coins today, a quarter off. Let me buy you one.", said);
         Assert.Contains("Eileen: Welcome to Brookvale!", said);
         Assert.Contains("Eileen: That's 3 handfuls of confetti. Where shall we go?", said);
