@@ -1053,7 +1053,8 @@ public sealed class LauncherGame : Microsoft.Xna.Framework.Game
             // Updating: adding again replaces, so copy code fresh.
             CopyDir(Path.Combine(pl.Dir, "code"), MarkerDir(p, pl));
             // plugin.yaml is the installed marker. It is copied after the code, so an add that
-            // fails partway doesn't show as installed.
+            // fails partway doesn't show as installed. A package with no code/ still gets the folder.
+            Directory.CreateDirectory(MarkerDir(p, pl));
             File.Copy(Path.Combine(pl.Dir, "plugin.yaml"), Path.Combine(MarkerDir(p, pl), "plugin.yaml"), true);
             CopyDir(Path.Combine(pl.Dir, "scripts"), Path.Combine(p.Path, "scripts", "plugins", pl.Id));
             // Shared folders are merged file by file, with same-named files overwritten. They are

@@ -2,6 +2,10 @@ using System.Diagnostics;
 
 namespace CVNEngine.Tests;
 
+/// <summary>The player and launcher tests start real windows: one at a time.</summary>
+[CollectionDefinition("Player", DisableParallelization = true)]
+public sealed class PlayerCollection;
+
 /// <summary>
 /// Starts the built player (its apphost, as a user does) under xvfb-run, with its own temp HOME and
 /// XDG folders, and waits for it. The end-to-end tests of the player and the launcher go through it.
