@@ -3,6 +3,7 @@ using CVNEngine.Project;
 
 namespace CVNEngine.Tests;
 
+[Collection("Player")]
 public sealed class PackagerTests : IDisposable
 {
     private readonly string _root = Directory.CreateTempSubdirectory("cvn-pack-").FullName;
@@ -37,27 +38,29 @@ public sealed class PackagerTests : IDisposable
     }
 
     [Fact]
-    public void Package_ZipsThePlayerWithTheExeRenamed_AndTheProjectUnderGame()
+    public void PackageCommand_ZipsThePlayerWithTheExeRenamed_AndTheProjectUnderGame()
     {
         var project = NewProject("Snow Globe");
         File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(project.Root, "downloads")).FullName, "old.zip"), "");
-        var player = Directory.CreateDirectory(Path.Combine(_root, "player")).FullName;
-        foreach (var file in new[] { "CVNEnginePlayer", "CVNEnginePlayer.dll", "platforms/win/CVNEnginePlayer.exe" })
-        {
-            Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(player, file))!);
-            File.WriteAllText(Path.Combine(player, file), file);
-        }
+        using var player = new PlayerProcess();
+        var zip = Path.Combine(_root, "out", "game.zip");
 
-        // the command line's form: a zip path and an exe name
-        var zip = Packager.Package(project, player, "linux", Path.Combine(_root, "out", "game.zip"), "MyGame");
+        Assert.True(player.Run(60, project.Root, "--package", zip, "linux", "MyGame"), player.Output);
 
-        Assert.Equal(Path.Combine(_root, "out", "game.zip"), zip);
+        Assert.Equal(0, player.ExitCode);
+        Assert.Contains(zip, player.Output);
         using (var archive = ZipFile.OpenRead(zip))
-            Assert.Equal(["CVNEnginePlayer.dll", "MyGame", "game/game.yaml", "game/scripts/script.vns"],
-                archive.Entries.Select(e => e.FullName).Order(StringComparer.Ordinal));
+        {
+            var entries = archive.Entries.Select(e => e.FullName).ToList();
+            Assert.Contains("MyGame", entries);
+            Assert.Contains("CVNEnginePlayer.dll", entries);
+            Assert.Contains("game/game.yaml", entries);
+            Assert.DoesNotContain("CVNEnginePlayer", entries);
+            Assert.DoesNotContain(entries, e => e.StartsWith("game/downloads/"));
+        }
         // the launcher's form: a folder, with the archive and the exe named after the game
-        var built = Packager.Package(project, player, "linux", Path.Combine(project.Root, "downloads"), null);
+        var built = Packager.Package(project, PlayerProcess.PlayerDir, "linux", Path.Combine(project.Root, "downloads"), null);
         Assert.Equal(Path.Combine(project.Root, "downloads", "SnowGlobe-1.0-linux.zip"), built);
-        Assert.Throws<ArgumentException>(() => Packager.Package(project, player, "windows", zip, "MyGame"));
+        Assert.Throws<ArgumentException>(() => Packager.Package(project, PlayerProcess.PlayerDir, "windows", zip, "MyGame"));
     }
 }
