@@ -22,9 +22,7 @@ public sealed class GameProjectTests : IDisposable
 
     private static GameProject Sample()
     {
-        var dir = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(dir!.FullName, "CVNEngine.sln"))) dir = dir.Parent;
-        var project = GameProject.Load(Path.Combine(dir.FullName, "samples", "demo"));
+        var project = GameProject.Load(Path.Combine(PlayerProcess.Root, "samples", "demo"));
         Assert.True(project.Ok, string.Join("\n", project.Errors.Select(e => e.Message)));
         return project;
     }

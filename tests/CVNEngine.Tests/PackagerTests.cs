@@ -10,13 +10,8 @@ public sealed class PackagerTests : IDisposable
 
     public void Dispose() => Directory.Delete(_root, true);
 
-    /// <summary>The blank template the player ships, found from the test's output folder up to CVNEngine.sln.</summary>
-    private static string Template()
-    {
-        var dir = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(dir!.FullName, "CVNEngine.sln"))) dir = dir.Parent;
-        return Path.Combine(dir.FullName, "002_CVNEnginePlayer", "templates", "blank");
-    }
+    /// <summary>The blank template the player ships.</summary>
+    private static string Template() => Path.Combine(PlayerProcess.Root, "002_CVNEnginePlayer", "templates", "blank");
 
     private GameProject NewProject(string name)
     {
