@@ -38,8 +38,17 @@ public static class Program
                 foreach (var e in project.Errors) Console.Error.WriteLine(e.Message);
                 return 1;
             }
-            // The player packed is this running one: its own folder.
-            Console.WriteLine(Packager.Package(project, AppContext.BaseDirectory, args[3], args[2], args[4]));
+            // The running system's player is this one: its own folder. Another system's sits under
+            // platforms/<name>, where the launcher's Build Downloads finds it too.
+            var running = OperatingSystem.IsWindows() ? "win" : OperatingSystem.IsMacOS() ? "mac" : "linux";
+            var playerDir = args[3] == running ? AppContext.BaseDirectory : Path.Combine(AppContext.BaseDirectory, "platforms", args[3]);
+            try { Console.WriteLine(Packager.Package(project, playerDir, args[3], args[2], args[4])); }
+            catch (Exception e) when (e is ArgumentException or FileNotFoundException)
+            {
+                // an unknown system or a missing player, reported like a broken project
+                Console.Error.WriteLine(e.Message);
+                return 1;
+            }
             return 0;
         }
 

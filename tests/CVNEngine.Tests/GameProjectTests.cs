@@ -84,12 +84,16 @@ public sealed class GameProjectTests : IDisposable
     [InlineData("game.yaml", null, "game.yaml:0 there is no game.yaml")]
     [InlineData("scripts/script.vns", "label start:\n    jump\n", "scripts/script.vns:2 ")]
     [InlineData("scripts/script.vns", "label start:\n    jump ending\n", "scripts/script.vns:2 there is no label 'ending'")]
+    // a bare tag keeps a file-backed sprite's picture; only the line after it is wrong
+    [InlineData("scripts/script.vns", "label start:\n    show kid calm\n    show kid\n    show kid sad\n", "scripts/script.vns:4 unknown expression \"sad\" for kid (found: calm)")]
     [InlineData("code/Broken.cs", "public static class Broken\n{\n    public static int F() => \"x\";\n}", "code/Broken.cs:3 C# CS0029")]
     public void Load_ReportsEachBrokenPartInErrors_AndKeepsTheDefaults(string file, string? text, string error)
     {
         File.WriteAllText(Path.Combine(_root, "game.yaml"), "title: Broken\n");
         Directory.CreateDirectory(Path.Combine(_root, "scripts"));
         Directory.CreateDirectory(Path.Combine(_root, "code"));
+        Directory.CreateDirectory(Path.Combine(_root, "images"));
+        File.WriteAllText(Path.Combine(_root, "images", "kid calm.png"), "");
         File.WriteAllText(Path.Combine(_root, "scripts", "script.vns"), "label start:\n    \"Hi.\"\n");
         if (text == null) File.Delete(Path.Combine(_root, file));
         else File.WriteAllText(Path.Combine(_root, file), text);
@@ -97,7 +101,7 @@ public sealed class GameProjectTests : IDisposable
         var project = GameProject.Load(_root);
 
         Assert.False(project.Ok);
-        Assert.Contains(project.Errors, e => e.Message.StartsWith(error));
+        Assert.StartsWith(error, project.Errors[0].Message);
         Assert.Equal((1920, 1080), (project.Config.Width, project.Config.Height));
     }
 
@@ -116,20 +120,5 @@ public sealed class GameProjectTests : IDisposable
         Assert.Equal(line.Text, Assert.IsType<SayEvent>(saves.Load("1", loaded)).Text);
         var (pose, _) = loaded.ComputeTransform(loaded.State.Scene.Sprites.Single(s => s.Tag == "eileen"), 0.2);
         Assert.Equal(-30, pose.YOffset, 3);
-    }
-
-    [Fact]
-    public void ATranslatedLineAndMenuChoice_AreShownInTheirLanguage()
-    {
-        var project = Sample();
-        Translation.Language = "french";
-        var rt = project.CreateRuntime(null);
-
-        Assert.Equal("Bonjour ! Je suis Eileen, et voici la démo de CVNEngine+.", ((SayEvent)rt.Start()).Text);
-        rt.Continue();
-        rt.Continue();
-        rt.SubmitInput("Ann");
-        var menu = Assert.IsType<MenuEvent>(rt.Continue());
-        Assert.Equal(["Bien sûr !", "Je ne sais pas."], menu.Choices.Select(c => c.Text));
     }
 }

@@ -53,6 +53,11 @@ public sealed class PackagerTests : IDisposable
             Assert.DoesNotContain("CVNEnginePlayer", entries);
             Assert.DoesNotContain(entries, e => e.StartsWith("game/downloads/"));
         }
+        // another system's player is looked for under platforms/<name>, and there is none here
+        var mac = Path.Combine(_root, "out", "mac.zip");
+        Assert.True(player.Run(60, project.Root, "--package", mac, "mac", "MyGame"), player.Output);
+        Assert.Equal((1, "no mac player in " + Path.Combine(PlayerProcess.PlayerDir, "platforms", "mac")), (player.ExitCode, player.Output.Trim()));
+        Assert.False(File.Exists(mac));
         // the launcher's form: a folder, with the archive and the exe named after the game
         var built = Packager.Package(project, PlayerProcess.PlayerDir, "linux", Path.Combine(project.Root, "downloads"), null);
         Assert.Equal(Path.Combine(project.Root, "downloads", "SnowGlobe-1.0-linux.zip"), built);

@@ -268,10 +268,10 @@ public sealed class Validator
         // Removed attributes play no part in the image name for a plain sprite.
         List<string> attrs2 = attrs.Where(x => !x.StartsWith('-')).ToList();
         string name = attrs2.Count == 0 ? tag : tag + " " + string.Join(' ', attrs2);
-        // A bare tag passes if any defined image starts with that tag.
+        // A bare tag passes if any defined image, or any file in images/, starts with that tag.
         if (Defined(name) || (attrs2.Count == 0 && _p.Images.Keys.Any(k => k.Split(' ')[0] == tag))) return;
         if (_assets is null) return;
-        if (_assets.HasImage(name)) return;
+        if (_assets.HasImage(name) || (attrs2.Count == 0 && _assets.HasTag(tag))) return;
         // A speaker's attributes may refer to a side image instead of the sprite.
         if (speaker is not null
             && (_assets.HasImage("side " + name) || _assets.HasTag("side " + tag)
