@@ -318,9 +318,10 @@ public sealed class AudioMixer : IDisposable
         }
         var path = _resolve(file);
         if (path == null) { Console.Error.WriteLine($"sound file not found: {file}"); return null; }
+        IPcmSource? src = null;
         try
         {
-            IPcmSource src = Path.GetExtension(path).ToLowerInvariant() switch
+            src = Path.GetExtension(path).ToLowerInvariant() switch
             {
                 ".ogg" => new VorbisSource(path),
                 ".mp3" => new Mp3Source(path),
@@ -341,6 +342,8 @@ public sealed class AudioMixer : IDisposable
         }
         catch (Exception e)
         {
+            // The opened source is closed, or its file handle and decoder stay open.
+            src?.Dispose();
             Console.Error.WriteLine($"can't play {file}: {e.Message}");
             return null;
         }
@@ -413,11 +416,13 @@ internal sealed class WavSource : IPcmSource
                 SampleRate = r.ReadInt32();
                 r.ReadInt32(); r.ReadInt16();
                 bits = r.ReadInt16();
-                if (size > 16) r.ReadBytes(size - 16);
-                // Extensible-format files are decoded like format 1, with no float check.
-                if (format == unchecked((short)0xFFFE) && size >= 26) format = 1; // extensible PCM
+                byte[] ext = size > 16 ? r.ReadBytes(size - 16) : [];
+                // An extensible-format file names its real format (1 PCM, 3 float) at the start of
+                // its sub-format GUID.
+                if (format == unchecked((short)0xFFFE) && size >= 26) format = BitConverter.ToInt16(ext, 8);
             }
-            else if (id == "data") raw = r.ReadBytes(size);
+            // An odd-sized chunk is followed by a pad byte.
+            else if (id == "data") { raw = r.ReadBytes(size); r.ReadBytes(size & 1); }
             else r.ReadBytes(size + (size & 1));
         }
         if (raw == null) throw new InvalidDataException("WAV has no data");

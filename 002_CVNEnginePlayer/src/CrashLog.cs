@@ -70,7 +70,8 @@ public static class CrashLog
             File.WriteAllText(crashFile, report + "\n--- steps ---\n" + trace);
             Step("CRASH: " + e?.GetType().Name + ": " + e?.Message);
         }
-        catch (Exception) { }
+        // A report that couldn't be written is not named as saved.
+        catch (Exception) { crashFile = null; }
 
         try { Console.Error.WriteLine(report); } catch (Exception) { }
 

@@ -79,7 +79,7 @@ public sealed class LoadedTexture(Texture2D t, byte[]? alpha)
 
     public bool HitUv(float u, float v)
     {
-        // With no alpha data, the UV test counts every point as a hit, but Hit below counts none.
+        // With no alpha data every point is a hit, here and in Hit below.
         if (alpha == null) return true;
         int x = (int)(u * Texture.Width), y = (int)(v * Texture.Height);
         if (x < 0 || y < 0 || x >= Texture.Width || y >= Texture.Height) return false;
@@ -89,7 +89,8 @@ public sealed class LoadedTexture(Texture2D t, byte[]? alpha)
 
     public bool Hit(Vector2 screenPos, Rectangle drawnAt)
     {
-        if (alpha == null || !drawnAt.Contains(screenPos)) return false;
+        if (!drawnAt.Contains(screenPos)) return false;
+        if (alpha == null) return true;
         // This maps the screen position into texel space. For example, the middle of a 200 px-wide
         // draw of a 100 px texture gives x = 50.
         int x = (int)((screenPos.X - drawnAt.X) / drawnAt.Width * Texture.Width);

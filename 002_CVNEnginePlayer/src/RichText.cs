@@ -229,11 +229,10 @@ namespace CVNEngine.Player
                 var a = atoms[ai];
                 if (a.Break)
                 {
-                    pendingV += a.VSpace;              // \vspace grows the next line (RPGM)
-                    // A \vspace arriving on an empty line ends nothing, so its height adds to
-                    // pendingV and is applied to the next line that ends; otherwise it ends the
-                    // current line like \n.
+                    // A \vspace arriving on an empty line ends nothing; otherwise it ends the
+                    // current line like \n, first, so its height goes before the next line.
                     if (a.VSpace == 0 || line.Count > 0) EndLine();
+                    pendingV += a.VSpace;              // \vspace grows the next line (RPGM)
                     continue;
                 }
                 // Plain spaces are dropped at the start of every line but the first, after wraps

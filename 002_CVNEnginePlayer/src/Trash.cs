@@ -61,7 +61,13 @@ public static class Trash
 				$"[Trash Info]\nPath={Uri.EscapeDataString(dir).Replace("%2F", "/")}\n" +
 				$"DeletionDate={DateTime.Now:yyyy-MM-ddTHH:mm:ss}\n");
 		}
-		Directory.Move(dir, target);
+		try { Directory.Move(dir, target); }
+		catch when (trashInfo != null)
+		{
+			// A folder that wasn't moved leaves no entry behind in the trash.
+			File.Delete(Path.Combine(trashInfo, Path.GetFileName(target) + ".trashinfo"));
+			throw;
+		}
 	}
 
 	private static void WindowsRecycle(string dir)

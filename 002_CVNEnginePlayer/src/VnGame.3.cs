@@ -176,6 +176,9 @@ public sealed partial class VnGame : Microsoft.Xna.Framework.Game
         var layers = _rt.State.Scene.Sprites.Select(s => s.Layer).Distinct().OrderBy(l => l == "master" ? 0 : 1).ToList();
         // "master" is always visited so its leaving move sprites and ghosts are still drawn.
         if (!layers.Contains("master")) layers.Insert(0, "master");
+        // So is a layer whose last sprite just left, for its ghosts and leaving move sprites.
+        layers.AddRange(_ghosts.Select(g => g.Sprite.Layer).Concat(_moveFrom.Keys.Select(k => k[..k.IndexOf('/')]))
+            .Distinct().Where(l => !layers.Contains(l)).ToList());
         var mv = _transition?.Kind == "move" ? _transition : null;
         // Without a move, mp is 1, so every lerp below lands on the final position.
         float mp = mv == null ? 1 : (float)Atl.Warp(mv.Warper, Math.Clamp(_transT / _transLen, 0, 1));

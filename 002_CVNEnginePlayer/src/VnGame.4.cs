@@ -355,7 +355,8 @@ namespace CVNEngine.Player
             string key = stamp + ":" + n.Path;
 
             // show_if entries have a known display age (clock - since); other nodes use the hover-age map.
-            if (n.ShowIf is not null && _showIf.TryGetValue(key, out var siRec))
+            // Looked up by NodeKey, as PruneShowIf stores it: a named drag is keyed by its drag name.
+            if (n.ShowIf is not null && _showIf.TryGetValue(NodeKey(n), out var siRec))
             {
                 // Under show_if, a node plays "appear" on its first showing, "show" when reshown,
                 // and "hide" while hiding.

@@ -235,9 +235,10 @@ public sealed partial class VnGame : Microsoft.Xna.Framework.Game
                 k.ContentH = cy;
                 var key = n.Path;
                 // The stored offset is created only on first layout, so yinitial never overrides
-                // later scrolling; the base handed to Px is the largest offset, and the default is
-                // the top.
-                if (!_scroll.ContainsKey(key)) _scroll[key] = Px(n.Get("yinitial"), MathF.Max(0, cy - k.H), 0);
+                // later scrolling; the base handed to Px is the largest offset, padding included, and
+                // the default is the top.
+                if (!_scroll.ContainsKey(key))
+                    _scroll[key] = Px(n.Get("yinitial"), MathF.Max(0, cy - (k.H - Pad(n, "top") - Pad(n, "bottom"))), 0);
                 // The offset is clamped every frame against content height minus the inner height,
                 // so shrunk content never leaves a stale offset; e.g. content 900, height 400,
                 // padding 10+10 gives a maximum of 520.

@@ -66,6 +66,40 @@ public sealed class EngineTests
     }
 
     [Fact]
+    public void AnEndlessRepeat_KeepsEachPassItsOwnChoice_AsTimeGoesOn()
+    {
+        var rt = Runtime("""
+            transform wander:
+                xoffset 0
+                choice:
+                    linear 1.0 xoffset 100
+                choice:
+                    linear 3.0 xoffset 100
+                repeat
+            image kid = Solid("#fff")
+            label start:
+                show kid at wander
+                "Hi."
+            """);
+        rt.Start();
+        var kid = rt.State.Scene.Sprites.Single();
+
+        // Within a pass the offset climbs at most 100 a second; only a pass that reached 100 gives
+        // way to the next, which starts again from 0. Each show's stamp seeds its own choices.
+        for (kid.Stamp = 1; kid.Stamp <= 8; kid.Stamp++)
+        {
+            double before = 0;
+            for (double t = 0.05; t < 30; t += 0.05)
+            {
+                double x = rt.ComputeTransform(kid, t).Props.XOffset;
+                Assert.True(x >= before ? x - before <= 5 + 1e-6 : before >= 95 - 1e-6 && x <= 5 + 1e-6,
+                    $"{before} then {x} at {t:0.00}");
+                before = x;
+            }
+        }
+    }
+
+    [Fact]
     public void Compile_ReportsAMistakeWithItsFileAndLine_AndStillCompilesTheOtherFiles()
     {
         var result = Compiler.Compile([

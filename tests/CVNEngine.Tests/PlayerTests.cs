@@ -1,4 +1,5 @@
 using System.Text.Json.Nodes;
+using StbImageSharp;
 
 namespace CVNEngine.Tests;
 
@@ -50,6 +51,35 @@ public sealed class PlayerTests
 
         Assert.Equal(0, player.ExitCode);
         Assert.Contains("scripts/script.vns:5 '-' needs numbers", File.ReadAllText(Path.Combine(shots, "errors.txt")));
+    }
+
+    [Fact]
+    public void AVspaceInMidLine_LeavesItsLineInPlace_AndPutsTheGapBeforeTheNext()
+    {
+        using var player = new PlayerProcess();
+        var game = Directory.CreateDirectory(Path.Combine(player.Home, "spaced", "scripts")).Parent!.FullName;
+        File.WriteAllText(Path.Combine(game, "game.yaml"), "title: Spaced\nid: spaced\n");
+        File.WriteAllText(Path.Combine(game, "scripts", "script.vns"),
+            "label start:\n    \"One Two\"\n    \"One{vspace=80}Two\"\n");
+        var shots = Path.Combine(player.Home, "shots");
+        player.Env["VN_AUTOTEST"] = shots;
+
+        Assert.True(player.Run(60, game), player.Output);
+
+        var (top, bottom) = TextRows(Path.Combine(shots, "shot00.png"));
+        var (spacedTop, spacedBottom) = TextRows(Path.Combine(shots, "shot01.png"));
+        Assert.Equal(top, spacedTop);
+        // two lines and the 80 rows between them
+        Assert.True(spacedBottom - spacedTop > 2 * (bottom - top) + 80, $"{top}-{bottom}, {spacedTop}-{spacedBottom}");
+    }
+
+    /// <summary>The first and last rows with bright text in the text box, above the quick menu, in the game's 1080 rows.</summary>
+    private static (int Top, int Bottom) TextRows(string shot)
+    {
+        var image = ImageResult.FromMemory(File.ReadAllBytes(shot), ColorComponents.Grey);
+        var rows = Enumerable.Range(image.Height * 73 / 100, image.Height * 20 / 100)
+            .Where(y => Enumerable.Range(0, image.Width).Any(x => image.Data[y * image.Width + x] > 150)).ToList();
+        return (rows.Min() * 1080 / image.Height, rows.Max() * 1080 / image.Height);
     }
 
     [Fact]

@@ -66,11 +66,11 @@ public sealed class AssetCatalog
 
     /// <summary>A tag that is exactly this, or this and more: the rule <c>show</c> applies to an image.</summary>
     public bool HasTag(string tag) =>
-        Images.Keys.Any(k => k == tag.ToLowerInvariant() || k.StartsWith(tag.ToLowerInvariant() + " "));
+        Images.Keys.Any(k => k == NormalizeName(tag) || k.StartsWith(NormalizeName(tag) + " "));
 
     /// <summary>Every tag under this prefix -- the attribute match a <c>show</c> gives.</summary>
     public IEnumerable<string> ImagesForTag(string tag) =>
-        Images.Keys.Where(k => k == tag.ToLowerInvariant() || k.StartsWith(tag.ToLowerInvariant() + " "));
+        Images.Keys.Where(k => k == NormalizeName(tag) || k.StartsWith(NormalizeName(tag) + " "));
 
     /// <summary>The mask a hotspot is drawn over.</summary>
     public string HotspotMask(string id) => $"images/hotspots/{id}.png";

@@ -15,8 +15,8 @@ namespace CVNEngine.Project;
 ///
 /// References are the trusted platform assemblies plus the engine assembly.
 ///
-/// The assembly is cached in the temp directory, keyed on a hash of the
-/// engine build and the sources: re-running a game whose code has not
+/// The assembly is cached in the user's local data folder, keyed on a hash
+/// of the engine build and the sources: re-running a game whose code has not
 /// changed costs a file read rather than a compile.
 /// </summary>
 public static class GameCodeCompiler
@@ -141,9 +141,10 @@ public static class GameCodeCompiler
     {
         // First overload the call fits: arg count between required and max, names recognized.
         var m = overloads.FirstOrDefault(o => Fits(o, args.Count, named)) ?? overloads[^1];
-        // When no overload fits, the one with the most parameters is used, and a missing value
-        // throws below.
+        // When no overload fits, the one with the most parameters is used: a missing value throws
+        // below, and so do more arguments than it takes.
         var ps = m.GetParameters();
+        if (args.Count > ps.Length) throw new ArgumentException($"{m.Name} takes at most {ps.Length} arguments");
         var call = new object[ps.Length];
         for (int i = 0; i < ps.Length; i++)
         {
@@ -234,7 +235,10 @@ public static class GameCodeCompiler
         string hash = System.Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(
             System.Text.Encoding.UTF8.GetBytes(key.ToString()))).Substring(0, 24);
         // One folder for every game; identical sources under the same engine build share a file.
-        string cacheDir = Path.Combine(Path.GetTempPath(), "cvnengine-code");
+        // It is the user's own, not the shared temp folder, where anyone could leave a file under
+        // this name.
+        string cacheDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData,
+            Environment.SpecialFolderOption.Create), Brand.FileName, "code-cache");
         string cachePath = Path.Combine(cacheDir, hash + ".dll");
         if (File.Exists(cachePath))
         {
@@ -276,10 +280,14 @@ public static class GameCodeCompiler
             // Only a built assembly is cached; the cache is advisory, so
             // failing here just means compiling again next time.
             var asm = ms.ToArray();
+            // Written under a name of its own and then renamed, so an interrupted or concurrent
+            // write never leaves a truncated file under the cached name.
+            string tmp = cachePath + "." + Guid.NewGuid().ToString("N") + ".tmp";
             try
             {
                 Directory.CreateDirectory(cacheDir);
-                File.WriteAllBytes(cachePath, asm);
+                File.WriteAllBytes(tmp, asm);
+                File.Move(tmp, cachePath, overwrite: true);
             }
             catch (IOException) { }
             catch (UnauthorizedAccessException) { }

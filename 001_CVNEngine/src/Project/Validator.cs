@@ -559,6 +559,13 @@ public sealed class Validator
                 if (!_constants.Contains(n.Name) && !(allowVars && _vars.Contains(n.Name)))
                     Error(pos, $"unknown variable '{n.Name}'" + Suggest(n.Name, _vars.Concat(_constants)));
                 break;
+            case ListExpr le:
+                foreach (Expr x in le.Items) CheckExpr(x, pos, allowVars);
+                break;
+            case IndexExpr i:
+                CheckExpr(i.Target, pos, allowVars);
+                CheckExpr(i.Index, pos, allowVars);
+                break;
             case MemberExpr m:
                 CheckExpr(m.Target, pos, allowVars);
                 break;

@@ -138,6 +138,7 @@ public sealed class TransformRunner
         while (true)
         {
             double start = elapsed;
+            int choicesBefore = _choiceCounter;
             bool again = false;
             for (int i = 0; i < block.Stmts.Count; i++)
             {
@@ -152,7 +153,9 @@ public sealed class TransformRunner
                     // Once the count is reached, the statements after the repeat run.
                     if (count != null && repeatsDone >= count.Value) continue;
                     if (cycleLen <= 0) return -1;   // a cycle that takes no time never finishes
-                    if (count == null)
+                    // A pass that made a choice is not skipped: the next pass may pick a branch of
+                    // another length, and each pass's choice keeps its ordinal only when every pass runs.
+                    if (count == null && _choiceCounter == choicesBefore)
                     {
                         // Whole cycles are free: jump over them instead of
                         // looping, so an eternal transform can tick for days.

@@ -49,9 +49,10 @@ public static class FileSlots
         // An empty slot is cached as null too, so it is not looked up again until Invalidate.
         if (Cache.TryGetValue(slot, out var cached)) return cached;
         SaveInfo? info = null;
-        // A save that cannot be read counts as an empty slot and is cached that way.
+        // A save that cannot be read counts as an empty slot, but is not cached, so a file that
+        // was briefly unreadable is read again next time.
         try { info = Saves.Exists(slot) ? Saves.Read(slot)?.Info : null; }
-        catch (Exception) { info = null; }
+        catch (Exception) { return null; }
         Cache[slot] = info;
         return info;
     }

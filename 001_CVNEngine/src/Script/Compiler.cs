@@ -155,7 +155,8 @@ public static class Compiler
         var sb = new StringBuilder();
         foreach (var i in p.Code)
             sb.Append(i.GetType().Name).Append(i.Label).Append(i.Offset).Append('|');
-        foreach (var kv in p.Labels.OrderBy(k => k.Key))
+        // Ordinal, so every machine's culture gives the same fingerprint.
+        foreach (var kv in p.Labels.OrderBy(k => k.Key, StringComparer.Ordinal))
             sb.Append(kv.Key).Append(kv.Value);
         // The first 8 bytes of the SHA-256 digest give 16 hex characters.
         return Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(sb.ToString()))[..8]);
