@@ -40,14 +40,7 @@ public sealed class PlayerTests
     public void AScriptError_EndsOnTheErrorScreen_NotACrash_AndErrorsTxtNamesTheFileAndLine()
     {
         using var player = new PlayerProcess();
-        var game = Directory.CreateDirectory(Path.Combine(player.Home, "broken", "scripts")).Parent!.FullName;
-        File.WriteAllText(Path.Combine(game, "game.yaml"), "title: Broken\nid: broken\n");
-        File.WriteAllText(Path.Combine(game, "scripts", "script.vns"),
-            "default n = 0\n\nlabel start:\n    \"One line.\"\n    $ n = 2 - \"a\"\n");
-        var shots = Path.Combine(player.Home, "shots");
-        player.Env["VN_AUTOTEST"] = shots;
-
-        Assert.True(player.Run(60, game), player.Output);
+        var shots = Autotest(player, "broken", "default n = 0\n\nlabel start:\n    \"One line.\"\n    $ n = 2 - \"a\"\n");
 
         Assert.Equal(0, player.ExitCode);
         Assert.Contains("scripts/script.vns:5 '-' needs numbers", File.ReadAllText(Path.Combine(shots, "errors.txt")));
@@ -57,20 +50,25 @@ public sealed class PlayerTests
     public void AVspaceInMidLine_LeavesItsLineInPlace_AndPutsTheGapBeforeTheNext()
     {
         using var player = new PlayerProcess();
-        var game = Directory.CreateDirectory(Path.Combine(player.Home, "spaced", "scripts")).Parent!.FullName;
-        File.WriteAllText(Path.Combine(game, "game.yaml"), "title: Spaced\nid: spaced\n");
-        File.WriteAllText(Path.Combine(game, "scripts", "script.vns"),
-            "label start:\n    \"One Two\"\n    \"One{vspace=80}Two\"\n");
-        var shots = Path.Combine(player.Home, "shots");
-        player.Env["VN_AUTOTEST"] = shots;
-
-        Assert.True(player.Run(60, game), player.Output);
+        var shots = Autotest(player, "spaced", "label start:\n    \"One Two\"\n    \"One{vspace=80}Two\"\n");
 
         var (top, bottom) = TextRows(Path.Combine(shots, "shot00.png"));
         var (spacedTop, spacedBottom) = TextRows(Path.Combine(shots, "shot01.png"));
         Assert.Equal(top, spacedTop);
         // two lines and the 80 rows between them
         Assert.True(spacedBottom - spacedTop > 2 * (bottom - top) + 80, $"{top}-{bottom}, {spacedTop}-{spacedBottom}");
+    }
+
+    /// <summary>Writes a game of one script under the run's HOME and plays it with VN_AUTOTEST; returns the shots folder.</summary>
+    private static string Autotest(PlayerProcess player, string id, string script)
+    {
+        var game = Directory.CreateDirectory(Path.Combine(player.Home, id, "scripts")).Parent!.FullName;
+        File.WriteAllText(Path.Combine(game, "game.yaml"), $"title: {id}\nid: {id}\n");
+        File.WriteAllText(Path.Combine(game, "scripts", "script.vns"), script);
+        var shots = Path.Combine(player.Home, "shots");
+        player.Env["VN_AUTOTEST"] = shots;
+        Assert.True(player.Run(60, game), player.Output);
+        return shots;
     }
 
     /// <summary>The first and last rows with bright text in the text box, above the quick menu, in the game's 1080 rows.</summary>
