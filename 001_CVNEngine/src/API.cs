@@ -37,10 +37,10 @@ public static class Brand
 
     private static string Pick(string newRoot, string oldRoot, string[] parts)
     {
-        string a = Path.Combine(new[] { newRoot }.Concat(parts).ToArray());
-        string b = Path.Combine(new[] { oldRoot }.Concat(parts).ToArray());
+        string newPath = Path.Combine(new[] { newRoot }.Concat(parts).ToArray());
+        string oldPath = Path.Combine(new[] { oldRoot }.Concat(parts).ToArray());
         // The old path wins only when it exists and the new one does not.
-        return Exists(a) || !Exists(b) ? a : b;   // from a fresh install, always the new name
+        return Exists(newPath) || !Exists(oldPath) ? newPath : oldPath;   // from a fresh install, always the new name
     }
 
     /// <summary>

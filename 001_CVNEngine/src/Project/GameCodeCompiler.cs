@@ -268,11 +268,11 @@ public static class GameCodeCompiler
                 // Only the first 30 errors are reported; warnings are dropped.
                 foreach (var d in emit.Diagnostics.Where(d => d.Severity == DiagnosticSeverity.Error).Take(30))
                 {
-                    var line = d.Location.GetLineSpan();
+                    var span = d.Location.GetLineSpan();
                     // Line numbers are 1-based. A diagnostic with no file is reported against
                     // "code/".
-                    errors.Add(new ScriptException(line.Path is { Length: > 0 } p ? p : "code/",
-                                                   line.StartLinePosition.Line + 1, $"C# {d.Id}: {d.GetMessage()}"));
+                    errors.Add(new ScriptException(span.Path is { Length: > 0 } p ? p : "code/",
+                                                   span.StartLinePosition.Line + 1, $"C# {d.Id}: {d.GetMessage()}"));
                 }
                 // Load turns null into an empty Result.
                 return null;

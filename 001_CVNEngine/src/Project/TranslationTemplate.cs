@@ -58,23 +58,23 @@ public static class TranslationTemplate
         }
 
         // Dialogue, menu captions included: the block holds the line itself, to be rewritten.
-        program.Translations.TryGetValue(language, out var said);
+        program.Translations.TryGetValue(language, out var translatedLines);
         foreach (var instr in program.Code)
         {
             var say = instr as SayInstr ?? (instr as MenuInstr)?.Prompt;
-            if (say?.LineId is not { } lineId || said?.ContainsKey(Translation.Id(lineId)) == true) continue;
+            if (say?.LineId is not { } lineId || translatedLines?.ContainsKey(Translation.Id(lineId)) == true) continue;
             string line = (say.Speaker == null ? "" : (say.SpeakerIsName ? Quote(say.Speaker) : say.Speaker) + " ") + Quote(say.Text);
             Add(TlFile(language, say.Pos.File),
                 $"# {say.Pos.File}:{say.Pos.Line}\ntranslate {language} {Translation.Id(lineId)}:\n\n    # {line}\n    {line}\n\n", 1);
         }
 
         // Strings: what the runtime and the player look up with Translation.Str.
-        program.Strings.TryGetValue(language, out var have);
+        program.Strings.TryGetValue(language, out var translatedStrings);
         var strings = new List<(string Text, string Where)>();
         var seen = new HashSet<string>();
         void Str(string? text, string where)
         {
-            if (!string.IsNullOrEmpty(text) && have?.ContainsKey(text) != true && seen.Add(text))
+            if (!string.IsNullOrEmpty(text) && translatedStrings?.ContainsKey(text) != true && seen.Add(text))
                 strings.Add((text, where));
         }
         // _("...") and __("...") mark a text anywhere in an expression.

@@ -14,7 +14,7 @@ namespace CVNEngine.Project;
 /// </summary>
 public sealed class Validator
 {
-    private readonly GameProgram _p;
+    private readonly GameProgram _program;
     private readonly Database _db;
     private readonly PluginRegistry _reg;
     private readonly AssetCatalog _assets;
@@ -31,7 +31,7 @@ public sealed class Validator
 
     public Validator(GameProgram program, Database db, PluginRegistry registry, AssetCatalog assets)
     {
-        _p = program;
+        _program = program;
         _db = db;
         _reg = registry;
         _assets = assets;
@@ -50,7 +50,7 @@ public sealed class Validator
     public List<ScriptException> Validate(string startLabel = "start")
     {
         // Channels are registered with a string literal in the script itself.
-        foreach (ExprInstr instr in _p.Code.OfType<ExprInstr>())
+        foreach (ExprInstr instr in _program.Code.OfType<ExprInstr>())
         {
             // Only a literal first argument is read; a computed channel name is skipped. TryAdd
             // keeps a channel that is already known, so registering a name twice never replaces
@@ -59,24 +59,24 @@ public sealed class Validator
             if (instr.Expr is CallExpr call && call.Function == "renpy.music.register_channel" && call.Args.Count > 0)
             {
                 if (call.Args[0] is LiteralExpr { Value: string name })
-                    _p.Channels.TryAdd(name, new AudioChannel(name,
-                        call.Args.Count > 1 && call.Args[1] is LiteralExpr { Value: string nm } ? nm : "sfx",
-                        call.Args.Count > 2 && call.Args[2] is LiteralExpr { Value: bool lp } && lp, false));
+                    _program.Channels.TryAdd(name, new AudioChannel(name,
+                        call.Args.Count > 1 && call.Args[1] is LiteralExpr { Value: string mixer } ? mixer : "sfx",
+                        call.Args.Count > 2 && call.Args[2] is LiteralExpr { Value: bool loop } && loop, false));
             }
         }
 
-        if (!_p.Labels.ContainsKey(startLabel))
+        if (!_program.Labels.ContainsKey(startLabel))
             Error(new SourcePos("<game>", 0), $"there is no '{startLabel}' label; the game starts there");
 
-        foreach (DefineStmt d in _p.Defines)
+        foreach (DefineStmt d in _program.Defines)
             CheckExpr(d.Value, d.Pos, allowVars: false);  // a define can't ask for the player's money
-        foreach (DefaultStmt d in _p.Defaults)
+        foreach (DefaultStmt d in _program.Defaults)
         {
             if (_constants.Contains(d.Name)) Error(d.Pos, $"'{d.Name}' is both a define and a default");
             CheckExpr(d.Value, d.Pos);
         }
-        foreach (CharacterDef c in _p.Characters.Values) CheckExpr(c.Name, c.Pos);
-        foreach (LayeredImageDef l in _p.Layered.Values)
+        foreach (CharacterDef c in _program.Characters.Values) CheckExpr(c.Name, c.Pos);
+        foreach (LayeredImageDef l in _program.Layered.Values)
         {
             foreach (LayerDef layer in l.Layers)
             {
@@ -88,17 +88,17 @@ public sealed class Validator
                 foreach (Expr at in g.At ?? System.Array.Empty<Expr>()) TransformName(at, l.Pos);
         }
 
-        foreach (Instr i in _p.Code) CheckInstr(i);
+        foreach (Instr i in _program.Code) CheckInstr(i);
 
         // Every screen's body, including its if/for blocks.
-        foreach (ScreenDef s in _p.Screens.Values) CheckScreenNodes(s.Body);
+        foreach (ScreenDef s in _program.Screens.Values) CheckScreenNodes(s.Body);
 
         // A style extends another (`style text is default`).
-        foreach (StyleDef st in _p.Styles.Values)
-            if (st.Parent is not null && !_p.Styles.ContainsKey(st.Parent)
+        foreach (StyleDef st in _program.Styles.Values)
+            if (st.Parent is not null && !_program.Styles.ContainsKey(st.Parent)
                 && !BuiltinStyleNames.Contains(st.Parent))
                 Error(st.Pos, $"style '{st.Name}' is based on unknown style '{st.Parent}'"
-                    + Suggest(st.Parent, _p.Styles.Keys.Concat(BuiltinStyleNames)));
+                    + Suggest(st.Parent, _program.Styles.Keys.Concat(BuiltinStyleNames)));
 
         foreach (ShopDef shop in _db.Shops.Values)
             foreach (string id in shop.Items)
@@ -113,10 +113,10 @@ public sealed class Validator
                 Error(new SourcePos("data/maps.yaml", 0), $"map '{map.Id}' image not found: {map.Image}");
             foreach (MapArea area in map.Areas.Values)
             {
-                if (!_p.Labels.ContainsKey(area.Label))
+                if (!_program.Labels.ContainsKey(area.Label))
                     Error(new SourcePos("data/maps.yaml", 0),
                         $"map '{map.Id}' area '{area.Id}' goes to label '{area.Label}', which doesn't exist"
-                        + Suggest(area.Label, _p.Labels.Keys));
+                        + Suggest(area.Label, _program.Labels.Keys));
                 if (area.Mask is not null && _assets is not null && !_assets.HasFile(area.Mask))
                     Error(new SourcePos("data/maps.yaml", 0), $"map '{map.Id}' area '{area.Id}' mask not found: {area.Mask}");
                 if (area.When is not null)
@@ -167,8 +167,8 @@ public sealed class Validator
 
     private void Label(string name, SourcePos pos)
     {
-        if (!_p.Labels.ContainsKey(name))
-            Error(pos, $"there is no label '{name}'" + Suggest(name, _p.Labels.Keys));
+        if (!_program.Labels.ContainsKey(name))
+            Error(pos, $"there is no label '{name}'" + Suggest(name, _program.Labels.Keys));
     }
 
     private void Item(string id, SourcePos pos)
@@ -208,7 +208,7 @@ public sealed class Validator
         string name = e is NameExpr n ? n.Name : e is CallExpr c ? c.Function : null;
         if (name is null) { Error(pos, "after 'at', use a transform name like left or bounce(0.5)"); return; }
         // If "Transform" itself is a builtin, transform or define, its keywords are never checked.
-        if (Atl.Builtins.ContainsKey(name) || _p.Transforms.ContainsKey(name) || _constants.Contains(name)) return;
+        if (Atl.Builtins.ContainsKey(name) || _program.Transforms.ContainsKey(name) || _constants.Contains(name)) return;
         // Transform(xalign=...) is one too, but its keywords are the ones ATL knows.
         if (name == "Transform" && e is CallExpr tc)
         {
@@ -219,7 +219,7 @@ public sealed class Validator
             return;
         }
         Error(pos, $"unknown transform '{name}'"
-            + Suggest(name, Atl.Builtins.Keys.Concat(_p.Transforms.Keys.Where(k => !k.StartsWith('@'))))
+            + Suggest(name, Atl.Builtins.Keys.Concat(_program.Transforms.Keys.Where(k => !k.StartsWith('@'))))
             + " (built in: left, center, right, truecenter, topleft, top, topright, offscreenleft, offscreenright)");
     }
 
@@ -228,10 +228,10 @@ public sealed class Validator
         // Aside from the exact match, the tag (first word) must match exactly and the number of
         // words must be equal. For example, "eileen happy smile" matches a defined "eileen smile
         // happy".
-        if (_p.Images.ContainsKey(name)) return true;
+        if (_program.Images.ContainsKey(name)) return true;
         // Ren'Py ignores the order of attributes, so check a reordering too.
         string[] want = name.Split(' ');
-        return _p.Images.Keys.Any(k =>
+        return _program.Images.Keys.Any(k =>
         {
             string[] have = k.Split(' ');
             return have[0] == want[0] && have.Length == want.Length
@@ -244,15 +244,15 @@ public sealed class Validator
         if (Defined(name)) return;
         // With no asset catalog an undefined image isn't reported.
         if (_assets is not null && !_assets.HasImage(name))
-            Error(pos, $"image '{name}' not found in images/" + Suggest(name, _assets.Images.Keys.Concat(_p.Images.Keys)));
+            Error(pos, $"image '{name}' not found in images/" + Suggest(name, _assets.Images.Keys.Concat(_program.Images.Keys)));
     }
 
     /// <summary>Check a sprite's attributes against what the layeredimage (or the file) knows.</summary>
     private void SpriteAttrs(string tag, IReadOnlyList<string> attrs, SourcePos pos, string speaker = null)
     {
-        if (_p.Layered.TryGetValue(tag, out LayeredImageDef layered))
+        if (_program.Layered.TryGetValue(tag, out LayeredImageDef layered))
         {
-            List<string> images = _assets?.Images.Keys.Concat(_p.Images.Keys).ToList() ?? _p.Images.Keys.ToList();
+            List<string> images = _assets?.Images.Keys.Concat(_program.Images.Keys).ToList() ?? _program.Images.Keys.ToList();
             // A leading '-' removes an attribute, so "-happy" is checked as "happy".
             foreach (string attr in attrs.Select(x => x.TrimStart('-')))
                 if (!layered.Knows(attr, images))
@@ -266,20 +266,20 @@ public sealed class Validator
             return;
         }
         // Removed attributes play no part in the image name for a plain sprite.
-        List<string> attrs2 = attrs.Where(x => !x.StartsWith('-')).ToList();
-        string name = attrs2.Count == 0 ? tag : tag + " " + string.Join(' ', attrs2);
+        List<string> addedAttrs = attrs.Where(x => !x.StartsWith('-')).ToList();
+        string name = addedAttrs.Count == 0 ? tag : tag + " " + string.Join(' ', addedAttrs);
         // A bare tag passes if any defined image, or any file in images/, starts with that tag.
-        if (Defined(name) || (attrs2.Count == 0 && _p.Images.Keys.Any(k => k.Split(' ')[0] == tag))) return;
+        if (Defined(name) || (addedAttrs.Count == 0 && _program.Images.Keys.Any(k => k.Split(' ')[0] == tag))) return;
         if (_assets is null) return;
-        if (_assets.HasImage(name) || (attrs2.Count == 0 && _assets.HasTag(tag))) return;
+        if (_assets.HasImage(name) || (addedAttrs.Count == 0 && _assets.HasTag(tag))) return;
         // A speaker's attributes may refer to a side image instead of the sprite.
         if (speaker is not null
             && (_assets.HasImage("side " + name) || _assets.HasTag("side " + tag)
-                || _p.Images.Keys.Any(k => k.StartsWith("side " + tag)))) return;
+                || _program.Images.Keys.Any(k => k.StartsWith("side " + tag)))) return;
         if (!_assets.HasTag(tag)) { Error(pos, $"no images found for '{tag}' in images/"); return; }
         string available = string.Join(", ", _assets.ImagesForTag(tag)
             .Select(k => k.Length <= tag.Length ? "(none)" : k[(tag.Length + 1)..]));
-        Error(pos, $"unknown expression \"{string.Join(' ', attrs2)}\" for {speaker ?? tag} (found: {available})");
+        Error(pos, $"unknown expression \"{string.Join(' ', addedAttrs)}\" for {speaker ?? tag} (found: {available})");
     }
 
     private void CheckShow(ShowStmt s, SourcePos pos, bool scene)
@@ -322,9 +322,9 @@ public sealed class Validator
                 Transition(w.Transition, pos);
                 break;
             case PlayInstr play:
-                if (!_p.Channels.ContainsKey(play.S.Channel))
+                if (!_program.Channels.ContainsKey(play.S.Channel))
                     Error(pos, $"unknown channel '{play.S.Channel}'"
-                        + Suggest(play.S.Channel, _p.Channels.Keys) + " (music, sound, voice, audio, or register your own)");
+                        + Suggest(play.S.Channel, _program.Channels.Keys) + " (music, sound, voice, audio, or register your own)");
                 CheckAudio(play.S.Files, pos);
                 break;
             // A voice with no file has nothing to check.
@@ -332,8 +332,8 @@ public sealed class Validator
                 CheckAudio(v.S.File, pos);
                 break;
             // Only an unknown channel matches this case; a known one is not matched by any case.
-            case StopInstr st when !_p.Channels.ContainsKey(st.Channel):
-                Error(pos, $"unknown channel '{st.Channel}'" + Suggest(st.Channel, _p.Channels.Keys));
+            case StopInstr st when !_program.Channels.ContainsKey(st.Channel):
+                Error(pos, $"unknown channel '{st.Channel}'" + Suggest(st.Channel, _program.Channels.Keys));
                 break;
             case WindowInstr win:
                 Transition(win.Transition, pos);
@@ -395,8 +395,8 @@ public sealed class Validator
                 break;
             case ScreenCmdInstr sc:
                 // Hiding a screen that doesn't exist is not reported.
-                if (!_p.Screens.ContainsKey(sc.S.Name) && sc.S.Command != "hide")
-                    Error(pos, $"unknown screen '{sc.S.Name}'" + Suggest(sc.S.Name, _p.Screens.Keys)
+                if (!_program.Screens.ContainsKey(sc.S.Name) && sc.S.Command != "hide")
+                    Error(pos, $"unknown screen '{sc.S.Name}'" + Suggest(sc.S.Name, _program.Screens.Keys)
                         + $" (define it with: screen {sc.S.Name}():)");
                 foreach (Expr a in sc.S.Args) CheckExpr(a, pos);
                 Transition(sc.S.Transition, pos);
@@ -443,8 +443,8 @@ public sealed class Validator
                     CheckScreenExpr(sa.Value, sa.Pos);
                     break;
                 case SUse use:
-                    if (!_p.Screens.ContainsKey(use.Screen))
-                        Error(use.Pos, $"unknown screen '{use.Screen}'" + Suggest(use.Screen, _p.Screens.Keys));
+                    if (!_program.Screens.ContainsKey(use.Screen))
+                        Error(use.Pos, $"unknown screen '{use.Screen}'" + Suggest(use.Screen, _program.Screens.Keys));
                     foreach (Expr a in use.Args) CheckScreenExpr(a, use.Pos);
                     break;
             }
@@ -482,13 +482,13 @@ public sealed class Validator
             case CallExpr call:
                 // A transform can be called like a function in a screen. Unlike CheckExpr, the
                 // arguments are still checked after an unknown function.
-                if (!_reg.Functions.ContainsKey(call.Function) && !_p.Transforms.ContainsKey(call.Function))
+                if (!_reg.Functions.ContainsKey(call.Function) && !_program.Transforms.ContainsKey(call.Function))
                     Error(pos, $"unknown function '{call.Function}'" + Suggest(call.Function, _reg.Functions.Keys));
                 string first = call.Args.Count > 0 && call.Args[0] is LiteralExpr { Value: string s } ? s : null;
                 // Only a literal string first argument is checked against labels or screens.
                 if (first is not null && call.Function is "Jump" or "Call") Label(first, pos);
-                if (first is not null && call.Function is "Show" or "ToggleScreen" or "ShowTransient" && !_p.Screens.ContainsKey(first))
-                    Error(pos, $"unknown screen '{first}'" + Suggest(first, _p.Screens.Keys));
+                if (first is not null && call.Function is "Show" or "ToggleScreen" or "ShowTransient" && !_program.Screens.ContainsKey(first))
+                    Error(pos, $"unknown screen '{first}'" + Suggest(first, _program.Screens.Keys));
                 foreach (Expr a in call.Args) CheckScreenExpr(a, pos);
                 foreach (Expr a in call.Named.Values) CheckScreenExpr(a, pos);
                 break;
@@ -500,9 +500,9 @@ public sealed class Validator
         // "extend" needs no define, unless the game defines its own extend, in which case it is
         // checked like any character.
         if (s.Speaker is not null && !s.SpeakerIsName)
-            if (s.Speaker != "extend" || _p.Characters.ContainsKey("extend"))   // Ren'Py's own speaker
-                if (!_p.Characters.TryGetValue(s.Speaker, out CharacterDef c))
-                    Error(s.Pos, $"unknown character '{s.Speaker}'" + Suggest(s.Speaker, _p.Characters.Keys)
+            if (s.Speaker != "extend" || _program.Characters.ContainsKey("extend"))   // Ren'Py's own speaker
+                if (!_program.Characters.TryGetValue(s.Speaker, out CharacterDef c))
+                    Error(s.Pos, $"unknown character '{s.Speaker}'" + Suggest(s.Speaker, _program.Characters.Keys)
                         + $" (define it with: define {s.Speaker} = Character(\"Name\"))");
                 else if (s.Attributes.Count > 0 && c.ImageTag is not null)
                     SpriteAttrs(c.ImageTag, s.Attributes, s.Pos, speaker: s.Speaker);
@@ -519,7 +519,7 @@ public sealed class Validator
         // A bare name that is neither a variable nor a define is first looked up as the string of
         // "audio.<name>"; failing that, the name itself is taken as the file.
         if (e is NameExpr n && !_vars.Contains(n.Name) && !_constants.Contains(n.Name))
-            files = new List<string> { _p.Defines.FirstOrDefault(d => d.Name == "audio." + n.Name)?.Value is LiteralExpr { Value: string s } ? s : n.Name };
+            files = new List<string> { _program.Defines.FirstOrDefault(d => d.Name == "audio." + n.Name)?.Value is LiteralExpr { Value: string s } ? s : n.Name };
         else if (e is LiteralExpr { Value: string file })
             files = new List<string> { file };
         else if (e is ListExpr list)
@@ -607,8 +607,8 @@ public sealed class Validator
                         Error(pos, $"unknown flag '{first}'" + Suggest(first, _vars) + $" (declare it with: default {first} = False)");
                     else if (call.Function == "visited" && !_db.Maps.Values.Any(m => m.Areas.ContainsKey(first)))
                         Error(pos, $"no map has an area '{first}'" + Suggest(first, _db.Maps.Values.SelectMany(m => m.Areas.Keys)));
-                    else if (call.Function == "clicked" && !_p.Code.OfType<HotspotInstr>().Any(h => h.Id == first))
-                        Error(pos, $"there is no hotspot '{first}'" + Suggest(first, _p.Code.OfType<HotspotInstr>().Select(h => h.Id)));
+                    else if (call.Function == "clicked" && !_program.Code.OfType<HotspotInstr>().Any(h => h.Id == first))
+                        Error(pos, $"there is no hotspot '{first}'" + Suggest(first, _program.Code.OfType<HotspotInstr>().Select(h => h.Id)));
                     else if (call.Function == "db" && !_db.TryLookup(first, out _))
                         Error(pos, $"nothing at '{first}' in the data files");
                 }

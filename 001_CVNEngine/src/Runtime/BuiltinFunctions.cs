@@ -33,9 +33,9 @@ public static class BuiltinFunctions
 
         r.AddFunction("count", (ctx, a, named) =>
         {
-            if (named.TryGetValue("tag", out var label))
+            if (named.TryGetValue("tag", out var tag))
             {
-                var want = Values.Display(label);
+                var want = Values.Display(tag);
                 // Sums quantities of held items whose definition lists the tag. Inventory keys
                 // with no definition are skipped.
                 return (double)ctx.State.Inventory.Where(kv => ctx.Database.Items.TryGetValue(kv.Key, out var d) && d.Tags.Contains(want)).Sum(kv => kv.Value);

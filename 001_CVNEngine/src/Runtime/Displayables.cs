@@ -203,15 +203,15 @@ public static class Displayables
             // string, the default is used and the named mode is ignored.
             string mode = a.Count > 1 ? a[1] as string ?? "slideright"
                 : S(n, "mode") ?? "slideright";
-            double start = N(a, 0, 1.0);
+            double duration = N(a, 0, 1.0);
             var builtin = BuiltinTransitions();
             // Known wipe, slide and iris names keep their table settings and only take the new
             // duration. Any other name with these prefixes becomes a right wipe.
             if (mode.StartsWith("wipe") || mode.StartsWith("slide") || mode.StartsWith("iris"))
                 return builtin.TryGetValue(mode, out var found)
-                    ? found with { Duration = start }
-                    : new TransitionSpec("wipe", start) { Direction = "right" };
-            if (mode.StartsWith("custom")) return new TransitionSpec("dissolve", start);
+                    ? found with { Duration = duration }
+                    : new TransitionSpec("wipe", duration) { Direction = "right" };
+            if (mode.StartsWith("custom")) return new TransitionSpec("dissolve", duration);
             throw new ArgumentException("unknown CropMove mode '" + mode + "'");
         });
 

@@ -67,14 +67,14 @@ public static class ScreenActions
         {
             // Anything that is neither an image nor a file name draws nothing.
             ImageValue image = a.Count > 0 ? a[0] switch { ImageValue i => i, string s => new ImageFile(s), _ => new ImageNull() } : new ImageNull();
-            double L(int i, string name, double fb) =>
-                n.TryGetValue(name, out var v) && Values.TryNumber(v, out var d) ? d : (a.Count > i && Values.TryNumber(a[i], out var d2) ? d2 : fb);
+            double Side(int i, string name, double fallback) =>
+                n.TryGetValue(name, out var v) && Values.TryNumber(v, out var d) ? d : (a.Count > i && Values.TryNumber(a[i], out var d2) ? d2 : fallback);
             // Missing sides copy earlier ones: Frame("box.png", 10) gives 10,10,10,10;
             // Frame("box.png", 10, 5) gives left 10, top 5, right 10, bottom 5.
-            var left = L(1, "left", 0);
-            var top = L(2, "top", left);
-            var right = L(3, "right", left);
-            var bottom = L(4, "bottom", top);
+            var left = Side(1, "left", 0);
+            var top = Side(2, "top", left);
+            var right = Side(3, "right", left);
+            var bottom = Side(4, "bottom", top);
             return new ImageFrame(image, left, top, right, bottom,
                 n.TryGetValue("tile", out var tile) && Values.Truthy(tile));
         });

@@ -1708,20 +1708,20 @@ public sealed class VnRuntime
         switch (a.Kind)
         {
             case "VariableValue":
-                SetVar(a.Text(0, ""), Step(a, v));
+                SetVar(a.Text(0, ""), RoundToStep(a, v));
                 break;
             case "ScreenVariableValue":
             case "LocalVariableValue":
-                if (a.Scope != null) a.Scope.Vars[a.Text(0, "")] = Step(a, v);
+                if (a.Scope != null) a.Scope.Vars[a.Text(0, "")] = RoundToStep(a, v);
                 break;
             case "DictValue":
-                if (a.Arg(0) is Dictionary<string, object> d) d[a.Text(1, "")] = Step(a, v);
+                if (a.Arg(0) is Dictionary<string, object> d) d[a.Text(1, "")] = RoundToStep(a, v);
                 break;
         }
     }
 
     /// <summary>Round a bar value to its step; a whole-number range above 1 steps by 1 when no step is given.</summary>
-    private static double Step(ScreenAction a, double v)
+    private static double RoundToStep(ScreenAction a, double v)
     {
         var step = a.Named.TryGetValue("step", out var s) && Values.TryNumber(s, out var n) && n > 0 ? n : 0;
         var range = Num(a.Named.TryGetValue("range", out var r) ? r : a.Arg(a.Kind == "DictValue" ? 2 : 1), 1);

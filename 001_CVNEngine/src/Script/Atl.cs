@@ -46,7 +46,7 @@ public sealed class TransformProps
         return copy;
     }
 
-    internal static double L(double x, double y, double t) => x + (y - x) * t;
+    internal static double LerpValue(double x, double y, double t) => x + (y - x) * t;
 
     public static TransformProps Lerp(TransformProps a, TransformProps b, double t)
     {
@@ -57,20 +57,20 @@ public sealed class TransformProps
         o.YPos = Place.Lerp(a.YPos, b.YPos, t);
         o.XAnchor = Place.Lerp(a.XAnchor, b.XAnchor, t);
         o.YAnchor = Place.Lerp(a.YAnchor, b.YAnchor, t);
-        o.XOffset = L(a.XOffset, b.XOffset, t);
-        o.YOffset = L(a.YOffset, b.YOffset, t);
-        o.Zoom = L(a.Zoom, b.Zoom, t);
-        o.XZoom = L(a.XZoom, b.XZoom, t);
-        o.YZoom = L(a.YZoom, b.YZoom, t);
-        o.Alpha = L(a.Alpha, b.Alpha, t);
-        o.Rotate = L(a.Rotate, b.Rotate, t);
-        o.Blur = L(a.Blur, b.Blur, t);
+        o.XOffset = LerpValue(a.XOffset, b.XOffset, t);
+        o.YOffset = LerpValue(a.YOffset, b.YOffset, t);
+        o.Zoom = LerpValue(a.Zoom, b.Zoom, t);
+        o.XZoom = LerpValue(a.XZoom, b.XZoom, t);
+        o.YZoom = LerpValue(a.YZoom, b.YZoom, t);
+        o.Alpha = LerpValue(a.Alpha, b.Alpha, t);
+        o.Rotate = LerpValue(a.Rotate, b.Rotate, t);
+        o.Blur = LerpValue(a.Blur, b.Blur, t);
         // If only one side has a size, the result keeps b's value.
-        if (a.XSize is double xa && b.XSize is double xb) o.XSize = L(xa, xb, t);
-        if (a.YSize is double ya && b.YSize is double yb) o.YSize = L(ya, yb, t);
+        if (a.XSize is double xa && b.XSize is double xb) o.XSize = LerpValue(xa, xb, t);
+        if (a.YSize is double ya && b.YSize is double yb) o.YSize = LerpValue(ya, yb, t);
         // Zip stops at the shorter array, so crops of unequal length yield a shorter crop.
         if (a.Crop != null && b.Crop != null)
-            o.Crop = a.Crop.Zip(b.Crop, (x, y) => L(x, y, t)).ToArray();
+            o.Crop = a.Crop.Zip(b.Crop, (x, y) => LerpValue(x, y, t)).ToArray();
         // A Displayable/Drawable can't be interpolated; jump at the end.
         o.Child = t < 1 ? a.Child : b.Child;
         return o;

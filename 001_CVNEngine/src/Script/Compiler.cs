@@ -14,7 +14,7 @@ public static class Compiler
     {
         var result = new CompileResult { Program = new GameProgram() };
         var p = result.Program;
-        var lineNumbers = new Dictionary<string, int>();
+        var lineIdCounts = new Dictionary<string, int>();
 
         // Ordinal comparison ignores the machine's culture, so the file order, and with it every
         // label address, is the same everywhere.
@@ -55,10 +55,10 @@ public static class Compiler
                             break;
 
                         case TranslateStmt t:
-                            if (!p.Translations.TryGetValue(t.Language, out var idx))
-                                p.Translations[t.Language] = idx = new Dictionary<string, IReadOnlyList<SayStmt>>();
+                            if (!p.Translations.TryGetValue(t.Language, out var byLineId))
+                                p.Translations[t.Language] = byLineId = new Dictionary<string, IReadOnlyList<SayStmt>>();
                             // Keyed as Translation.Lines looks it up: "start_BF0B52EF" finds the line start:bf0b52ef.
-                            if (!idx.TryAdd(Translation.Id(t.Id), t.Lines))
+                            if (!byLineId.TryAdd(Translation.Id(t.Id), t.Lines))
                                 throw new ScriptException(t.Pos.File, t.Pos.Line, $"translate {t.Language} {t.Id} is there twice");
                             break;
 
@@ -104,7 +104,7 @@ public static class Compiler
                             // shared code list.
                             p.Labels[l.Name] = p.Code.Count;
                             int bodyStart = p.Code.Count;
-                            EmitBlock(p, l.Body, l.Name, lineNumbers);
+                            EmitBlock(p, l.Body, l.Name, lineIdCounts);
                             open = l.Name;
                             // These are stamped after the body is emitted, so instructions from
                             // nested if and menu blocks also carry this label. Offset counts from
@@ -145,12 +145,12 @@ public static class Compiler
 
         // This is added after all files and before hashing, so it is part of the fingerprint.
         p.Code.Add(new EndInstr(new SourcePos("<end>", 0)) { Label = "<end>" });
-        p.Hash = HashCode(p);
+        p.Hash = Fingerprint(p);
         return result;
     }
 
     /// <summary>A fingerprint of the compiled script, so a save can refuse to load against a changed game.</summary>
-    private static string HashCode(GameProgram p)
+    private static string Fingerprint(GameProgram p)
     {
         var sb = new StringBuilder();
         foreach (var i in p.Code)
@@ -171,8 +171,8 @@ public static class Compiler
     {
         // Here the slice is taken from the hex string, so the hash part of the id is 8 hex
         // characters, as in "start:3F2A1B4C".
-        string md5 = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(text)))[..8];
-        string id = $"{label}:{md5}";
+        string hash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(text)))[..8];
+        string id = $"{label}:{hash}";
         // Counts are keyed by label and hash and shared across the whole compile. The first copy
         // keeps the bare id, and later copies become "start:3F2A1B4C.1", then ".2", in the order
         // they are compiled.
@@ -191,9 +191,9 @@ public static class Compiler
     private static SayInstr Say(SayStmt s, string label, Dictionary<string, int> counts)
         => new(s.Speaker, s.SpeakerIsName, s.Attributes, s.Text, LineId(label, s.Speaker + "|" + s.Text, counts), s.Pos);
 
-    private static void EmitBlock(GameProgram p, IReadOnlyList<Stmt> body, string label, Dictionary<string, int> lines)
+    private static void EmitBlock(GameProgram p, IReadOnlyList<Stmt> body, string label, Dictionary<string, int> counts)
     {
-        foreach (var s in body) Emit(p, s, label, lines);
+        foreach (var s in body) Emit(p, s, label, counts);
     }
 
     private static void Emit(GameProgram p, Stmt s, string label, Dictionary<string, int> counts)
@@ -232,8 +232,8 @@ public static class Compiler
                 code.Add(new PlayInstr(play));
                 break;
 
-            case ExprStmt init:
-                code.Add(new ExprInstr(init.Expr, init.Pos));
+            case ExprStmt exprStmt:
+                code.Add(new ExprInstr(exprStmt.Expr, exprStmt.Pos));
                 break;
 
             case VoiceStmt voice:
@@ -284,8 +284,8 @@ public static class Compiler
             case BuyStmt b:
                 code.Add(new BuyInstr(b.Item, b.Price, b.Pos));
                 break;
-            case ShopStmt s_:
-                code.Add(new ShopInstr(s_.Shop, s_.Pos));
+            case ShopStmt shop:
+                code.Add(new ShopInstr(shop.Shop, shop.Pos));
                 break;
             case MapStmt m:
                 code.Add(new MapInstr(m.Map, m.Goal, m.Pos));

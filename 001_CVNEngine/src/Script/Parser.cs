@@ -251,9 +251,9 @@ public sealed class Parser
                 string? hideLayer = null;
                 if (r.TryIdent("onlayer"))
                     hideLayer = r.ExpectIdent("a layer name");
-                var hideT = ParseWith(r);
+                var transition = ParseWith(r);
                 r.ExpectEnd();
-                return new HideStmt(name, hideLayer, hideT, pos);
+                return new HideStmt(name, hideLayer, transition, pos);
             }
 
             case "call":
@@ -280,9 +280,9 @@ public sealed class Parser
                     throw r.Error("use nvl clear (window clear isn't a statement)");
                 if (target == "nvl" && action == "auto")
                     throw r.Error("use window auto (nvl auto isn't a statement)");
-                var windowT = ParseWith(r);
+                var transition = ParseWith(r);
                 r.ExpectEnd();
-                return new WindowStmt(target, action, windowT, pos);
+                return new WindowStmt(target, action, transition, pos);
             }
 
             case "image":
@@ -301,21 +301,21 @@ public sealed class Parser
                 var channel = r.ExpectIdent("a channel, like music or sound");
                 // a file name, or an expression such as a list of tracks
                 var tracks = ParseAudioFiles(r);
-                double? fadein = null, fade = null, vol = null;
+                double? fadein = null, fadeout = null, vol = null;
                 bool? loopTrack = null;
                 var changed = false;
                 // Options may come in any order, and a repeated option overwrites the earlier one.
                 while (!r.AtEnd)
                 {
                     if (r.TryIdent("fadein")) fadein = NumberArg(r);
-                    else if (r.TryIdent("fadeout")) fade = NumberArg(r);
+                    else if (r.TryIdent("fadeout")) fadeout = NumberArg(r);
                     else if (r.TryIdent("volume")) vol = NumberArg(r);
                     else if (r.TryIdent("loop")) loopTrack = true;
                     else if (r.TryIdent("noloop")) loopTrack = false;
                     else if (r.TryIdent("if_changed")) changed = true;
                     else throw r.Error($"unexpected {r.Peek()} (play takes fadein, fadeout, volume, loop, noloop, if_changed)");
                 }
-                return new PlayStmt(channel, tracks, fadein, fade, loopTrack, changed, vol, queue, pos);
+                return new PlayStmt(channel, tracks, fadein, fadeout, loopTrack, changed, vol, queue, pos);
             }
             case "voice":
             {
@@ -417,9 +417,9 @@ public sealed class Parser
             {
                 r.Next();
                 var hotspotId = r.ExpectIdent("a hotspot id");
-                var hotspotArea = r.Peek().Kind == TokenKind.String ? r.Next().Text : null;
+                var hoverText = r.Peek().Kind == TokenKind.String ? r.Next().Text : null;
                 r.ExpectEnd();
-                return new HotspotStmt(hotspotId, hotspotArea, pos);
+                return new HotspotStmt(hotspotId, hoverText, pos);
             }
             case "inventory":
                 r.Next();
@@ -664,26 +664,26 @@ public sealed class Parser
             var line = _lines[_i];
             if (line.Indent != choiceIndent)
                 throw new ScriptException(_file, line.Number, $"inconsistent indentation (expected {choiceIndent} spaces)");
-            var r2 = Reader(line);
+            var lineReader = Reader(line);
 
             // A bare line (no ':') is the menu's prompt
-            if (!EndsWithColon(r2))
+            if (!EndsWithColon(lineReader))
             {
                 // Only the first line of the menu may be the prompt. A bare line after a choice,
                 // or a second bare line, is an error.
                 if (choices.Count > 0 || intro != null)
-                    throw r2.Error("menu choices must end with ':'");
+                    throw lineReader.Error("menu choices must end with ':'");
                 _i++;
-                intro = ParseSay(r2, new SourcePos(_file, line.Number));
+                intro = ParseSay(lineReader, new SourcePos(_file, line.Number));
                 continue;
             }
 
             _i++;
-            var text = r2.ExpectString("the choice text");
+            var text = lineReader.ExpectString("the choice text");
             Expr? condition = null;
-            if (r2.TryIdent("if")) condition = r2.ParseExpression();
-            r2.ExpectOp(":");
-            r2.ExpectEnd();
+            if (lineReader.TryIdent("if")) condition = lineReader.ParseExpression();
+            lineReader.ExpectOp(":");
+            lineReader.ExpectEnd();
             // The choice body is indented relative to the choice line, not to the menu.
             var body = ParseBlock(choiceIndent, line.Number);
             choices.Add(new MenuChoice(text, condition, body, new SourcePos(_file, line.Number)));
@@ -740,7 +740,7 @@ public sealed class Parser
                 }
             }
         }
-        var tags = new List<Expr>();
+        var atList = new List<Expr>();
         string? tag = null;
         var behind = new List<string>();
         Expr? zorder = null;
@@ -752,7 +752,7 @@ public sealed class Parser
         {
             if (r.TryIdent("at"))
             {
-                do { tags.Add(r.ParseExpression()); } while (r.TryOp(","));
+                do { atList.Add(r.ParseExpression()); } while (r.TryOp(","));
             }
             else if (r.TryIdent("as"))
                 tag = r.ExpectIdent("a tag name");
@@ -780,7 +780,7 @@ public sealed class Parser
         }
         else
             r.ExpectEnd();
-        return new ShowStmt(name, attrs, expression, tags, tag, behind, zorder, showLayer, atl, trans, pos);
+        return new ShowStmt(name, attrs, expression, atList, tag, behind, zorder, showLayer, atl, trans, pos);
     }
 
     /// <summary>
@@ -986,8 +986,8 @@ public sealed class Parser
                 r.ExpectEnd();
                 // A bare name includes a transform with no arguments; a call passes its positional
                 // and named arguments through.
-                if (expr is NameExpr call)
-                    return new AtlInclude(call.Name, Array.Empty<Expr>(), new Dictionary<string, Expr>(), pos);
+                if (expr is NameExpr bareName)
+                    return new AtlInclude(bareName.Name, Array.Empty<Expr>(), new Dictionary<string, Expr>(), pos);
                 if (expr is CallExpr c)
                     return new AtlInclude(c.Function, c.Args, c.Named, pos);
                 throw new ScriptException(_file, line.Number, "expected a transform property, a warper (linear, ease), pause, repeat, block, parallel or a transform name");
@@ -1184,20 +1184,20 @@ public sealed class Parser
                         var hr = Reader(_lines[_i]);
                         if (hr.TryIdent("elif"))
                         {
-                            var no = _lines[_i].Number;
+                            var branchLine = _lines[_i].Number;
                             _i++;
-                            var c2 = hr.ParseExpression();
+                            var elifCond = hr.ParseExpression();
                             hr.ExpectOp(":");
                             hr.ExpectEnd();
-                            branches.Add((c2, ParseLayerBlockImage(blockIndent, no, null)));
+                            branches.Add((elifCond, ParseLayerBlockImage(blockIndent, branchLine, null)));
                         }
                         else if (hr.TryIdent("else"))
                         {
-                            var no = _lines[_i].Number;
+                            var branchLine = _lines[_i].Number;
                             _i++;
                             hr.ExpectOp(":");
                             hr.ExpectEnd();
-                            branches.Add((null, ParseLayerBlockImage(blockIndent, no, null)));
+                            branches.Add((null, ParseLayerBlockImage(blockIndent, branchLine, null)));
                             break;
                         }
                         else break;

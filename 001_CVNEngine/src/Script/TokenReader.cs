@@ -15,7 +15,7 @@ public sealed class TokenReader
     /// The list must hold at least one token and end with an End token, because Peek and Next clamp
     /// every read to the last index instead of failing.
     /// </summary>
-    private readonly List<Token> _t;
+    private readonly List<Token> _tokens;
     public int Pos;
 
     public string File { get; }
@@ -23,7 +23,7 @@ public sealed class TokenReader
 
     public TokenReader(List<Token> tokens, string file, int line)
     {
-        _t = tokens;
+        _tokens = tokens;
         File = file;
         Line = line;
     }
@@ -32,13 +32,13 @@ public sealed class TokenReader
 
     /// <summary>The token `ahead` places along, or the final <c>End</c> token if there
     /// isn't that many left.</summary>
-    public Token Peek(int ahead = 0) => _t[Math.Min(Pos + ahead, _t.Count - 1)];
+    public Token Peek(int ahead = 0) => _tokens[Math.Min(Pos + ahead, _tokens.Count - 1)];
 
     /// <summary>
     /// Pos still grows past the last token, so after reading past the end Pos can exceed the count
     /// while every read keeps returning End.
     /// </summary>
-    public Token Next() => _t[Math.Min(Pos++, _t.Count - 1)];
+    public Token Next() => _tokens[Math.Min(Pos++, _tokens.Count - 1)];
 
     public bool AtEnd => Peek().Kind == TokenKind.End;
 
