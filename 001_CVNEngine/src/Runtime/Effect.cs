@@ -1,6 +1,6 @@
 namespace CVNEngine.Runtime;
 
-/// <summary>A visual effect.</summary>
+/// <summary>Something the runtime asks the player to carry out: a transition, a hide, a sound, a notice or a UI action.</summary>
 public abstract record Effect;
 
 public sealed record TransitionEffect(TransitionSpec Spec) : Effect

@@ -152,7 +152,7 @@ public sealed class TransformRunner
                     int? count = rep.Count == null ? null : (int)Num(rep.Count, locals, rep.Pos);
                     // Once the count is reached, the statements after the repeat run.
                     if (count != null && repeatsDone >= count.Value) continue;
-                    if (cycleLen <= 0) return -1;   // a cycle that takes no time never finishes
+                    if (cycleLen <= 0) return Running;   // a cycle that takes no time never finishes
                     // A pass that made a choice is not skipped: the next pass may pick a branch of
                     // another length, and each pass's choice keeps its ordinal only when every pass runs.
                     if (count == null && _choiceCounter == choicesBefore)
@@ -168,7 +168,7 @@ public sealed class TransformRunner
                 // Each statement gets the time left after the ones before it.
                 double r = RunStmt(s, p, t - elapsed, locals);
                 // An unfinished statement ends this tick; later statements do not run yet.
-                if (r < 0) return -1;
+                if (r < 0) return Running;
                 elapsed += r;
             }
             if (!again) break;
@@ -200,12 +200,12 @@ public sealed class TransformRunner
                 if (t >= dur) { CopyInto(end, p); return dur; }
                 // A duration of 0 never divides; for example, dur 2 and t 0.5 warp 0.25.
                 CopyInto(TransformProps.Lerp(p, end, Atl.Warp(ip.Warper, dur <= 0 ? 1 : t / dur)), p);
-                return -1;
+                return Running;
             }
             case AtlPause pa:
             {
                 double dur = Math.Max(0, Num(pa.Duration, locals, pa.Pos));
-                return t >= dur ? dur : -1;
+                return t >= dur ? dur : Running;
             }
             case AtlBlockStmt nested:
                 return RunBlock(nested.Block, p, t, locals);
@@ -219,7 +219,7 @@ public sealed class TransformRunner
                     var e = RunBlock(b, p, t, locals);
                     if (e < 0) alive = true; else max = Math.Max(max, e);
                 }
-                return alive ? -1 : max;
+                return alive ? Running : max;
             }
             case AtlChoice ch:
             {

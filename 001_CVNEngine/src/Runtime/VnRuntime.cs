@@ -166,8 +166,7 @@ public sealed class VnRuntime
     public string DisplayName(string speakerId)
     {
         if (!Program.Characters.TryGetValue(speakerId, out var c)) return speakerId;
-        var name = Interpolate(Values.Display(_eval.Eval(c.Name, State, c.Pos)), c.Pos);
-        return name;
+        return Interpolate(Values.Display(_eval.Eval(c.Name, State, c.Pos)), c.Pos);
     }
 
     /// <summary>Move past a say line or a pause. An ending stays put.</summary>
@@ -595,7 +594,7 @@ public sealed class VnRuntime
         State.Log.Add(new LogEntry { Speaker = who, Color = color, Text = text });
         // The log keeps the last 250 entries and drops the oldest. The NVL list is only emptied by
         // "nvl clear".
-        if (State.Log.Count > 250) State.Log.RemoveAt(0);
+        if (State.Log.Count > GameState.MaxLog) State.Log.RemoveAt(0);
         return new SayEvent(s.Speaker, who, color, text, s.LineId, seen) { Nvl = nvl };
     }
 
@@ -1443,10 +1442,7 @@ public sealed class VnRuntime
         }
         catch (ScriptRuntimeException)
         {
-            // Rollback drops the entry for the stop now showing and then the one before it,
-            // because Run() snapshots that earlier stop again on reaching it. With history [A, B,
-            // C] while C shows, B is restored, the history becomes [A], and Run() pushes B back to
-            // give [A, B].
+            // A script error already names its place, so the last catch doesn't wrap it again.
             throw;
         }
         catch (TargetInvocationException t) when (t.InnerException is JumpSignal jump)

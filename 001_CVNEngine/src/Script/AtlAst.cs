@@ -1,21 +1,21 @@
 namespace CVNEngine.Script;
 
 /// <summary>
-/// An ATL statement (ARCH §8.9, STDLIB §12). The derivatives of <see cref="AtlStmt"/>
-/// describe the body of an ATL block. (STDLIB §12 describes the keyword / clause forms.)
+/// An ATL statement. The derivatives of <see cref="AtlStmt"/>
+/// describe the body of an ATL block.
 /// </summary>
 public abstract record AtlStmt(SourcePos Pos);
 
-/// <summary>An <c>&lt; props &gt;</c> snapshot — the body of an <c>at</c>-initializer (STDLIB §12.6).</summary>
+/// <summary>An <c>&lt; props &gt;</c> snapshot — the body of an <c>at</c>-initializer.</summary>
 public sealed record AtlProps(IReadOnlyList<AtlProp> Props, SourcePos Pos) : AtlStmt(Pos);
 
 /// <summary>
-/// A single prop assignment inside <c>&lt; props &gt;</c> (STDLIB §12.6): a <c>name expr</c> pair.
+/// A single prop assignment inside <c>&lt; props &gt;</c>: a <c>name expr</c> pair.
 /// </summary>
 public sealed record AtlProp(string Name, Expr Value);
 
 /// <summary>
-/// An interpolation clause — the animation form of <c>at</c> (STDLIB §12.5): an optional
+/// An interpolation clause — the animation form of <c>at</c>: an optional
 /// warper, a duration and the props to animate towards.
 /// </summary>
 public sealed record AtlInterp(string? Warper, Expr Duration,
@@ -23,7 +23,7 @@ public sealed record AtlInterp(string? Warper, Expr Duration,
     SourcePos Pos) : AtlStmt(Pos);
 
 /// <summary>
-/// A <c>pause &lt; expr &gt;</c> clause inside an ATL body (STDLIB §12.7). Only
+/// A <c>pause &lt; expr &gt;</c> clause inside an ATL body. Only
 /// meaningful inside an ATL clause context, hence it lives under <see cref="AtlStmt"/> rather
 /// than <see cref="Stmt"/> directly.
 /// </summary>

@@ -6,8 +6,8 @@ public sealed record LayeredImageDef(
     IReadOnlyDictionary<string, LayerGroup> Groups,
     SourcePos Pos)
 {
-    /// <summary>Имя изображения слоя по атрибуту. Вариант — явный или вариант группы.
-    /// Имя множественной группы в него не входит.</summary>
+    /// <summary>The image name of a layer for an attribute. The variant is the one given or the group's.
+    /// A multiple group's name is not part of it.</summary>
     public string AutoName(string group, string attr, string? variant = null)
     {
         LayerGroup? g = group is not null && Groups.TryGetValue(group, out LayerGroup? gd) ? gd : null;
@@ -22,7 +22,7 @@ public sealed record LayeredImageDef(
         return string.Join('_', parts);
     }
 
-    /// <summary>В какой группе атрибут: явный слой атрибута выигрывает, затем автоимя по именам изображений.</summary>
+    /// <summary>The group an attribute is in: an explicit attribute layer wins, then an auto name among the image names.</summary>
     public string? GroupOf(string attr, IEnumerable<string>? imageNames = null)
     {
         // Explicit attribute layers are checked first, so they win over auto-name matches.
@@ -40,7 +40,7 @@ public sealed record LayeredImageDef(
         (imageNames is not null && Groups.Values.Any(g => g.Auto &&
             imageNames.Any(n => n.Equals(AutoName(g.Name, attr, null), StringComparison.OrdinalIgnoreCase))));
 
-    /// <summary>Смена набора атрибутов: в немножественной группе один атрибут, остальные вытесняются.</summary>
+    /// <summary>A change of the attribute set: a group that isn't multiple holds one attribute, and the others are pushed out.</summary>
     public List<string> Merge(IReadOnlyList<string> old, IReadOnlyList<string> changes,
         IEnumerable<string>? imageNames = null)
     {
