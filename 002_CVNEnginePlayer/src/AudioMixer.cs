@@ -289,9 +289,9 @@ public sealed class AudioMixer : IDisposable
 
     private Track? Open(string spec, float fadeIn)
     {
-        // a is the start time, b is the end time (-1 means end of file), and l is the loop point
+        // from is the start time, to the end time (-1 means end of file), and loopAt the loop point
         // (-1 means none).
-        double a = 0, b = -1, l = -1;
+        double from = 0, to = -1, loopAt = -1;
         string file = spec;
         if (spec.StartsWith('<'))
         {
@@ -307,9 +307,9 @@ public sealed class AudioMixer : IDisposable
                                     System.Globalization.CultureInfo.InvariantCulture, out double v);
                     switch (opts[i])
                     {
-                        case "from": a = v; break;
-                        case "to": b = v; break;
-                        case "loop": l = v; break;
+                        case "from": from = v; break;
+                        case "to": to = v; break;
+                        case "loop": loopAt = v; break;
                     }
                 }
                 // Without a closing '>' the whole spec is treated as the file name.
@@ -331,8 +331,8 @@ public sealed class AudioMixer : IDisposable
             };
             // The source is wrapped only when a range or loop point was given; otherwise it plays
             // whole.
-            if (a > 0 || b > 0 || l >= 0)
-                src = new PartialSource(src, a, b, l);
+            if (from > 0 || to > 0 || loopAt >= 0)
+                src = new PartialSource(src, from, to, loopAt);
             var inst = new DynamicSoundEffectInstance(src.SampleRate,
                 src.Channels == 1 ? AudioChannels.Mono : AudioChannels.Stereo);
             var t = new Track { Src = src, Inst = inst, File = spec };

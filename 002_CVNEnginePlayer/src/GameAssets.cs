@@ -83,10 +83,10 @@ public sealed class GameAssets : IDisposable
 
     /// <summary>An image by its tag (<c>show eileen happy</c>), through the game's asset index.</summary>
     public LoadedTexture? Image(string tag)
-        => _project?.Assets.ImagePath(tag) is { } file ? File_(file) : null;
+        => _project?.Assets.ImagePath(tag) is { } file ? ImageByPath(file) : null;
 
     /// <summary>A PNG or JPG by its path in the game folder, or null when there is none (or it can't be read).</summary>
-    public LoadedTexture? File_(string relativePath)
+    public LoadedTexture? ImageByPath(string relativePath)
     {
         if (_files.TryGetValue(relativePath, out var cached)) return cached;
         LoadedTexture? loaded = null;

@@ -535,10 +535,10 @@ public sealed class LauncherGame : Microsoft.Xna.Framework.Game
         // first.
         if (!_testDone)
         {
-            var argTest = Environment.GetEnvironmentVariable("VN_LAUNCHER_STATE");
-            if (argTest != null && argTest.StartsWith("add:") && Selected is { } sel && gameTime.TotalGameTime.TotalSeconds > 0.5)
+            var state = Environment.GetEnvironmentVariable("VN_LAUNCHER_STATE");
+            if (state != null && state.StartsWith("add:") && Selected is { } sel && gameTime.TotalGameTime.TotalSeconds > 0.5)
             {
-                var id = argTest[4..];
+                var id = state[4..];
                 var pl = _plugins.FirstOrDefault(x => x.Id == id);
                 if (pl != null) { AddPlugin(sel, pl); _testDone = true; _page = Page.Plugins; }
                 else if (id.StartsWith("off-") && _plugins.FirstOrDefault(x => x.Id == id[4..]) is { } off)
@@ -1024,10 +1024,10 @@ public sealed class LauncherGame : Microsoft.Xna.Framework.Game
             var keep = DisabledDir(p, pl);
             // The two places a plugin occupies in a project, each paired with its spot under
             // plugins-off/<id>.
-            var pairs = new[] { (Code: MarkerDir(p, pl), Div: Path.Combine(keep, "code")), (Code: Path.Combine(p.Path, "scripts", "plugins", pl.Id), Div: Path.Combine(keep, "scripts")) };
-            foreach (var (code, div) in pairs)
+            var pairs = new[] { (Code: MarkerDir(p, pl), Disabled: Path.Combine(keep, "code")), (Code: Path.Combine(p.Path, "scripts", "plugins", pl.Id), Disabled: Path.Combine(keep, "scripts")) };
+            foreach (var (code, disabled) in pairs)
             {
-                var (from, to) = on ? (div, code) : (code, div);
+                var (from, to) = on ? (disabled, code) : (code, disabled);
                 if (!Directory.Exists(from)) continue;
                 // Directory.Move fails when the target exists, so a stale copy at the destination
                 // is removed first.
@@ -1106,7 +1106,7 @@ public sealed class LauncherGame : Microsoft.Xna.Framework.Game
     private void DrawPluginsPage(ProjectEntry p)
     {
         int x = SideW + 50, right = W - 50;
-        var hostless = p.IsSample;
+        var isSample = p.IsSample;
         _ui.Text("Plugins", new Vector2(x, 40), 32, Theme.Text, true);
         var target = "for " + DisplayName(p);
         _ui.Text(target, new Vector2(right - _ui.Measure(target, 19).X, 56), 19, Theme.Dim);
@@ -1147,7 +1147,7 @@ public sealed class LauncherGame : Microsoft.Xna.Framework.Game
                 rx -= 28;
                 return clicked;
             }
-            if (hostless) _ui.Text("samples can't be changed", new Vector2(right - _ui.Measure("samples can't be changed", 19).X, py + 4), 19, Theme.Dim * 0.7f);
+            if (isSample) _ui.Text("samples can't be changed", new Vector2(right - _ui.Measure("samples can't be changed", 19).X, py + 4), 19, Theme.Dim * 0.7f);
             else if (installed || off)
             {
                 // The else-if chain stops drawing the remaining buttons in the frame one of them

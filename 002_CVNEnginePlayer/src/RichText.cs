@@ -58,7 +58,7 @@ namespace CVNEngine.Player
         {
             var rt = new RichText();
             var atoms = new List<Atom>();
-            var stack = new Stack<(string Name, Style For)>();
+            var stack = new Stack<(string Name, Style Saved)>();
             var st = new Style { Color = color, Size = size, Alpha = 1f };
             int idx = 0;
 
@@ -111,9 +111,9 @@ namespace CVNEngine.Player
                         // Each entry holds the style from before its tag, so popping restores that
                         // style; a close with no matching open tag pops everything back to the
                         // style before the oldest open tag.
-                        var (n, g) = stack.Pop();
-                        st = g;
-                        if (n == tc.Name) break;
+                        var (name, saved) = stack.Pop();
+                        st = saved;
+                        if (name == tc.Name) break;
                     }
                     continue;
                 }
@@ -238,17 +238,17 @@ namespace CVNEngine.Player
                 // Plain spaces are dropped at the start of every line but the first, after wraps
                 // and after explicit breaks alike; \space gaps are kept.
                 if (a.Space && a.HSpace == 0 && line.Count == 0 && lines.Count > 0) continue; // no leading break space
-                float aW = 0;  // word-wise wrap: fit the next whole word
+                float wordWidth = 0;  // word-wise wrap: fit the next whole word
                 int j = ai;
                 // A word can span several atoms when a tag changes style mid-word, so the width of
                 // the whole run up to the next space or break is measured before wrapping.
-                while (j < atoms.Count && !atoms[j].Space && !atoms[j].Break) { aW += WidthOf(atoms[j]); j++; }
+                while (j < atoms.Count && !atoms[j].Space && !atoms[j].Break) { wordWidth += WidthOf(atoms[j]); j++; }
                 // Only a space atom reaches this point with j == ai; spaces never force a wrap,
                 // even when they overflow.
                 if (j == ai) { float aw0 = WidthOf(a); line.Add((a, aw0)); x += aw0; continue; }
                 // The x > 0 test places a word wider than the whole line on an empty line anyway,
                 // so the loop always makes progress.
-                if (x + aW > width && x > 0)
+                if (x + wordWidth > width && x > 0)
                 {
                     if (line.Count > 0 && line[^1].A.Space && line[^1].A.HSpace == 0) line.RemoveAt(line.Count - 1);
                     EndLine();

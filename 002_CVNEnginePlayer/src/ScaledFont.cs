@@ -16,7 +16,7 @@ public readonly struct ScaledFont
 {
     private readonly SpriteFontBase _font;
     /// <summary>Game pixels per rasterised pixel.</summary>
-    private readonly float _k;
+    private readonly float _drawScale;
 
     public ScaledFont(FontSystem fonts, float size, float scale)
     {
@@ -24,12 +24,12 @@ public readonly struct ScaledFont
         // For example, size 34 at scale 0.667 is made at 23 pixels and drawn at 34 / 23.
         float px = Math.Max(1, MathF.Round(size * scale));
         _font = fonts.GetFont(px);
-        _k = size / px;
+        _drawScale = size / px;
     }
 
     /// <summary>The text's extent in game pixels.</summary>
-    public Vector2 MeasureString(string text) => _font.MeasureString(text) * _k;
+    public Vector2 MeasureString(string text) => _font.MeasureString(text) * _drawScale;
 
     public void DrawText(SpriteBatch batch, string text, Vector2 position, Color color)
-        => _font.DrawText(batch, text, position, color, scale: new Vector2(_k));
+        => _font.DrawText(batch, text, position, color, scale: new Vector2(_drawScale));
 }

@@ -12,7 +12,7 @@ namespace CVNEngine.Player;
 /// <summary>Immediate-mode UI: Update polls input and moves keyboard focus; widgets draw and hit-test in one call.</summary>
 public sealed class Ui
 {
-    private readonly GameAssets _a;
+    private readonly GameAssets _assets;
     public SpriteBatch Batch { get; set; } = null!;
     public Vector2 Mouse { get; private set; }
     private readonly FrameInput _in = new();
@@ -27,7 +27,7 @@ public sealed class Ui
     public bool AnyHover { get; set; }
     /// <summary>While set: hover works only for rects inside it.</summary>
     public Rectangle? Modal { get; set; }
-    public Ui(GameAssets a) { _a = a; }
+    public Ui(GameAssets assets) { _assets = assets; }
 
     /// <summary>Poll devices; unfocused = no hover or clicks at all. <c>client</c> is the window size in
     /// device pixels: a cursor outside it gets no hover or clicks.</summary>
@@ -53,7 +53,7 @@ public sealed class Ui
         if (m.Position != _prev.Position || m.LeftButton != _prev.LeftButton) KeyMouse = null;
         Mouse = toVirtual(m.Position);
         bool click = m.LeftButton == ButtonState.Released && _prev.LeftButton == ButtonState.Pressed;
-        bool rc    = m.RightButton == ButtonState.Released && _prev.RightButton == ButtonState.Pressed;
+        bool rightClick = m.RightButton == ButtonState.Released && _prev.RightButton == ButtonState.Pressed;
         MouseDown = m.LeftButton == ButtonState.Pressed;
         // The wheel collapses to -1, 0 or 1 per poll whatever the raw delta; for example, +240 and
         // +120 both give 1.
@@ -73,7 +73,7 @@ public sealed class Ui
         // click.
         if (FakeClick is { } fc) { Mouse = fc; FakeMouse = fc; click = true; FakeClick = null; }
         var newKeys = _keys.GetPressedKeys().Where(k => !_prevKeys.IsKeyDown(k)).Select(k => (int)k);
-        if (_in.Poll(click, rc, pressed, dWheel, newKeys))
+        if (_in.Poll(click, rightClick, pressed, dWheel, newKeys))
         {  // a fresh event frame: previous frame's focusables become this one's
 
             // Rects registered while drawing this frame become navigation targets only on the next
@@ -288,7 +288,7 @@ public sealed class Ui
     /// <summary>Greedy word-wrap to a width for any game font size.</summary>
     public List<string> Wrap(string text, float size, float width, bool mono = false)
     {
-        var f = mono ? _a.Mono(size) : _a.Font(size);
+        var f = mono ? _assets.Mono(size) : _assets.Font(size);
         var lines = new List<string>();
         // Each '\n' starts a new paragraph; an empty paragraph yields an empty line.
         foreach (string para in text.Split('\n'))
@@ -309,7 +309,7 @@ public sealed class Ui
 
     // Primitives ------------------------------------------------------------
 
-    public void Rect(Rectangle r, Color c, float alpha = 1) => Batch.Draw(_a.Pixel, r, c * alpha);
+    public void Rect(Rectangle r, Color c, float alpha = 1) => Batch.Draw(_assets.Pixel, r, c * alpha);
 
     /// <summary>Rounded rect: the circle texture cut into four corners around a stretched middle.
     /// radius defaults to Theme.Radius; pass 0 (or small) for sharp corners, large for pill/circle.</summary>
@@ -320,18 +320,18 @@ public sealed class Ui
         // draws as a pill.
         radius = System.Math.Min(radius, System.Math.Min(r.Width, r.Height) / 2);
         var col = c * alpha;
-        if (radius <= 0) { Batch.Draw(_a.Pixel, r, col); return; }
+        if (radius <= 0) { Batch.Draw(_assets.Pixel, r, col); return; }
         // Each quarter of the circle texture (t×t) is scaled into a d×d corner.
-        int t = _a.Circle.Width / 2, d = radius;
-        var tex = _a.Circle;
+        int t = _assets.Circle.Width / 2, d = radius;
+        var tex = _assets.Circle;
         Batch.Draw(tex, new Rectangle(r.X,            r.Y,             d, d), new Rectangle(0, 0, t, t), col);
         Batch.Draw(tex, new Rectangle(r.Right  - d,   r.Y,             d, d), new Rectangle(t, 0, t, t), col);
         Batch.Draw(tex, new Rectangle(r.X,            r.Bottom - d,    d, d), new Rectangle(0, t, t, t), col);
         Batch.Draw(tex, new Rectangle(r.Right  - d,   r.Bottom - d,    d, d), new Rectangle(t, t, t, t), col);
         // The middle strip is full height; the two side strips fill only between the corners.
-        Batch.Draw(_a.Pixel, new Rectangle(r.X + d, r.Y, r.Width - 2 * d, r.Height), col);
-        Batch.Draw(_a.Pixel, new Rectangle(r.X, r.Y + d, d, r.Height - 2 * d), col);
-        Batch.Draw(_a.Pixel, new Rectangle(r.Right - d, r.Y + d, d, r.Height - 2 * d), col);
+        Batch.Draw(_assets.Pixel, new Rectangle(r.X + d, r.Y, r.Width - 2 * d, r.Height), col);
+        Batch.Draw(_assets.Pixel, new Rectangle(r.X, r.Y + d, d, r.Height - 2 * d), col);
+        Batch.Draw(_assets.Pixel, new Rectangle(r.Right - d, r.Y + d, d, r.Height - 2 * d), col);
     }
     public void Border(Rectangle r, Color c, int w = 2)
     {
@@ -341,18 +341,18 @@ public sealed class Ui
         Rect(new Rectangle(r.Right - w, r.Y, w, r.Height), c);
     }
     public void Text(string text, Vector2 pos, float size, Color color, bool bold = false)
-        => (bold ? _a.Bold(size) : _a.Font(size)).DrawText(Batch, Translation.Str(text), pos, color);
-    public void Mono(string text, Vector2 pos, float size, Color color) => _a.Mono(size).DrawText(Batch, text, pos, color);
+        => (bold ? _assets.Bold(size) : _assets.Font(size)).DrawText(Batch, Translation.Str(text), pos, color);
+    public void Mono(string text, Vector2 pos, float size, Color color) => _assets.Mono(size).DrawText(Batch, text, pos, color);
     public void TextCentered(string text, Rectangle r, float size, Color color, bool bold = false)
     {
-        var f = bold ? _a.Bold(size) : _a.Font(size);
+        var f = bold ? _assets.Bold(size) : _assets.Font(size);
         text = Translation.Str(text);
         var m = f.MeasureString(text);
         // Vertical centering assumes a line height of 1.2 × size, not the measured height.
         f.DrawText(Batch, text, new Vector2(r.X + (r.Width - m.X) / 2f, r.Y + (r.Height - size * 1.2f) / 2f), color);
     }
     public Vector2 Measure(string text, float size, bool bold = false)
-        => (bold ? _a.Bold(size) : _a.Font(size)).MeasureString(Translation.Str(text));
+        => (bold ? _assets.Bold(size) : _assets.Font(size)).MeasureString(Translation.Str(text));
 
     /// <summary>Hover test that also records the rect as focusable for keyboard navigation.</summary>
     public bool Hover(Rectangle r)

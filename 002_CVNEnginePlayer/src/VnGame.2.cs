@@ -418,17 +418,17 @@ public sealed partial class VnGame : Microsoft.Xna.Framework.Game
         float y = box.Y + 28;
         if (s.Name != null)
         {
-            var box2 = GuiImg("namebox.png");
-            if (box2 != null)
+            var nameBox = GuiImg("namebox.png");
+            if (nameBox != null)
             {
                 var m = _ui.Measure(s.Name, Theme.NameSize, true);
-                DrawNineSlice(box2, new Rectangle(textInsetX - 24, (int)y - 8, (int)m.X + 48, (int)(Theme.NameSize * 1.45f) + 4), 12, 12, 12, 12, Color.White);
+                DrawNineSlice(nameBox, new Rectangle(textInsetX - 24, (int)y - 8, (int)m.X + 48, (int)(Theme.NameSize * 1.45f) + 4), 12, 12, 12, 12, Color.White);
             }
             _ui.Text(s.Name, new Vector2(textInsetX, y), Theme.NameSize, ParseColor(s.Color) ?? Theme.Ice, true);
             y += Theme.NameSize * 1.45f;
         }
         // The markup is laid out once per line and cached, not once per frame.
-        var rich = ReferenceEquals(s, _rich_?.Say) ? _rich_.Layout : MakeRich(s);
+        var rich = ReferenceEquals(s, _sayLayout?.Say) ? _sayLayout.Layout : MakeRich(s);
         // The current line types out; any other text is shown whole.
         float revealed = ReferenceEquals(s, _ev) || _ev is MenuEvent ? _reveal : rich.Length;
         string link = rich.Draw(_batch, _assets.Pixel, new Vector2(textInsetX, y), revealed, _ui.Mouse, Theme.Accent);
@@ -494,7 +494,7 @@ public sealed partial class VnGame : Microsoft.Xna.Framework.Game
             // Only the first available area under the pointer is lit. The break keeps overlapping
             // areas after it dark.
             if (!a.Available || a.Mask == null) continue;
-            if (_assets.File_(a.Mask) is not { } mask || !mask.Hit(_ui.Mouse, rect)) continue;
+            if (_assets.ImageByPath(a.Mask) is not { } mask || !mask.Hit(_ui.Mouse, rect)) continue;
             _batch.Draw(Silhouette(mask), rect, Color.White * .35f);
             _ui.Text(a.Name, _ui.Mouse + new Vector2(24f, 24f), Theme.SmallSize, Color.White);
             if (!_ui.Clicked || _ui.ClickUsed) break;
@@ -524,7 +524,7 @@ public sealed partial class VnGame : Microsoft.Xna.Framework.Game
     private void DrawHotspot(HotspotEvent h)
     {
         // The mask file is found from the hotspot id; without it nothing is drawn or clickable.
-        var mask = _assets.File_($"images/hotspots/{h.Id}.png");
+        var mask = _assets.ImageByPath($"images/hotspots/{h.Id}.png");
         var rect = new Rectangle(0, 0, W, H);
         if (mask != null && mask.Hit(_ui.Mouse, rect))
         {
@@ -612,7 +612,7 @@ public sealed partial class VnGame : Microsoft.Xna.Framework.Game
     // game.yaml's title_background: a file in the game folder, or the name of an image.
     private Texture2D? TitleBackground()
         => _project.Config.TitleBackground is { } bg
-            ? (_assets.File_(bg) ?? _assets.File_("images/" + bg) ?? _assets.Image(bg))?.Texture
+            ? (_assets.ImageByPath(bg) ?? _assets.ImageByPath("images/" + bg) ?? _assets.Image(bg))?.Texture
             : null;
 
     private void DrawTitle()

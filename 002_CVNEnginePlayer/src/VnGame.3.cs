@@ -33,11 +33,11 @@ public sealed partial class VnGame : Microsoft.Xna.Framework.Game
                 // t.In. For example, Out=0.5, Hold=0.2, In=0.5 at 0.95s gives a new-scene alpha of
                 // (0.95-0.7)/0.5 = 0.5. A zero-length fade-in shows the scene at full alpha at
                 // once.
-                float _in = (float)t.Out, hold = (float)t.Hold, _out = (float)t.In, tt = _transT;
+                float fadeOut = (float)t.Out, hold = (float)t.Hold, fadeIn = (float)t.In, tt = _transT;
                 _ui.Rect(new Rectangle(0, 0, W, H), col);
-                if (tt < _in) Blit(_from, Vector2.Zero, Color.White * (_in > 0 ? (1 - tt / _in) : 0));
-                else if (tt < _in + hold) { }
-                else Blit(_scene, Vector2.Zero, Color.White * (_out > 0 ? Math.Clamp((tt - _in - hold) / _out, 0, 1) : 1));
+                if (tt < fadeOut) Blit(_from, Vector2.Zero, Color.White * (fadeOut > 0 ? (1 - tt / fadeOut) : 0));
+                else if (tt < fadeOut + hold) { }
+                else Blit(_scene, Vector2.Zero, Color.White * (fadeIn > 0 ? Math.Clamp((tt - fadeOut - hold) / fadeIn, 0, 1) : 1));
                 break;
             }
             case "pixellate":
@@ -95,13 +95,13 @@ public sealed partial class VnGame : Microsoft.Xna.Framework.Game
             {
                 // Any direction other than "out" grows the new scene from the centre; "out"
                 // shrinks the old one away over the new.
-                bool outon = t.Direction != "out";
-                var bg = outon ? _from : _scene;
-                var fg = outon ? _scene : _from;
-                var _s = outon ? p : (1 - p);
+                bool zoomIn = t.Direction != "out";
+                var bg = zoomIn ? _from : _scene;
+                var fg = zoomIn ? _scene : _from;
+                var scale = zoomIn ? p : (1 - p);
                 Blit(bg, Vector2.Zero, Color.White);
                 // The scale floor avoids a zero scale at the first or last frame.
-                _batch.Draw(fg, size / 2, null, Color.White, 0, size * PixelScale / 2, Math.Max(0.001f, _s) / PixelScale, SpriteEffects.None, 0);
+                _batch.Draw(fg, size / 2, null, Color.White, 0, size * PixelScale / 2, Math.Max(0.001f, scale) / PixelScale, SpriteEffects.None, 0);
                 break;
             }
             case "punch":
@@ -160,7 +160,7 @@ public sealed partial class VnGame : Microsoft.Xna.Framework.Game
         // 地图事件：只画地图底图。
         if (_ev is MapEvent me)
         {
-            var img = _assets.File_(me.Map.Image);
+            var img = _assets.ImageByPath(me.Map.Image);
             if (img != null) _batch.Draw(img.Texture, new Rectangle(0, 0, W, H), Color.White);
             return;
         }
@@ -259,7 +259,7 @@ public sealed partial class VnGame : Microsoft.Xna.Framework.Game
         switch (img)
         {
             case ImageFile f:
-                var tf = _assets.File_(f.Path) ?? _assets.File_("images/" + f.Path);
+                var tf = _assets.ImageByPath(f.Path) ?? _assets.ImageByPath("images/" + f.Path);
                 return tf == null ? null : new Flat(tf.Texture, null);
             case ImageRef r:
             {

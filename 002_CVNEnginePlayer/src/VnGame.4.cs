@@ -172,8 +172,8 @@ namespace CVNEngine.Player
                 var ls = new LaidScreen { State = st, Rt = rt, Modal = Values.Truthy(root.Get("modal")) };
                 ls.Root = LayRoot(root, st);
                 // For example, 0.15 elapsed of a 0.3 transition gives an opacity of 0.5.
-                if (_screenFades.TryGetValue(st, out var stf) && stf.Dur)   // a captured transition snapshot
-                    ls.Fade = Math.Clamp(stf.Elapsed / stf.Want, 0f, 1f);   //   drawn with its opacity
+                if (_screenFades.TryGetValue(st, out var stf) && stf.FadingIn)   // a captured transition snapshot
+                    ls.Fade = Math.Clamp(stf.Elapsed / stf.Duration, 0f, 1f);   //   drawn with its opacity
                 _laidScreens.Add(ls);
             }
             // Dismissed screens captured their old frame last draw; play it out now that the new frame is laid.
@@ -181,14 +181,14 @@ namespace CVNEngine.Player
             {
                 // Snapshot transitions were already added through the loop above; here they are
                 // only dropped when finished.
-                if (sf.Dur)
+                if (sf.FadingIn)
                 {
-                    if (sf.Elapsed >= sf.Want) _screenFades.Remove(st);
+                    if (sf.Elapsed >= sf.Duration) _screenFades.Remove(st);
                     continue;
                 }
                 // An exit fade runs from 1 down to 0: 0.1 elapsed of 0.4 gives 0.75.
-                if (sf.Elapsed >= sf.Want || sf.ExitLaid == null) { _screenFades.Remove(st); continue; }
-                sf.ExitLaid.Fade = 1f - sf.Elapsed / sf.Want;
+                if (sf.Elapsed >= sf.Duration || sf.ExitLaid == null) { _screenFades.Remove(st); continue; }
+                sf.ExitLaid.Fade = 1f - sf.Elapsed / sf.Duration;
                 sf.ExitLaid.Leaving = true;
                 _laidScreens.Add(sf.ExitLaid);
             }
@@ -199,7 +199,7 @@ namespace CVNEngine.Player
             // Remember this frame's layout, so a screen dismissed next frame can fade out from its
             // last look.
             foreach (var ls in _laidScreens)
-                if (!ls.Leaving && _screenFades.TryGetValue(ls.State, out var sf) && sf.Dur)
+                if (!ls.Leaving && _screenFades.TryGetValue(ls.State, out var sf) && sf.FadingIn)
                     _screenFades[ls.State] = sf with { ExitLaid = ls };
             // The player draws this confirm itself, so script screens get no hover or key input
             // and everything beneath is modal.
@@ -231,13 +231,13 @@ namespace CVNEngine.Player
 
         // ---- properties ------------------------------------------------------
 
-        private static Place? P(object? v) => v switch { Place pl => pl, double d => new Place(d, d == Math.Floor(d) && Math.Abs(d) > 1), _ => null };
+        private static Place? AsPlace(object? v) => v switch { Place pl => pl, double d => new Place(d, d == Math.Floor(d) && Math.Abs(d) > 1), _ => null };
         private static float Num(object? v, float fb) => Values.TryNumber(v, out var d) ? (float)d : v is Place pl ? (float)pl.Value : fb;
         /// <summary>
-        /// Through P, a whole number beyond ±1 such as 200 gets the second Place flag set, while
+        /// Through AsPlace, a whole number beyond ±1 such as 200 gets the second Place flag set, while
         /// 0.5 or 1.0 does not.
         /// </summary>
-        private static float Px(object? v, float size, float fb) => P(v) is { } pl ? (float)pl.Resolve(size) : fb;
+        private static float Px(object? v, float size, float fb) => AsPlace(v) is { } pl ? (float)pl.Resolve(size) : fb;
         private static Color? Col(object? v) => v is string s ? RichText.ParseColor(s) : null;
 
         /// <summary>Padding, read from the node's `N_padding` properties.</summary>
@@ -249,10 +249,10 @@ namespace CVNEngine.Player
             float v;
             // An explicit size wins over fill. The minimum is applied before the maximum, so with
             // a minimum of 300 and a maximum of 200 the result is 200.
-            if (n.Get(axis + "size") is { } sz && P(sz) is { } pl) v = (float)pl.Resolve(avail);
+            if (n.Get(axis + "size") is { } sz && AsPlace(sz) is { } pl) v = (float)pl.Resolve(avail);
             else v = Values.Truthy(n.Get(axis + "fill")) ? avail : content;
-            if (P(n.Get(axis + "minimum")) is { } lo) v = Math.Max(v, (float)lo.Resolve(avail));
-            if (P(n.Get(axis + "maximum")) is { } hi) v = Math.Min(v, (float)hi.Resolve(avail));
+            if (AsPlace(n.Get(axis + "minimum")) is { } lo) v = Math.Max(v, (float)lo.Resolve(avail));
+            if (AsPlace(n.Get(axis + "maximum")) is { } hi) v = Math.Min(v, (float)hi.Resolve(avail));
             return v;
         }
 

@@ -13,31 +13,31 @@ public sealed partial class VnGame : Microsoft.Xna.Framework.Game
     /// <summary>Lays out one node and its children within the available size.</summary>
     private Laid Lay(UiNode n, float aw, float ah, Laid? button)
     {
-        var k = new Laid { N = n };
+        var result = new Laid { N = n };
         // An interactive node's action and hover state, from the click renderer's rules.
         if (n.Kind is "button" or "imagebutton" or "hotspot" or "drag")
         {
             var rt = ScreenRuntime();
-            k.Interactive = true;
-            k.Action = n.Get("action");
+            result.Interactive = true;
+            result.Action = n.Get("action");
             // Hover reacts one frame late: the previous frame's highlight decorates this one,
             // so new boxes are decorated on the frame after the pointer reaches them.
-            k.Hover = _prevHover.Contains(n.Path);
+            result.Hover = _prevHover.Contains(n.Path);
             // Only a literal bool overrides; any other selected= value falls back to the action's
             // state.
-            k.Selected = n.Get("selected") is bool b ? b : IsSelectedAction(rt, k.Action);
+            result.Selected = n.Get("selected") is bool b ? b : IsSelectedAction(rt, result.Action);
             // An explicit sensitive= always wins over the action's own sensitivity.
             var sensitive = n.Has("sensitive") ? Values.Truthy(n.Get("sensitive"))
                 // With no action, a drag keeps its sensitivity, while button style flags
                 // (hovered=, alternate=) make a manual button, which is sensitive with no action at all.
-                : k.Action != null ? IsSensitiveAction(rt, k.Action)
+                : result.Action != null ? IsSensitiveAction(rt, result.Action)
                 : n.Kind == "drag" || (n.Kind == "button" && (n.Has("hovered") || n.Has("alternate")));
-            k.Insensitive = !sensitive;
+            result.Insensitive = !sensitive;
             // An insensitive control never shows hover, whatever the previous frame recorded.
-            if (k.Insensitive) k.Hover = false;
+            if (result.Insensitive) result.Hover = false;
             // Children below are laid out with this node as their enclosing button, so their state
             // styling follows it.
-            button = k;
+            button = result;
         }
         var (hov, sel, ins) = StateOf(n, button);
         // Style properties as they apply in the node's current state.
@@ -49,22 +49,22 @@ public sealed partial class VnGame : Microsoft.Xna.Framework.Game
             case "text":
             {
                 // The wrap width is xmaximum, else xsize, else the parent's.
-                float wrapW = n.Get("xmaximum") is { } mx && P(mx) is { } pm ? (float)pm.Resolve(aw)
-                    : n.Get("xsize") is { } xs && P(xs) is { } px ? (float)px.Resolve(aw) : aw;
+                float wrapW = n.Get("xmaximum") is { } mx && AsPlace(mx) is { } pm ? (float)pm.Resolve(aw)
+                    : n.Get("xsize") is { } xs && AsPlace(xs) is { } px ? (float)px.Resolve(aw) : aw;
                 var raw = n.Args.Count > 0 ? Values.Display(n.Args[0]) : "";
                 var what = n.Id == "what" && _rich != null;
-                k.IsWhat = what;
-                k.Text = LayoutText(n, raw, wrapW, Styled);
+                result.IsWhat = what;
+                result.Text = LayoutText(n, raw, wrapW, Styled);
                 // Only the dialogue text (id "what" while rich text is shown) carries the reveal
                 // progress.
-                if (what) k.TextShown = _reveal;
+                if (what) result.TextShown = _reveal;
                 // A text's box is its measured width, capped by xsize/ xmaximum and the parent.
                 // The width is the single longest line's advance, not a glyph bounding box.
-                var measW = RichWidth(k.Text);
-                var measH = k.Text.Height;
-                k.W = Size(n, 'x', measW, aw);
-                k.H = Size(n, 'y', measH, ah);
-                AlignText(k.Text, k.W, Num(n.Get("text_align"), 0));
+                var measW = RichWidth(result.Text);
+                var measH = result.Text.Height;
+                result.W = Size(n, 'x', measW, aw);
+                result.H = Size(n, 'y', measH, ah);
+                AlignText(result.Text, result.W, Num(n.Get("text_align"), 0));
                 break;
             }
             case "add":
@@ -74,8 +74,8 @@ public sealed partial class VnGame : Microsoft.Xna.Framework.Game
                 if (solid)
                 {
                     // Filled boxes (`add solid(...)`) and colour boxes (`add "#a00"`) fill their parent.
-                    k.W = Size(n, 'x', aw, aw);
-                    k.H = Size(n, 'y', ah, ah);
+                    result.W = Size(n, 'x', aw, aw);
+                    result.H = Size(n, 'y', ah, ah);
                     break;
                 }
                 var img = Img(n.Args.Count > 0 ? n.Args[0] : null);
@@ -84,15 +84,15 @@ public sealed partial class VnGame : Microsoft.Xna.Framework.Game
                 // A zoom transform in the displayable's chain scales its own box.
                 if (img?.Inner is { } displ) { w0 *= (float)displ.Zoom; h0 *= (float)displ.Zoom; }
                 var zoom = Num(n.Get("zoom"), 1);
-                k.W = Size(n, 'x', w0 * zoom, aw);
-                k.H = Size(n, 'y', h0 * zoom, ah);
+                result.W = Size(n, 'x', w0 * zoom, aw);
+                result.H = Size(n, 'y', h0 * zoom, ah);
                 // `add <image> xsize N` scales both axes keeping the image's aspect, unless
                 // `ysize` is given as well. Only a plain sprite add scales; solid boxes take
                 // their xsize as their width, and a 0-height image keeps its width.
                 if (n.Has("xsize") && !n.Has("ysize") && w0 > 0)
-                    k.H = k.W * h0 / w0;
+                    result.H = result.W * h0 / w0;
                 if (n.Has("ysize") && !n.Has("xsize") && h0 > 0)
-                    k.W = k.H * w0 / h0;
+                    result.W = result.H * w0 / h0;
                 break;
             }
             case "imagebutton":
@@ -102,21 +102,21 @@ public sealed partial class VnGame : Microsoft.Xna.Framework.Game
                 // extent; a drag with children packs them like any other container.
                 var img = Img(n.Get("idle")) ?? Img(n.Get("hover"));
                 float zoom = Num(n.Get("zoom"), 1);
-                k.W = Size(n, 'x', (img?.Tex.Width ?? 0) * zoom, aw);
-                k.H = Size(n, 'y', (img?.Tex.Height ?? 0) * zoom, ah);
+                result.W = Size(n, 'x', (img?.Tex.Width ?? 0) * zoom, aw);
+                result.H = Size(n, 'y', (img?.Tex.Height ?? 0) * zoom, ah);
                 break;
             }
             case "null":
-                k.W = Size(n, 'x', Px(n.Get("width"), aw, 0), aw);
-                k.H = Size(n, 'y', Px(n.Get("height"), ah, 0), ah);
+                result.W = Size(n, 'x', Px(n.Get("width"), aw, 0), aw);
+                result.H = Size(n, 'y', Px(n.Get("height"), ah, 0), ah);
                 break;
             case "bar":
             case "vbar":
                 // Bars default to 400x12, vertical bars to 12x400, before xsize/ysize apply.
-                k.W = Size(n, 'x', n.Kind == "bar" ? 400 : 12, aw);
-                k.H = Size(n, 'y', n.Kind == "bar" ? 12 : 400, ah);
-                k.Interactive = true;
-                k.Hover = _prevHover.Contains(n.Path);
+                result.W = Size(n, 'x', n.Kind == "bar" ? 400 : 12, aw);
+                result.H = Size(n, 'y', n.Kind == "bar" ? 12 : 400, ah);
+                result.Interactive = true;
+                result.Hover = _prevHover.Contains(n.Path);
                 break;
             case "input":
             {
@@ -128,11 +128,11 @@ public sealed partial class VnGame : Microsoft.Xna.Framework.Game
                 if (mask != null && mask != "") value = string.Concat(Enumerable.Repeat(mask, value.Length));
                 var shown = Values.Display(n.Get("prefix") ?? "") + value
                     + (((int)(Clock * 2)) % 2 == 0 ? "|" : " ") + Values.Display(n.Get("suffix") ?? "");
-                k.Text = LayoutText(n, shown, aw, Styled);
-                k.W = Size(n, 'x', RichWidth(k.Text), aw);
+                result.Text = LayoutText(n, shown, aw, Styled);
+                result.W = Size(n, 'x', RichWidth(result.Text), aw);
                 // The box is at least 1.3 times the font size, 44.2 at the default 34, so an empty
                 // input keeps its height.
-                k.H = Size(n, 'y', Math.Max(k.Text.Height, Num(n.Get("size"), 34) * 1.3f), ah);
+                result.H = Size(n, 'y', Math.Max(result.Text.Height, Num(n.Get("size"), 34) * 1.3f), ah);
                 break;
             }
             case "vbox":
@@ -145,27 +145,27 @@ public sealed partial class VnGame : Microsoft.Xna.Framework.Game
                 {
                     // Key and timer nodes keep their place in Kids but get no box and are skipped
                     // when placing.
-                    if (c.Kind is "key" or "timer") { k.Kids.Add(new Laid { N = c }); continue; }
+                    if (c.Kind is "key" or "timer") { result.Kids.Add(new Laid { N = c }); continue; }
                     // Each child gets only the major-axis space left after earlier children and
                     // their spacing, clamped at zero, so later children see less room; the minor
                     // axis always offers the full inner size.
                     var kid = Lay(c, vert ? innerAW : Math.Max(0, innerAW - major),
                         vert ? Math.Max(0, innerAH - major) : innerAH, button);
-                    k.Kids.Add(kid);
+                    result.Kids.Add(kid);
                     major += (vert ? kid.H : kid.W) + spacing;
                     minor = Math.Max(minor, vert ? kid.W : kid.H);
                 }
                 // Removes the spacing added after the last child; e.g. three 20-high children with
                 // spacing 5 give 70. An empty box stays at 0.
                 major = Math.Max(0, major - spacing);
-                k.W = Size(n, 'x', (vert ? minor : major) + Pad(n, "left") + Pad(n, "right"), aw);
-                k.H = Size(n, 'y', (vert ? major : minor) + Pad(n, "top") + Pad(n, "bottom"), ah);
-                var pw = k.W - Pad(n, "left") - Pad(n, "right");
-                var ph = k.H - Pad(n, "top") - Pad(n, "bottom");
+                result.W = Size(n, 'x', (vert ? minor : major) + Pad(n, "left") + Pad(n, "right"), aw);
+                result.H = Size(n, 'y', (vert ? major : minor) + Pad(n, "top") + Pad(n, "bottom"), ah);
+                var pw = result.W - Pad(n, "left") - Pad(n, "right");
+                var ph = result.H - Pad(n, "top") - Pad(n, "bottom");
                 // Second pass: positions along the packing axis, each child placed within the
                 // box's inner area.
                 var cursor = 0f;
-                foreach (var c in k.Kids)
+                foreach (var c in result.Kids)
                 {
                     if (c.N.Kind is "key" or "timer") continue;
                     Place(c, pw, ph, vert, !vert);
@@ -207,18 +207,18 @@ public sealed partial class VnGame : Microsoft.Xna.Framework.Game
                     var child = Place(laid[i], cellW, cellH, false, false);
                     child.X += Pad(n, "left") + col * (cellW + xsp);
                     child.Y += Pad(n, "top") + row * (cellH + ysp);
-                    k.Kids.Add(child);
+                    result.Kids.Add(child);
                 }
-                k.W = Size(n, 'x', cols * cellW + xsp * (cols - 1) + Pad(n, "left") + Pad(n, "right"), aw);
-                k.H = Size(n, 'y', rows * cellH + ysp * (rows - 1) + Pad(n, "top") + Pad(n, "bottom"), ah);
+                result.W = Size(n, 'x', cols * cellW + xsp * (cols - 1) + Pad(n, "left") + Pad(n, "right"), aw);
+                result.H = Size(n, 'y', rows * cellH + ysp * (rows - 1) + Pad(n, "top") + Pad(n, "bottom"), ah);
                 break;
             }
             case "viewport":
             {
-                k.W = Size(n, 'x', aw, aw);
-                k.H = Size(n, 'y', ah, ah);
-                k.Interactive = true;
-                k.Hover = _prevHover.Contains(n.Path);
+                result.W = Size(n, 'x', aw, aw);
+                result.H = Size(n, 'y', ah, ah);
+                result.Interactive = true;
+                result.Hover = _prevHover.Contains(n.Path);
                 // The child lays out at full height so the scroll range is the content's;
                 // the scroll offset shifts it by its current (persistent) amount.
                 float cy = 0;
@@ -226,46 +226,46 @@ public sealed partial class VnGame : Microsoft.Xna.Framework.Game
                 {
                     // The large height lets the child take its natural height, which becomes the
                     // scroll range.
-                    var kid = Lay(c, k.W - Pad(n, "left") - Pad(n, "right"), 100000, button);
-                    kid = Place(kid, k.W - Pad(n, "left") - Pad(n, "right"), 0, true, false);
+                    var kid = Lay(c, result.W - Pad(n, "left") - Pad(n, "right"), 100000, button);
+                    kid = Place(kid, result.W - Pad(n, "left") - Pad(n, "right"), 0, true, false);
                     kid.Y = cy;
                     cy += kid.H;
-                    k.Kids.Add(kid);
+                    result.Kids.Add(kid);
                 }
-                k.ContentH = cy;
+                result.ContentH = cy;
                 var key = n.Path;
                 // The stored offset is created only on first layout, so yinitial never overrides
                 // later scrolling; the base handed to Px is the largest offset, padding included, and
                 // the default is the top.
                 if (!_scroll.ContainsKey(key))
-                    _scroll[key] = Px(n.Get("yinitial"), MathF.Max(0, cy - (k.H - Pad(n, "top") - Pad(n, "bottom"))), 0);
+                    _scroll[key] = Px(n.Get("yinitial"), MathF.Max(0, cy - (result.H - Pad(n, "top") - Pad(n, "bottom"))), 0);
                 // The offset is clamped every frame against content height minus the inner height,
                 // so shrunk content never leaves a stale offset; e.g. content 900, height 400,
                 // padding 10+10 gives a maximum of 520.
-                var s = Math.Clamp(_scroll[key], 0, MathF.Max(0, cy - (k.H - Pad(n, "top") - Pad(n, "bottom"))));
+                var s = Math.Clamp(_scroll[key], 0, MathF.Max(0, cy - (result.H - Pad(n, "top") - Pad(n, "bottom"))));
                 _scroll[key] = s;
                 // Content moves up by the scroll offset, so a positive offset shows lower content.
-                foreach (var kid in k.Kids) { kid.X += Pad(n, "left"); kid.Y += Pad(n, "top") - s; }
+                foreach (var kid in result.Kids) { kid.X += Pad(n, "left"); kid.Y += Pad(n, "top") - s; }
                 break;
             }
             case "imagemap":
             {
                 // Sized by its ground image; hotspots sit on it at their rectangles.
                 var ground = Img(n.Get("ground")) ?? Img(n.Get("idle"));
-                k.W = Size(n, 'x', ground?.Tex.Width ?? aw, aw);
-                k.H = Size(n, 'y', ground?.Tex.Height ?? ah, ah);
+                result.W = Size(n, 'x', ground?.Tex.Width ?? aw, aw);
+                result.H = Size(n, 'y', ground?.Tex.Height ?? ah, ah);
                 foreach (var c in n.Children)
                 {
-                    if (c.Kind != "hotspot") k.Kids.Add(Place(Lay(c, k.W, k.H, button), k.W, k.H, false, false));
+                    if (c.Kind != "hotspot") result.Kids.Add(Place(Lay(c, result.W, result.H, button), result.W, result.H, false, false));
                     else
                     {
-                        var hk = Lay(c, k.W, k.H, null);
+                        var hk = Lay(c, result.W, result.H, null);
                         // The rectangle is [x, y, w, h]; with no list the hotspot gets a zero box,
                         // and a list shorter than four keeps its laid-out box.
                         var r = c.Args.Count > 0 && c.Args[0] is List<object> ra
                             ? ra.Select(x => Num(x, 0)).ToArray() : new float[4];
                         if (r.Length >= 4) { hk.X = r[0]; hk.Y = r[1]; hk.W = r[2]; hk.H = r[3]; }
-                        k.Kids.Add(hk);
+                        result.Kids.Add(hk);
                     }
                 }
                 break;
@@ -273,8 +273,8 @@ public sealed partial class VnGame : Microsoft.Xna.Framework.Game
             case "mousearea":
             {
                 // Invisible; fills its parent.
-                k.W = Size(n, 'x', aw, aw);
-                k.H = Size(n, 'y', ah, ah);
+                result.W = Size(n, 'x', aw, aw);
+                result.H = Size(n, 'y', ah, ah);
                 break;
             }
             case "key":
@@ -286,29 +286,29 @@ public sealed partial class VnGame : Microsoft.Xna.Framework.Game
                 var packFixed = n.Kind is "fixed" or "side";
                 var laid = n.Children.Select(c => Lay(c, innerAW, innerAH, button)).ToList();
                 // Children overlap here, so the content size is the largest child, not a sum.
-                float cw = laid.Count == 0 ? 0 : laid.Max(k => k.W), chh = laid.Count == 0 ? 0 : laid.Max(k => k.H);
+                float contentW = laid.Count == 0 ? 0 : laid.Max(k => k.W), contentH = laid.Count == 0 ? 0 : laid.Max(k => k.H);
                 // A button with no content takes its background image's size.
                 if (n.Kind == "button" && n.Children.Count == 0 && Img(Styled("background")) is { } bg)
-                { cw = bg.Tex.Width; chh = bg.Tex.Height; }
+                { contentW = bg.Tex.Width; contentH = bg.Tex.Height; }
                 // Fixed and side always take the full available size, ignoring their children.
-                k.W = Size(n, 'x', packFixed ? aw : cw + Pad(n, "left") + Pad(n, "right"), aw);
-                k.H = Size(n, 'y', packFixed ? ah : chh + Pad(n, "top") + Pad(n, "bottom"), ah);
+                result.W = Size(n, 'x', packFixed ? aw : contentW + Pad(n, "left") + Pad(n, "right"), aw);
+                result.H = Size(n, 'y', packFixed ? ah : contentH + Pad(n, "top") + Pad(n, "bottom"), ah);
                 foreach (var c in laid)
                 {
                     if (c.N.Kind is not ("key" or "timer"))
                     {
-                        Place(c, k.W - Pad(n, "left") - Pad(n, "right"),
-                            k.H - Pad(n, "top") - Pad(n, "bottom"), false, false);
+                        Place(c, result.W - Pad(n, "left") - Pad(n, "right"),
+                            result.H - Pad(n, "top") - Pad(n, "bottom"), false, false);
                         c.X += Pad(n, "left");
                         c.Y += Pad(n, "top");
                     }
                     // Key and timer children are still kept, unplaced, so they remain in the tree.
-                    k.Kids.Add(c);
+                    result.Kids.Add(c);
                 }
                 break;
             }
         }
-        return k;
+        return result;
     }
 
     /// <summary>A screen action's selection, read from the engine's own preference and
@@ -446,39 +446,39 @@ public sealed partial class VnGame : Microsoft.Xna.Framework.Game
     /// font, bold, italic, underline, strikethrough, kerning and outline colour wrap the
     /// text, while size and colour are layout parameters. Style changes between frames
     /// are picked up through the cache key.</summary>
-    private RichText LayoutText(UiNode n, string text, float width, Func<string, object?> state)
+    private RichText LayoutText(UiNode n, string text, float width, Func<string, object?> style)
     {
-        float size = Num(state("size"), Theme.TextSize);
-        var color = Col(state("color")) ?? Theme.Text;
+        float size = Num(style("size"), Theme.TextSize);
+        var color = Col(style("color")) ?? Theme.Text;
         string pre = "", post = "";
         // Openers append and closers prepend, so tags nest correctly: bold then italic gives
         // "{b}{i}text{/i}{/b}".
         void Wrap(string open, string close) { pre += open; post = close + post; }
-        if (state("font") is string font && font.Length > 0) Wrap("{font=" + font + "}", "{/font}");
-        if (Values.Truthy(state("bold"))) Wrap("{b}", "{/b}");
-        if (Values.Truthy(state("italic"))) Wrap("{i}", "{/i}");
-        if (Values.Truthy(state("underline"))) Wrap("{u}", "{/u}");
-        if (Values.Truthy(state("strikethrough"))) Wrap("{s}", "{/s}");
+        if (style("font") is string font && font.Length > 0) Wrap("{font=" + font + "}", "{/font}");
+        if (Values.Truthy(style("bold"))) Wrap("{b}", "{/b}");
+        if (Values.Truthy(style("italic"))) Wrap("{i}", "{/i}");
+        if (Values.Truthy(style("underline"))) Wrap("{u}", "{/u}");
+        if (Values.Truthy(style("strikethrough"))) Wrap("{s}", "{/s}");
         // The authored kerning is the rendered value.
-        float ken = Num(state("kerning"), 0);
+        float ken = Num(style("kerning"), 0);
         // Invariant culture keeps "." as the decimal separator in the tag, whatever the locale.
         if (ken != 0) Wrap("{k=" + ken.ToString(System.Globalization.CultureInfo.InvariantCulture) + "}", "{/k}");
-        if (state("outlines") is List<object> outl && outl.Count > 0
+        if (style("outlines") is List<object> outl && outl.Count > 0
             && outl[0] is List<object> o && o.Count > 1 && o[1] is string oc)
             Wrap("{outlinecolor=" + oc + "}", "{/outlinecolor}");
-        else if (state("outline_color") is string oc2)
+        else if (style("outline_color") is string oc2)
             Wrap("{outlinecolor=" + oc2 + "}", "{/outlinecolor}");
         var layoutText = pre + text + post;
         var key = $"{layoutText}\u0001{width:0}\u0001{size}\u0001{color.PackedValue}";
         if (_textCache.TryGetValue(key, out var hit)) return hit;
-        RichText rt;
+        RichText layout;
         // Width is never below 10, so a collapsed parent still lays out text.
-        try { rt = RichText.Layout(layoutText, Math.Max(10, width), size, color, _assets, name => Img(name)?.Tex, int.MaxValue); }
+        try { layout = RichText.Layout(layoutText, Math.Max(10, width), size, color, _assets, name => Img(name)?.Tex, int.MaxValue); }
         // A literal `{` that the caller didn't escape reads as an unknown tag; fall back to
         // the raw text rather than failing the whole frame.
-        catch (Exception) { rt = RichText.Layout(text.Replace("{", "{{"), Math.Max(10, width), size, color, _assets, _ => null, int.MaxValue); }
-        _textCache[key] = rt;
-        return rt;
+        catch (Exception) { layout = RichText.Layout(text.Replace("{", "{{"), Math.Max(10, width), size, color, _assets, _ => null, int.MaxValue); }
+        _textCache[key] = layout;
+        return layout;
     }
 
     /// <summary>A text's measured width: its single longest line's advance, the measure

@@ -36,7 +36,7 @@ public sealed partial class VnGame : Microsoft.Xna.Framework.Game
             case null: return null;
             case string s when s.StartsWith('#'): return null;   // not an image path
             case string s:
-                LoadedTexture? g = _assets.File_(s) ?? _assets.File_("images/" + s) ?? _assets.Image(s);
+                LoadedTexture? g = _assets.ImageByPath(s) ?? _assets.ImageByPath("images/" + s) ?? _assets.Image(s);
                 // The retry as an image reference happens only while a runtime exists to resolve
                 // it.
                 return g == null ? (_rt != null || _titleRt != null ? Img(new ImageRef(s)) : null)
@@ -46,15 +46,15 @@ public sealed partial class VnGame : Microsoft.Xna.Framework.Game
                 Texture2D? thumb = Thumb(th.Slot);
                 return thumb == null ? null : new ScreenImg(thumb);
             case ImageFile f:                                     // file("path") idle/hover/action
-                LoadedTexture? gf = _assets.File_(f.Path) ?? _assets.File_("images/" + f.Path);
+                LoadedTexture? gf = _assets.ImageByPath(f.Path) ?? _assets.ImageByPath("images/" + f.Path);
                 return gf == null ? null : new ScreenImg(gf.Texture, gf);
             case ImageValue imgVal:                               // references and composites
             {
                 // An image reference that resolves to itself is a plain named
                 // image; everything else is flattened to a texture.
-                var view = ScreenRuntime() ?? _rt;
-                if (view == null) return null;
-                if (imgVal is ImageRef ivRef && view.ResolveName(ivRef.Name) is ImageRef img && img.Name == ivRef.Name)
+                var rt = ScreenRuntime() ?? _rt;
+                if (rt == null) return null;
+                if (imgVal is ImageRef ivRef && rt.ResolveName(ivRef.Name) is ImageRef img && img.Name == ivRef.Name)
                 {
                     LoadedTexture? named = _assets.Image(ivRef.Name);
                     return named == null ? null : new ScreenImg(named.Texture, named);

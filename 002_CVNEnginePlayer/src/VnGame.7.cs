@@ -104,18 +104,18 @@ public sealed partial class VnGame
         {
             // Timers are keyed by the screen's stamp plus node path, so a new stamp starts
             // counting from zero.
-            var clock = s.State.Stamp + ":" + n.Path;
-            var elapsed = (_timers.TryGetValue(clock, out var seen) ? seen : 0) + _frameDt;
+            var timerKey = s.State.Stamp + ":" + n.Path;
+            var elapsed = (_timers.TryGetValue(timerKey, out var seen) ? seen : 0) + _frameDt;
             var delay = Num(n.Args[0], 1);
             if (elapsed >= delay)
             {
                 // A repeating timer keeps the overshoot (delay 1, elapsed 1.2 leaves 0.2); a
                 // one-shot is set to negative infinity so it never fires again.
                 elapsed = Values.Truthy(n.Get("repeat")) ? elapsed - delay : float.NegativeInfinity;
-                _timers[clock] = elapsed;
+                _timers[timerKey] = elapsed;
                 RunScreenAction(s, n.Get("action"));
             }
-            else _timers[clock] = elapsed;
+            else _timers[timerKey] = elapsed;
         }
         // Nested keys and timers are handled too.
         foreach (var kid in l.Kids) KeysAndTimers(kid, s);
@@ -177,7 +177,7 @@ public sealed partial class VnGame
         catch (ScriptRuntimeException ex) { ShowRuntimeError(ex); }
     }
 
-    private Texture2D? GuiImg(string name) => _assets.File_("gui/" + name)?.Texture;
+    private Texture2D? GuiImg(string name) => _assets.ImageByPath("gui/" + name)?.Texture;
 
     private void OpenGameMenu()
     {

@@ -8,7 +8,7 @@ namespace CVNEngine.Player;
 
 public sealed partial class VnGame : Microsoft.Xna.Framework.Game
 {
-    private RichText? _rich => _rich_?.Layout;
+    private RichText? _rich => _sayLayout?.Layout;
     private int TextWidth => (int)(W * 0.66f);
     private RichText MakeRich(SayEvent s)
         => RichText.Layout(s.Text,
@@ -21,9 +21,9 @@ public sealed partial class VnGame : Microsoft.Xna.Framework.Game
         _stopsPassed = 0;
         _stopTimer = 0;
         _noWaitFired = false;
-        if (s is null) { _rich_ = null; return; }
+        if (s is null) { _sayLayout = null; return; }
         var r = MakeRich(s);
-        _rich_ = new RichFor(s, r);
+        _sayLayout = new RichFor(s, r);
         if (Environment.GetEnvironmentVariable("VN_TEXT_DEBUG") is not null)
             System.Console.Error.WriteLine($"len={r.Length} stops={r.Stops.Count} :: " +
                 string.Join(" | ", r.Pieces.Select(p => $"{p.Start}:{p.Text}@{p.Pos.X:0},{p.Pos.Y:0}")));
@@ -346,8 +346,8 @@ public sealed partial class VnGame : Microsoft.Xna.Framework.Game
             {
                 var tim = Img(th);
                 // Without a thumb image the thumb is 8 wide and 10 taller than the bar.
-                int tw = tim?.Tex.Width ?? 8, th2 = tim?.Tex.Height ?? r.Height + 10;
-                DrawBack(th, new Rectangle(r.X + filled - tw / 2, r.Y + r.Height / 2 - th2 / 2, tw, th2), alpha);
+                int thumbW = tim?.Tex.Width ?? 8, thumbH = tim?.Tex.Height ?? r.Height + 10;
+                DrawBack(th, new Rectangle(r.X + filled - thumbW / 2, r.Y + r.Height / 2 - thumbH / 2, thumbW, thumbH), alpha);
             }
         }
 

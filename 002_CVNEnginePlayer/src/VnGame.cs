@@ -119,8 +119,8 @@ public sealed partial class VnGame : Microsoft.Xna.Framework.Game
     private Matrix _batchMatrix = Matrix.Identity;
     private readonly List<LaidScreen> _laidScreens = [];
     private readonly Dictionary<string, ScreenState> _transientScreens = [];
-    // Dur: the screen is fading in; otherwise ExitLaid, its last layout, fades out. Want is the length in seconds.
-    private readonly Dictionary<ScreenState, (bool Dur, float Elapsed, float Want, LaidScreen? ExitLaid)> _screenFades = [];
+    // FadingIn: the screen is fading in; otherwise ExitLaid, its last layout, fades out. Duration is the length in seconds.
+    private readonly Dictionary<ScreenState, (bool FadingIn, float Elapsed, float Duration, LaidScreen? ExitLaid)> _screenFades = [];
     private readonly HashSet<string> _hoverPaths = [];
     private readonly HashSet<string> _prevHover = [];
     private readonly Dictionary<string, float> _hoverSince = [];
@@ -138,7 +138,7 @@ public sealed partial class VnGame : Microsoft.Xna.Framework.Game
     private DragState? _drag;
     private int _raiseCounter;
     private static readonly RasterizerState Scissor = new() { ScissorTestEnable = true };
-    private RichFor? _rich_;
+    private RichFor? _sayLayout;
     private int _stopsPassed;
     private float _stopTimer;
     private bool _noWaitFired;

@@ -90,19 +90,19 @@ public sealed partial class VnGame
     void DrawSlots(bool save)
     {
         Rectangle area = MenuPage();
-        const int cols = 3, rows = 2, gap = 24, text = 64;
+        const int cols = 3, rows = 2, gap = 24, captionH = 64;
         float size = Theme.ButtonSize;
         int colW = (area.Width - gap * (cols - 1)) / cols;
         // The picture keeps the 16:9 of the thumbnails and shrinks until two rows and the page
         // links fit.
-        int thumbH = Math.Min((colW - 16) * 9 / 16, (area.Height - (int)(size * 2) - gap * (rows - 1)) / rows - text - 16);
+        int thumbH = Math.Min((colW - 16) * 9 / 16, (area.Height - (int)(size * 2) - gap * (rows - 1)) / rows - captionH - 16);
         int thumbW = thumbH * 16 / 9;
         for (int i = 0; i < cols * rows; i++)
         {
             string slot = FileSlots.Slot(i + 1);
             SaveInfo? info = FileSlots.Info(slot);
             Rectangle cell = new(area.X + i % cols * (colW + gap) + (colW - thumbW - 16) / 2,
-                area.Y + i / cols * (thumbH + text + 16 + gap), thumbW + 16, thumbH + text + 16);
+                area.Y + i / cols * (thumbH + captionH + 16 + gap), thumbW + 16, thumbH + captionH + 16);
             // An empty slot can be saved into but not loaded from.
             bool hot = (save || info != null) && _ui.Hover(cell);
             _ui.Round(cell, hot ? Theme.SurfaceHover : Theme.Surface, 0.9f);
@@ -315,7 +315,7 @@ public sealed partial class VnGame
     {
         if (_assets.Image(name) is { } tex) return tex.Texture;
         if (_project.Program?.Images.TryGetValue(name, out ImageStmt? def) == true && def.Value is LiteralExpr { Value: string path })
-            return (_assets.File_(path) ?? _assets.File_("images/" + path))?.Texture;
+            return (_assets.ImageByPath(path) ?? _assets.ImageByPath("images/" + path))?.Texture;
         return null;
     }
 
@@ -389,7 +389,7 @@ public sealed partial class VnGame
             }
             // The entry being said uses the live layout so that it reveals at the current reveal
             // position.
-            RichText rich = shown && current == _rich_?.Say ? _rich_.Layout : NvlRich(entry);
+            RichText rich = shown && current == _sayLayout?.Say ? _sayLayout.Layout : NvlRich(entry);
             string? link = rich.Draw(_batch, _assets.Pixel, new Vector2(NvlTextX(entry.Speaker), y),
                 shown ? _reveal : rich.Length, _ui.Mouse, Theme.Accent);
             if (link != null)
