@@ -254,12 +254,11 @@ public sealed class AudioMixer : IDisposable
         if (!t.Draining)
         {
             // Keep ~150 ms queued on the instance.
-            const int smallChunk = ChunkMs;
             // Three pending buffers of 50 ms each make about 150 ms queued ahead.
             while (t.Inst.PendingBufferCount < 3)
             {
                 // For example, 44100 Hz gives 2205 frames, which is 4410 floats in stereo.
-                int frames = t.Src.SampleRate * smallChunk / 1000;
+                int frames = t.Src.SampleRate * ChunkMs / 1000;
                 var buf = new float[frames * t.Src.Channels];
                 int read = t.Src.Read(buf);
                 // Feeding stops once the source is done; the track ends once the instance has no

@@ -116,7 +116,7 @@ public sealed class GameAssets : IDisposable
             byte a = d[i * 4 + 3];
             alpha[i] = a;
             // Premultiplied, as SpriteBatch's alpha blend expects: (200, 100, 50, 128) becomes (100, 50, 25, 128).
-            pixels[i] = new Color(d[i * 4] * a / 255, d[i * 4 + 1] * a / 255, d[i * 4 + 2] * a / 255, (int)a);
+            pixels[i] = new Color(d[i * 4] * a / 255, d[i * 4 + 1] * a / 255, d[i * 4 + 2] * a / 255, a);
         }
         var tex = new Texture2D(_gd, img.Width, img.Height);
         tex.SetData(pixels);

@@ -778,7 +778,7 @@ public sealed class LauncherGame : Microsoft.Xna.Framework.Game
     {
         // col = (1550 - 550 - 50) / 2 = 475 and col2 = 550 + 475 + 50 = 1075: two equal columns
         // with a 50 px gap.
-        int x = 550, right = 1550, col = (right - x - 50) / 2, col2 = x + col + 50;
+        int x = SideW + 50, right = W - 50, col = (right - x - 50) / 2, col2 = x + col + 50;
         var p = Selected;
         if (p == null) { _ui.Text("Create a project to get started.", new Vector2(x, 50), 28, Theme.Dim); return; }
         var hasIcon = ProjectIcon(p) != null;
@@ -1136,7 +1136,7 @@ public sealed class LauncherGame : Microsoft.Xna.Framework.Game
             var desc = _ui.Wrap(pl.Description, 20, right - x - 20).FirstOrDefault() ?? "";
             _ui.Text(desc, new Vector2(x + 4, py + 34), 20, Theme.Dim);
             if (pl.Usage != "") _ui.Mono(pl.Usage, new Vector2(x + 4, py + 62), 16, Theme.Dim * 0.85f);
-            // Right-aligned, so the same button is in the same place in every row. Left-stacking put the second one where the first had been, and a click landed on whichever was underneath.
+            // Right-aligned, so the same button is in the same place in every row.
             float rx = right;
             // Each button is placed left of the previous one, with a 28 px gap. rx ends up at the
             // left edge of the last button.
@@ -1245,7 +1245,7 @@ public sealed class LauncherGame : Microsoft.Xna.Framework.Game
 
     private void DrawPreferencesPage()
     {
-        int x = 550, right = 1550, col = (right - x - 50) / 2, col2 = x + col + 50;
+        int x = SideW + 50, right = W - 50, col = (right - x - 50) / 2, col2 = x + col + 50;
         _ui.Text("Preferences", new Vector2(x, 40), 32, Theme.Text, true);
         _ui.Rect(new Rectangle(x, 96, right - x, 1), Theme.Dim, 0.35f);
         float top = 124;
@@ -1366,7 +1366,7 @@ public sealed class LauncherGame : Microsoft.Xna.Framework.Game
             {
                 var c = pixels[i];
                 // Integer maths: (200, 100, 50, 128) becomes (100, 50, 25, 128).
-                pixels[i] = new Color(c.R * c.A / 255, c.G * c.A / 255, c.B * c.A / 255, (int)c.A);
+                pixels[i] = new Color(c.R * c.A / 255, c.G * c.A / 255, c.B * c.A / 255, c.A);
             }
             tex.SetData(pixels);
         }

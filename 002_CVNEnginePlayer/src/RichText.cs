@@ -10,16 +10,16 @@ namespace CVNEngine.Player
 {
     /// <summary>Laid-out in-game text (RPGM TextCore parity).  Build once with
     /// <see cref="Layout"/>; draw it (possibly partially) each frame.  Images
-    /// decode on the game thread, so <c>\image</c> loads are resolved through a
+    /// decode on the game thread, so <c>{image}</c> loads are resolved through a
     /// callback at build time.</summary>
     public sealed class RichText
     {
         public List<Piece> Pieces { get; } = new();
         public List<Stop> Stops { get; } = new();      // after shown char i → stop
-        public List<float> Cps { get; } = new();       // per shown char (\cps)
+        public List<float> Cps { get; } = new();       // per shown char ({cps})
         public int Length { get; private set; }        // shown-character count
         /// <summary>
-        /// -1 means no \fast tag appeared.
+        /// -1 means no {fast} tag appeared.
         /// </summary>
         public int FastAt { get; private set; } = -1;  // first char the skip forces
         public bool NoWait { get; private set; }
@@ -27,7 +27,7 @@ namespace CVNEngine.Player
         public float Height { get; private set; }
 
         /// <summary>A whole quad, visible or not (empty text for an image).
-        /// <c>Outline</c> is the \outlinecolor colour: each glyph is
+        /// <c>Outline</c> is the {outlinecolor} colour: each glyph is
         /// drawn eight times shifted by a sixteenth of its size (at least a pixel).</summary>
         public sealed record Piece(string Text, Vector2 Pos, ScaledFont? Font, float Size,
             Color Color, float Alpha, bool Underline, bool Strike, Color? Outline,
@@ -39,11 +39,11 @@ namespace CVNEngine.Player
             public int Length => Image != null ? 1 : Text.Length;
             public float Width(float extra = 0) =>
                 Image != null ? ImageSize.X
-                : Font!.Value.MeasureString(Text).X + Kerning * Text.Length;   // plus \k
+                : Font!.Value.MeasureString(Text).X + Kerning * Text.Length;   // plus {k}
         }
 
         /// <summary>
-        /// An explicit \font overrides the bold and italic family choice.
+        /// An explicit {font} overrides the bold and italic family choice.
         /// </summary>
         private static ScaledFont FontFor(Style s, GameAssets a) =>
             a.Get(s.Font ?? (s.B && s.I ? a.BoldItalicFonts
@@ -66,7 +66,7 @@ namespace CVNEngine.Player
             {
                 // Ruby text becomes a single atom that WidthOf sizes at 0, so it never wraps and
                 // takes no horizontal room.
-                if (st.Rt > 0)                        // inside \rt: one unbreakable run
+                if (st.Rt > 0)                        // inside {rt}: one unbreakable run
                 {
                     atoms.Add(new Atom(s, st, idx, false, false, null, 0, 0));
                     for (int k = 0; k < s.Length; k++) rt.Cps.Add(st.Cps);
@@ -93,7 +93,7 @@ namespace CVNEngine.Player
                 : a.HSpace > 0 ? a.HSpace : FontFor(a.Style, assets).MeasureString(a.Text).X + a.Style.K * a.Text.Length;
 
             var lines = new List<List<(Atom A, float W)>>();
-            var extraV = new List<float>();                  // per line: \vspace before it
+            var extraV = new List<float>();                  // per line: {vspace} before it
             var line = new List<(Atom A, float W)>();
             float x = 0, pendingV = 0;
             void EndLine() { lines.Add(line); extraV.Add(pendingV); pendingV = 0; line = new(); x = 0; }
@@ -131,7 +131,7 @@ namespace CVNEngine.Player
                         st.Rb = ++rbCount;
                         break;
                     case "rt":   // ruby text: small, placed over the matching base group
-                        // \rt pairs with the most recent \rb id; with no \rb yet it takes id 1,
+                        // {rt} pairs with the most recent {rb} id; with no {rb} yet it takes id 1,
                         // which then usually has no span and falls back to the current x.
                         st.Rt = Math.Max(1, rbCount);
                         st.Size *= 0.5f;
@@ -165,11 +165,11 @@ namespace CVNEngine.Player
                         st.K = Relative(tag.Value, st.K);
                         break;
                     case "font":
-                        // \font with no value goes back to the family chosen by bold and italic.
+                        // {font} with no value goes back to the family chosen by bold and italic.
                         st.Font = tag.Value == null ? null : assets.FontFile(tag.Value);
                         break;
                     case "a":
-                        // A valueless \a still gives a non-null link, so the text is underlined
+                        // A valueless {a} still gives a non-null link, so the text is underlined
                         // and can be hovered.
                         st.Link = tag.Value ?? "";
                         break;
@@ -183,7 +183,7 @@ namespace CVNEngine.Player
                             break;
                         }
                     case "w":
-                        // A \w stop uses no character slot; Seconds is null when the tag has no
+                        // A {w} stop uses no character slot; Seconds is null when the tag has no
                         // value and 0 when the value does not parse.
                         rt.Stops.Add(new Stop(idx, tag.Value != null ? Num(tag.Value, 0) : null));
                         break;
@@ -199,7 +199,7 @@ namespace CVNEngine.Player
                         rt.FastAt = idx;
                         break;
                     case "done":
-                        // Everything after \done is discarded, and Length counts only the
+                        // Everything after {done} is discarded, and Length counts only the
                         // characters before it.
                         done = true;
                         break;
@@ -229,14 +229,14 @@ namespace CVNEngine.Player
                 var a = atoms[ai];
                 if (a.Break)
                 {
-                    // A \vspace arriving on an empty line ends nothing; otherwise it ends the
+                    // A {vspace} arriving on an empty line ends nothing; otherwise it ends the
                     // current line like \n, first, so its height goes before the next line.
                     if (a.VSpace == 0 || line.Count > 0) EndLine();
-                    pendingV += a.VSpace;              // \vspace grows the next line (RPGM)
+                    pendingV += a.VSpace;              // {vspace} grows the next line (RPGM)
                     continue;
                 }
                 // Plain spaces are dropped at the start of every line but the first, after wraps
-                // and after explicit breaks alike; \space gaps are kept.
+                // and after explicit breaks alike; {space} gaps are kept.
                 if (a.Space && a.HSpace == 0 && line.Count == 0 && lines.Count > 0) continue; // no leading break space
                 float wordWidth = 0;  // word-wise wrap: fit the next whole word
                 int j = ai;
@@ -259,24 +259,24 @@ namespace CVNEngine.Player
             // There is always at least one line, so even empty text has a height of size * 1.4.
             if (line.Count > 0 || lines.Count == 0) EndLine();
 
-            // emit pieces.  Ruby: each \rb base group spans its
-            // characters; the matching \rt phrase is centred over that span.
+            // emit pieces.  Ruby: each {rb} base group spans its
+            // characters; the matching {rt} phrase is centred over that span.
             float yy = 0;
             for (int li = 0; li < lines.Count; li++)
             {
                 var row = lines[li];
                 // Ruby is excluded from the line height; an empty line uses the base size.
                 float h = row.Count == 0 ? size : row.Where(p => p.A.Style.Rt == 0).Select(p => p.A.Style.Size).DefaultIfEmpty(size).Max();
-                yy += extraV[li];                         // \vspace line spacing
-                // The ruby row is reserved above the line: with an \rt at size 12, 13.8 pixels are
+                yy += extraV[li];                         // {vspace} line spacing
+                // The ruby row is reserved above the line: with an {rt} at size 12, 13.8 pixels are
                 // added.
                 float rh = row.Where(p => p.A.Style.Rt > 0).Select(p => p.A.Style.Size * 1.15f).DefaultIfEmpty(0).Max();
                 yy += rh;
                 float xx = 0;
-                var span = new Dictionary<int, (float X0, float X1)>();  // \rb id → x extent
+                var span = new Dictionary<int, (float X0, float X1)>();  // {rb} id → x extent
                 foreach (var (a, w0) in row) if (a.Style.Rb > 0 && a.Style.Rt == 0)
                     {
-                        // Atoms are matched by reference, and every atom sharing an \rb id on this
+                        // Atoms are matched by reference, and every atom sharing an {rb} id on this
                         // row widens that id's span.
                         float before = row.TakeWhile(p => !ReferenceEquals(p.A, a)).Sum(p => p.W);
                         span[a.Style.Rb] = span.TryGetValue(a.Style.Rb, out var e) ? (Math.Min(e.X0, before), Math.Max(e.X1, before + w0)) : (before, before + w0);
@@ -331,7 +331,7 @@ namespace CVNEngine.Player
                  : Num(v, current);
         }
 
-        /// <summary>\color takes a hex string "#RGB", "#RGBA", "#RRGGBB" or "#RRGGBBAA".</summary>
+        /// <summary>{color} takes a hex string "#RGB", "#RGBA", "#RRGGBB" or "#RRGGBBAA".</summary>
         public static Color? ParseColor(string? hex)
         {
             if (string.IsNullOrEmpty(hex) || hex[0] != '#') return null;
@@ -400,7 +400,7 @@ namespace CVNEngine.Player
                             if (ox != 0 || oy != 0)
                                 DrawRun(batch, p, s, pos + new Vector2(ox * o, oy * o), oc * a);
                 }
-                // Per-character advance adds \k on top of the measured glyphs.
+                // Per-character advance adds {k} on top of the measured glyphs.
                 float advanced = DrawRun(batch, p, s, pos, col);
                 // The width is the advance of the revealed text, so the underline grows with the
                 // reveal. Its thickness is Size / 18, at least 1 pixel.
@@ -414,10 +414,10 @@ namespace CVNEngine.Player
             return hovered;
         }
 
-        /// <summary>Draws a run with \k spacing; returns the advance.</summary>
+        /// <summary>Draws a run with {k} spacing; returns the advance.</summary>
         static float DrawRun(SpriteBatch batch, Piece p, string text, Vector2 pos, Color color)
         {
-            // With no \k, the whole run is drawn in one call; otherwise each character is drawn
+            // With no {k}, the whole run is drawn in one call; otherwise each character is drawn
             // and measured on its own.
             if (p.Kerning == 0)
             {

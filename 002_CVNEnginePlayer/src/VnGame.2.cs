@@ -130,8 +130,8 @@ public sealed partial class VnGame : Microsoft.Xna.Framework.Game
                 // The first choice shown is taken.
                 Guard(() => menu.Choices.Count > 0 ? _rt.Choose(menu.Choices[0].Index) : _rt.Continue());
                 break;
-            case MapEvent:
-                Guard(() => _rt.PickArea((_ev as MapEvent).Areas.First(a => a.Available).Id));
+            case MapEvent map:
+                Guard(() => _rt.PickArea(map.Areas.First(a => a.Available).Id));
                 break;
             case HotspotEvent:
                 Guard(_rt.ClickHotspot);
@@ -414,7 +414,6 @@ public sealed partial class VnGame : Microsoft.Xna.Framework.Game
 
         // The text column sits at a fixed share of the width.
         int textInsetX = box.X + (int)(W * 0.17f);
-        int textInsetR = (int)(W * 0.66f);
         float y = box.Y + 28;
         if (s.Name != null)
         {
@@ -440,7 +439,7 @@ public sealed partial class VnGame : Microsoft.Xna.Framework.Game
         }
         // Auto mode is marked once the line has landed.
         if (_ev is SayEvent && revealed >= rich.Length && _auto)
-            _ui.Text("auto", new Vector2(textInsetX + textInsetR - 50, box.Bottom - 84), Theme.SmallSize - 4, Theme.Dim);
+            _ui.Text("auto", new Vector2(textInsetX + TextWidth - 50, box.Bottom - 84), Theme.SmallSize - 4, Theme.Dim);
     }
 
     private static Color? ParseColor(string hex)

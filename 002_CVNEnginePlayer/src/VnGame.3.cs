@@ -157,14 +157,14 @@ public sealed partial class VnGame : Microsoft.Xna.Framework.Game
     void DrawScene()
     {
         if (_rt == null || _mode == Mode.Title || (_mode == Mode.Error && _rt.Current == null)) return;
-        // 地图事件：只画地图底图。
+        // A map event draws only the map's picture.
         if (_ev is MapEvent me)
         {
             var img = _assets.ImageByPath(me.Map.Image);
             if (img != null) _batch.Draw(img.Texture, new Rectangle(0, 0, W, H), Color.White);
             return;
         }
-        // 商店事件：背景图 + Scene 上的商品 sprite
+        // A shop event draws its background, then the item sprites of the scene.
         var bgShop = (_ev as ShopEvent)?.Shop.Background;
         if (bgShop != null)
         {
@@ -186,7 +186,7 @@ public sealed partial class VnGame : Microsoft.Xna.Framework.Game
         {
             foreach (var s in _rt.SpritesInOrder(layer))
             {
-                if (bgShop != null && s.Tag == "bg") continue;   // 商店背景已单独画过
+                if (bgShop != null && s.Tag == "bg") continue;   // the shop background was drawn already
                 TransformProps tp;
                 // A runtime error abandons the whole frame, and _drawn keeps the previous frame's
                 // positions.
@@ -207,12 +207,12 @@ public sealed partial class VnGame : Microsoft.Xna.Framework.Game
                 }
                 Draw(cmd);
             }
-            // 搬场离场：旧位置此时还没被抹掉 —— 这正是 move 效果的核心。
+            // Sprites leaving in a move are drawn from their old places, which haven't been cleared yet: that is the move effect.
             if (mv != null)
                 foreach (var (key, cmd) in _moveFrom)
                     if (key.StartsWith(layer + "/") && !drawn.ContainsKey(key) && mv.Leave != null)
                         Draw(cmd with { Center = Vector2.Lerp(cmd.Center, Offscreen(cmd, mv.Leave), mp) });
-            // 同层消失中的旧 sprite：按它自己的进度画 "hide" 缓动。
+            // Old sprites of this layer that are still hiding are drawn with their own "hide" progress.
             foreach (var g in _ghosts.Where(g => g.Sprite.Layer == layer).ToList())
             {
                 var (gp, done) = _rt.ComputeTransform(g.Sprite, _clock - g.Start, "hide");
@@ -283,13 +283,13 @@ public sealed partial class VnGame : Microsoft.Xna.Framework.Game
                 string marked = txt.Font != null ? $"{{font={txt.Font}}}{txt.Text}{{/font}}" : txt.Text;
                 // The fallback doubles "{" so tags that failed to lay out show as literal text.
                 var rich = LayoutOrFallback(
-                    () => RichText.Layout(marked, (float)(W - 80), (float)txt.Size, RichText.ParseColor(txt.Color) ?? Color.White, _assets, p => Flatten(rt.ResolveName(p), t, depth + 1)?.Tex),
-                    () => RichText.Layout(txt.Text.Replace("{", "{{"), (float)(W - 80), (float)txt.Size, RichText.ParseColor(txt.Color) ?? Color.White, _assets, _ => null));
+                    () => RichText.Layout(marked, W - 80, (float)txt.Size, RichText.ParseColor(txt.Color) ?? Color.White, _assets, p => Flatten(rt.ResolveName(p), t, depth + 1)?.Tex),
+                    () => RichText.Layout(txt.Text.Replace("{", "{{"), W - 80, (float)txt.Size, RichText.ParseColor(txt.Color) ?? Color.White, _assets, _ => null));
                 float rw = RichWidth(rich);
                 AlignText(rich, rw, 0.5f);
                 // There are 4 pixels of padding for width. Height is at least 1.4 times the font
                 // size. Drawn once into the cache, so no mouse position: no link shows hovered.
-                var tex = Cached(key, Math.Max(1, (int)rw + 4), Math.Max(1, (int)Math.Max((double)rich.Height, txt.Size * 1.4)), () => rich.Draw(_batch, _assets.Pixel, Vector2.Zero, float.MaxValue, new Vector2(float.NaN), Theme.Accent));
+                var tex = Cached(key, Math.Max(1, (int)rw + 4), Math.Max(1, (int)Math.Max(rich.Height, txt.Size * 1.4)), () => rich.Draw(_batch, _assets.Pixel, Vector2.Zero, float.MaxValue, new Vector2(float.NaN), Theme.Accent));
                 return new Flat(tex, null);
             }
             case ImageComposite comp:
@@ -405,7 +405,7 @@ public sealed partial class VnGame : Microsoft.Xna.Framework.Game
         // dropped.
         if (e.Key == Keys.Back) { _backTyped = true; return; }
         if (e.Key == Keys.Enter) { _enterTyped = true; return; }
-        if (!char.IsControl(e.Character)) _typed = (_typed ?? "") + e.Character;
+        if (!char.IsControl(e.Character)) _typed += e.Character;
     }
     bool HasScreen(string name) => _project.Program?.Screens.ContainsKey(name) ?? false;
 }

@@ -128,7 +128,7 @@ namespace CVNEngine.Player
                     // skipped.
                     say = null;
                 }
-                else if ((_ev as SayEvent) is { Nvl: true } || InNvl)
+                else if (_ev is SayEvent { Nvl: true } || InNvl)
                     say = null;                                           // NVL `n` lines hide the classic text box
                 if (say != null && HasScreen("say"))
                     stack.Add((Transient("say", new List<object> { say.Name, say.Text }, 0), null));

@@ -132,7 +132,7 @@ public sealed partial class VnGame : Microsoft.Xna.Framework.Game
                 result.W = Size(n, 'x', RichWidth(result.Text), aw);
                 // The box is at least 1.3 times the font size, 44.2 at the default 34, so an empty
                 // input keeps its height.
-                result.H = Size(n, 'y', Math.Max(result.Text.Height, Num(n.Get("size"), 34) * 1.3f), ah);
+                result.H = Size(n, 'y', Math.Max(result.Text.Height, Num(n.Get("size"), Theme.TextSize) * 1.3f), ah);
                 break;
             }
             case "vbox":

@@ -24,7 +24,7 @@ public sealed partial class VnGame
                 // preference starts from 0.
                 SetPreferenceValue(p, Math.Clamp((PreferenceBar(action.Text(0)) ?? 0f) + _ui.BarStep * 0.05f, 0f, 1f));
             }
-            else if (s.Rt.ReadBarValue(target) is var cv && cv is { } cur)
+            else if (s.Rt.ReadBarValue(target) is { } cur)
             {
                 // Without a numeric "step", one step is a twentieth of the maximum, so a bar with
                 // max 100 moves by 5.
@@ -51,7 +51,7 @@ public sealed partial class VnGame
             return;
         }
         // The value is not snapped to "step"; f = 0.3 on max 50 writes 15.
-        if (s.Rt.ReadBarValue(target2) is var cv2 && cv2 is { } cur2) s.Rt.WriteBarValue(target2, f * cur2.Max);
+        if (s.Rt.ReadBarValue(target2) is { } cur2) s.Rt.WriteBarValue(target2, f * cur2.Max);
         if (bar.N.Get("changed") is { } ch2) RunScreenAction(s, ch2);
     }
 
@@ -84,8 +84,7 @@ public sealed partial class VnGame
         if (_enterTyped && node.Id == "input" && _ev is InputEvent)
         {
             _inputText.Remove(node.Path);
-            var answer = text;
-            Guard(() => _rt.SubmitInput(answer));
+            Guard(() => _rt.SubmitInput(text));
         }
         else if (_enterTyped && s.Rt.Current is ScreenEvent)
             RunScreenAction(s, new ScreenAction("Return", new List<object> { text }, new Dictionary<string, object>()));

@@ -56,7 +56,7 @@ public sealed partial class VnGame : Microsoft.Xna.Framework.Game
             float speed = l.Cps.Count == 0 ? 0 : l.Cps[i];
             // A positive entry is an absolute rate, a negative one multiplies the player's speed
             // (-2 at a speed of 40 gives 80 cps), and 0 uses the player's speed.
-            float cps = speed > 0 ? speed! : speed < 0 ? _settings.TextSpeed * -speed! : _settings.TextSpeed;
+            float cps = speed > 0 ? speed : speed < 0 ? _settings.TextSpeed * -speed : _settings.TextSpeed;
             _reveal = Math.Min(limit, _reveal + dt * cps);
             return;
         }
@@ -102,7 +102,7 @@ public sealed partial class VnGame : Microsoft.Xna.Framework.Game
         Guard(() => _rt.Hyperlink(target));
     }
 
-    #region screen language trees (04-screen-language)
+    #region screen language trees
 
     /// <summary>
     /// Each entry is at least one line tall (1.3 × text size), even when empty.

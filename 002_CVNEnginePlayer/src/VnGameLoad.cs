@@ -251,10 +251,10 @@ public sealed partial class VnGame
             _builtinInputFor = e;
             _builtinInput = e.Default;
         }
-        string text = _builtinInput!;
+        string text = _builtinInput;
         // Backspace removes one character before this frame's typing is appended.
         if (_backTyped && text.Length > 0) text = text[..^1];
-        foreach (char ch in _typed!)
+        foreach (char ch in _typed)
         {
             if (e.Allow != null && !e.Allow.Contains(ch)) continue;
             if (e.Exclude != null && e.Exclude.Contains(ch)) continue;
@@ -293,7 +293,7 @@ public sealed partial class VnGame
         _ui.Text(e.Prompt, new Vector2(x, ty), Theme.TextSize, Theme.Text);
         ty += Theme.TextSize * 1.6f;
         string masked = e.Mask is { Length: > 0 } mask
-            ? string.Concat(Enumerable.Repeat(mask, _builtinInput!.Length)) : _builtinInput!;
+            ? string.Concat(Enumerable.Repeat(mask, _builtinInput.Length)) : _builtinInput;
         // The caret is on for half a second, then off for half a second.
         _ui.Text(masked + ((int)(Clock * 2) % 2 == 0 ? "|" : ""), new Vector2(x, ty), Theme.TextSize, Theme.Ice);
     }
@@ -356,7 +356,6 @@ public sealed partial class VnGame
 
     void DrawNvl(SayEvent? current, MenuEvent? menu)
     {
-        float Height(LogEntry y) => Math.Max(NvlRich(y).Height, Theme.TextSize * 1.3f);
         Rectangle full = new(0, 0, W, H);
         if (GuiImg("nvl.png") is { } tex)
             _batch.Draw(tex, full, Color.White);
@@ -368,12 +367,12 @@ public sealed partial class VnGame
 
         // Everything that fits, counted from the end back, moves up together once it would not.
         int top = 0;
-        float total = log.Sum(Height) + 22 * Math.Max(0, log.Count - 1);
+        float total = log.Sum(NvlEntryHeight) + 22 * Math.Max(0, log.Count - 1);
         // Drops the oldest entries until the rest, together with room for the menu, fits. The last
         // entry is always kept.
         while (top < log.Count - 1 && total > limit - 40 - menuReserve)
         {
-            total -= Height(log[top]) + 22;
+            total -= NvlEntryHeight(log[top]) + 22;
             top++;
         }
         float y = 40;
@@ -397,7 +396,7 @@ public sealed partial class VnGame
                 _ui.AnyHover = true;
                 if (_ui.Clicked && !_ui.ClickUsed) { _ui.ClickUsed = true; FollowLink(link); }
             }
-            y += Height(entry) + 22;
+            y += NvlEntryHeight(entry) + 22;
         }
         if (menu == null) return;
         y += 10;
@@ -497,8 +496,8 @@ public sealed partial class VnGame
     // transition has reached its level.
     void BuildMaskLevels(TransitionSpec spec)
     {
-        int mw = W / 4; // coarse grid the transition is decided on
-        int mh = H / 4;
+        int mw = W / MaskDiv; // coarse grid the transition is decided on
+        int mh = H / MaskDiv;
         int count = mw * mh;
         float[] levels = new float[count];
 
@@ -547,8 +546,8 @@ public sealed partial class VnGame
     // Updates the mask so that `p` of the cells are visible, with `ramp` as the softness.
     void UpdateMask(float p, float ramp)
     {
-        int mw = W / 4;
-        int mh = H / 4;
+        int mw = W / MaskDiv;
+        int mh = H / MaskDiv;
 
         _mask ??= new Texture2D(GraphicsDevice, mw, mh);
         _maskData ??= new Color[mw * mh];
@@ -587,7 +586,7 @@ public sealed partial class VnGame
         // are drawn onto them.
         GraphicsDevice.SetRenderTargets(previous);
         Begin();
-        Blit(_from!, Vector2.Zero, Color.White);
+        Blit(_from, Vector2.Zero, Color.White);
         Blit(_mix, Vector2.Zero, Color.White);
     }
 
