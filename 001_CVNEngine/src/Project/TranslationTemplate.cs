@@ -18,26 +18,26 @@ public static class TranslationTemplate
     /// </summary>
     private static readonly string[] PlayerWords =
     [
-        // the title screen, the game menu's tabs and the quick menu (VnGame.2.cs)
+        // the title screen, the game menu's tabs and the quick menu (VnGame.BuiltinScreens.cs)
         "Start", "Load", "Preferences", "Quit", "Return", "History", "Save", "Main Menu",
         "Back", "Skip", "Auto", "Q.Save", "Q.Load", "Prefs",
-        // the history and preferences pages (VnGame.2.cs)
+        // the history and preferences pages (VnGame.BuiltinScreens.cs)
         "Nothing has been said yet.", "Display", "Window", "Fullscreen", "Unseen Text", "Mute", "Mute All",
         "Language", "Default", "Text Speed", "Auto-Forward Time", "Music Volume", "Sound Volume", "Voice Volume",
-        // the save and load pages (VnGameLoad.cs)
+        // the save and load pages (VnGame.SaveLoad.cs)
         "Empty Slot", "Delete", "A", "Q",
-        // the confirm box (VnGameLoad.cs) and the messages it asks (VnGame.cs, VnGame.7.cs)
+        // the confirm box (VnGame.SaveLoad.cs) and the messages it asks (VnGame.cs, VnGame.ScreenActions.cs)
         "Yes", "No", "Are you sure?",
         "Are you sure you want to overwrite your save?",
         "Loading will lose unsaved progress.\nAre you sure you want to do this?",
         "Are you sure you want to quit?",
         "Are you sure you want to return to the main menu?\nThis will lose unsaved progress.",
         "Are you sure you want to delete this save?",
-        // the shop and the bag (VnGame.2.cs)
+        // the shop and the bag (VnGame.BuiltinScreens.cs)
         "Buy", "Leave", "Bag", "Empty.", "Close",
-        // the say box while auto-forward is on (VnGame.2.cs)
+        // the say box while auto-forward is on (VnGame.BuiltinScreens.cs)
         "auto",
-        // notifications (VnGame.cs, VnGame.8.cs)
+        // notifications (VnGame.cs, VnGame.ScreenDrawing.cs)
         "Saved", "Quick save complete.", "Reloaded scripts", "Couldn't open the link",
     ];
 
