@@ -368,25 +368,25 @@ internal interface IPcmSource : IDisposable
 /// <summary>Ogg Vorbis via NVorbis.</summary>
 internal sealed class VorbisSource : IPcmSource
 {
-    private readonly NVorbis.VorbisReader _r;
-    public VorbisSource(string path) => _r = new NVorbis.VorbisReader(path);
-    public int SampleRate => _r.SampleRate;
-    public int Channels => _r.Channels;
-    public int Read(float[] buf) => _r.ReadSamples(buf, 0, buf.Length);
-    public double Position { get => _r.TimePosition.TotalSeconds; set => _r.TimePosition = TimeSpan.FromSeconds(value); }
-    public void Dispose() => _r.Dispose();
+    private readonly NVorbis.VorbisReader _reader;
+    public VorbisSource(string path) => _reader = new NVorbis.VorbisReader(path);
+    public int SampleRate => _reader.SampleRate;
+    public int Channels => _reader.Channels;
+    public int Read(float[] buf) => _reader.ReadSamples(buf, 0, buf.Length);
+    public double Position { get => _reader.TimePosition.TotalSeconds; set => _reader.TimePosition = TimeSpan.FromSeconds(value); }
+    public void Dispose() => _reader.Dispose();
 }
 
 /// <summary>MP3 via NLayer.</summary>
 internal sealed class Mp3Source : IPcmSource
 {
-    private readonly NLayer.MpegFile _f;
-    public Mp3Source(string path) => _f = new NLayer.MpegFile(path);
-    public int SampleRate => _f.SampleRate;
-    public int Channels => _f.Channels;
-    public int Read(float[] buf) => _f.ReadSamples(buf, 0, buf.Length);
-    public double Position { get => _f.Time.TotalSeconds; set => _f.Time = TimeSpan.FromSeconds(value); }
-    public void Dispose() => _f.Dispose();
+    private readonly NLayer.MpegFile _mpeg;
+    public Mp3Source(string path) => _mpeg = new NLayer.MpegFile(path);
+    public int SampleRate => _mpeg.SampleRate;
+    public int Channels => _mpeg.Channels;
+    public int Read(float[] buf) => _mpeg.ReadSamples(buf, 0, buf.Length);
+    public double Position { get => _mpeg.Time.TotalSeconds; set => _mpeg.Time = TimeSpan.FromSeconds(value); }
+    public void Dispose() => _mpeg.Dispose();
 }
 
 /// <summary>PCM WAV (8/16/24/32-bit integer or 32-bit float, any chunk layout).</summary>
