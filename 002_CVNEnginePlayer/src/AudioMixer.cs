@@ -253,7 +253,6 @@ public sealed class AudioMixer : IDisposable
 
         if (!t.Draining)
         {
-            // Keep ~150 ms queued on the instance.
             // Three pending buffers of 50 ms each make about 150 ms queued ahead.
             while (t.Inst.PendingBufferCount < 3)
             {
